@@ -1,0 +1,11 @@
+namespace GarreDex.interfaces
+{
+    public interface IMainUIManager
+    {
+        /// <summary>
+        /// page null shows the default page.
+        /// </summary>
+        void Show(string page = null);
+        void Close();
+    }
+}
