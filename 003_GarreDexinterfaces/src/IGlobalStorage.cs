@@ -1,0 +1,6 @@
+namespace GarreDex.interfaces
+{
+    public interface IGlobalStorage : IStorage
+    {
+    }
+}
