@@ -69,7 +69,7 @@ namespace ATTray
                 var subsHelper = _serviceProvider.GetRequiredService<ISubscriptionHelper>();
                 // Blocks the callback until binding finishes, so the SPOC registration on the next
                 // line only happens after the bind attempt; the result itself is ignored.
-                var unused = subsHelper.BindOxygenAsync().Result;
+                var unused = subsHelper.BindOxygenAsync(CancellationToken.None).Result;
                 subsHelper.RegisterForSPOCUpdates();
             }, true);
 
@@ -185,7 +185,7 @@ namespace ATTray
                         var hash = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(mid));
                         hashedMid = Convert.ToHexString(hash);
                         SentrySdk.ConfigureScope(scope => {
-                        scope.User = new User
+                        scope.User = new SentryUser
                         {
                             Id = hashedMid
                         };

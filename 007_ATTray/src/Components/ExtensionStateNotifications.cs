@@ -2,7 +2,6 @@ using ATCore.Components.BrowserProtection;
 using ATCore.Components.Licensing;
 using GarreDex.interfaces;
 using GarreDex.interfaces.Extensions;
-using GarreDex.Utils;
 using ATTray.Extension;
 using ElnoVan;
 using Microsoft.Extensions.Configuration;

@@ -119,7 +119,7 @@ namespace ATTray.Components
         /// </summary>
         private long GetTotalTrackers()
         {
-            string json = _statsStorage.GetTrackers(30);
+            string json = _statsStorage.GetTrackers(30, null);
             TrackerReport report = JsonConvert.DeserializeObject<TrackerReport>(json);
             return report.Trackers.Sum();
         }
@@ -133,7 +133,7 @@ namespace ATTray.Components
                 return true;
             }
             string settingsJson = "";
-            _storage?.getValue("settings", ref settingsJson);
+            _storage?.getValue("settings", ref settingsJson, "");
             // When no settings are stored, notifications count as allowed.
             if (!string.IsNullOrEmpty(settingsJson))
             {

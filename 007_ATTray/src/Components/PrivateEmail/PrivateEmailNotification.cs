@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using GarreDex.interfaces;
 using GarreDex.interfaces.Extensions;
-using ATTray.Common;
 using ATTray.Extension;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -10,7 +9,6 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using System.IO.Abstractions;
-using GarreDex.Utils;
 using ATCore.Components.Licensing;
 using ATCore.Components.BrowserProtection;
 using static ATTray.Components.PrivateEmail.PrivateEmailNotification;
@@ -76,7 +74,7 @@ namespace ATTray.Components.PrivateEmail
             _checkToasterConditionTaskKey = Guid.NewGuid().ToString();
 
             await _taskScheduler.ScheduleTaskAsync(key: _checkToasterConditionTaskKey,
-                initDelay: _privateEmailSettings.ToasterStartAfter,
+                dueTime: _privateEmailSettings.ToasterStartAfter,
                 period: _privateEmailSettings.ToasterCheckInterval,
                 task: CheckToasterCondition);
         }
@@ -95,7 +93,7 @@ namespace ATTray.Components.PrivateEmail
             }
 
             // An empty value for this license key means the feature is not in the SKU.
-            if (String.IsNullOrEmpty(_licenseDataStore.GetLicenseData(LicenseDataKeyID.privacyvpn)))
+            if (String.IsNullOrEmpty(_licenseDataStore.GetLicenseData(LicenseDataKeyID.PrivateEmailEnabled)))
             {
                 _logger.LogInformation("Private email is not enabled in the SKU, Private email notification has been suppressed.");
                 return;
@@ -107,10 +105,10 @@ namespace ATTray.Components.PrivateEmail
                 return;
             }
 
-            // Any nonzero stored value turns the toaster off permanently.
-            var notificationSuppressed = _localStorage.tryGetValue(NOTIFICATION_SUPPRESSED_KEY, 0);
+            // The flag the onboarding stores for the account turns the toaster off permanently.
+            var notificationSuppressed = _serviceProvider.GetRequiredService<ATCore.Components.PrivateEmail.IPrivateEmailStatesAccessor>().States.notificationSuppressed;
 
-            if (notificationSuppressed != 0)
+            if (notificationSuppressed)
             {
                 _logger.LogInformation("Private email notification has been suppressed.");
                 return;
