@@ -1,5 +1,3 @@
-using GarreDex.Exceptions;
-using GarreDex.Util;
 using System.Diagnostics.CodeAnalysis;
 namespace ATServiceHost.SilentUpdate;
 

@@ -1,5 +1,4 @@
 using System.Net;
-using GarreDex.Util;
 using Microsoft.Extensions.Logging;
 
 namespace ATServiceHost.SilentUpdate;

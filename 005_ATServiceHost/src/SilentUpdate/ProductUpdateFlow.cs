@@ -98,7 +98,7 @@ namespace ATServiceHost.SilentUpdate
             CancellationToken stoppingToken)
         {
             IProductUpdateResult currentResult = new ElnoVan.ProductUpdateResult(
-                ProductUpdateResultState.Default, false,
+                ProductUpdateResultState.not_started, false,
                 false);
 
             ICommonClient commonClient = _serviceProvider.GetService(typeof(ICommonClient)) as ICommonClient;
@@ -201,7 +201,7 @@ namespace ATServiceHost.SilentUpdate
                     throw new OperationCanceledException("Product Update canceled before starting");
                 }
 
-                currentResult.SetPreStepState(ProductUpdateResultState.CheckingUpdate);
+                currentResult.SetPreStepState(ProductUpdateResultState.manifest_download_failed);
                 currentResult.SetVersions(_currentProductVersion.ToString(), null);
 
 
@@ -210,7 +210,7 @@ namespace ATServiceHost.SilentUpdate
                     "ProductUpdateFlow.ProductUpdateTask - downloading the manifest from " + manifestUrl);
                 var downloadStringResult = await productUpdateRoutines.DownloadManifest(manifestUrl, stoppingToken);
 
-                currentResult.SetPreStepState(ProductUpdateResultState.ManifestDownloaded, false);
+                currentResult.SetPreStepState(ProductUpdateResultState.manifest_validation_after_download_failed, false);
                 currentResult.SetVersions(_currentProductVersion.ToString(), null);
 
                 // Manifest validation happens before any version is read, so a rejected manifest
@@ -228,7 +228,7 @@ namespace ATServiceHost.SilentUpdate
                         stoppingToken);
                 }
 
-                currentResult.SetPreStepState(ProductUpdateResultState.ManifestValidated, true);
+                currentResult.SetPreStepState(ProductUpdateResultState.update_not_available, true);
                 currentResult.SetVersions(_currentProductVersion.ToString(), manifestData.Version);
 
                 // check if the new version is greater than app's version
@@ -256,7 +256,7 @@ namespace ATServiceHost.SilentUpdate
                 string installerUrl = _luUrl + "\\" + manifestData.InstallerFile;
                 currentUpdateStep = CurrentUpdateStep.DownloadUpdate;
                 downloadUpdateEvent.url = installerUrl;
-                currentResult.SetPreStepState(ProductUpdateResultState.DownloadingSoftwareUpdate, false);
+                currentResult.SetPreStepState(ProductUpdateResultState.installer_download_failed, false);
                 _logger?.LogInformation(
                     "ProductUpdateFlow.ProductUpdateTask - downloading the product from " + installerUrl);
                 var downloadFileResult = await productUpdateRoutines.DownloadInstaller(installerUrl, installerPath, stoppingToken);
@@ -266,7 +266,7 @@ namespace ATServiceHost.SilentUpdate
                 downloadUpdateEvent.attempts = downloadFileResult.Attempt;
 
                 // Validate the Download
-                currentResult.SetPreStepState(ProductUpdateResultState.DownloadedSoftwareUpdate, false);
+                currentResult.SetPreStepState(ProductUpdateResultState.installer_validation_after_download_failed, false);
                 // Validation failures throw InstallerValidateFailedException. Its handler deletes
                 // the file, so a rejected installer is not kept for a later launch.
                 await productUpdateRoutines.ValidateInstaller(installerPath, manifestData.Sha256Hash, stoppingToken);
@@ -283,7 +283,7 @@ namespace ATServiceHost.SilentUpdate
                     silentUpdate, stoppingToken);
 
                 currentUpdateStep = CurrentUpdateStep.InstallerLaunchConditions;
-                currentResult.SetPreStepState(ProductUpdateResultState.WaitingForLaunchConditions);
+                currentResult.SetPreStepState(ProductUpdateResultState.waiting_for_installer_launch_condition_failed);
 
                 // Poll for installer launch conditions
                 var (launchConditionMet, totalTimeMsWaited) =
@@ -330,12 +330,12 @@ namespace ATServiceHost.SilentUpdate
 
                 // Launch the installer
                 currentUpdateStep = CurrentUpdateStep.InstallerProcessStarting;
-                currentResult.SetPreStepState(ProductUpdateResultState.InstallingSoftwareUpdate);
+                currentResult.SetPreStepState(ProductUpdateResultState.installer_launch_failed);
 
                 await productUpdateRoutines.LaunchInstaller(installerPath, args, manifestData.Sha256Hash, stoppingToken);
 
                 // Success means the installer was started, not that it finished installing.
-                currentResult.SetSuccessfulState(ProductUpdateResultState.SoftwareUpdateInitiated);
+                currentResult.SetSuccessfulState(ProductUpdateResultState.installer_launched);
 
                 // the state file is locked, save updated state directly
                 if (silentUpdate)

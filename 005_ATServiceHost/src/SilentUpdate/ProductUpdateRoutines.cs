@@ -47,7 +47,7 @@ namespace ATServiceHost.SilentUpdate
                                                  (ex.GetType() == typeof(TaskCanceledException)) ||
                                                  (ex.GetType() == typeof(InstallerDownloadFailedException))))
                     {
-                        throw new InstallerDownloadFailedException(null, null,
+                        throw new InstallerDownloadFailedException(null, (int?)null,
                                                                    ex.HResult.ToString("X"));
                     }
                 }
@@ -73,7 +73,7 @@ namespace ATServiceHost.SilentUpdate
                                                  (ex.GetType() == typeof(TaskCanceledException)) ||
                                                  (ex.GetType() == typeof(ManifestDownloadFailedException))))
                     {
-                        throw new ManifestDownloadFailedException(null, null,
+                        throw new ManifestDownloadFailedException(null, (int?)null,
                                                                   ex.HResult.ToString("X"));
                     }
                 }
@@ -169,13 +169,13 @@ namespace ATServiceHost.SilentUpdate
                 var secureLauncher = _serviceProvider.GetService(typeof(ISecureLauncher)) as ISecureLauncher;
                 result = secureLauncher!.ValidateFileAsync(installerFile, sha256Installer, stoppingToken).GetAwaiter().GetResult();
 
-                if (result != ValidationResult.ValidationOk)
+                if (result != ValidationResult.SUCCESS)
                 {
                     // Only a certificate-chain failure is reported as a certificate problem. Every
                     // other non-OK result, such as a hash mismatch, is reported as content.
                     InstallerValidateFailedException.Validation validationFailType = (result == ValidationResult.InvalidCertChain) ?
-                                                                                      InstallerValidateFailedException.Validation.certificate :
-                                                                                      InstallerValidateFailedException.Validation.content;
+                                                                                      InstallerValidateFailedException.Validation.signature :
+                                                                                      InstallerValidateFailedException.Validation.hash;
                     _logger.LogError($"ProductUpdateRoutines.ValidateInstaller: file {installerFile} is invalid: {result}");
                     throw new InstallerValidateFailedException(installerFile, validationFailType, null);
                 }
@@ -190,7 +190,7 @@ namespace ATServiceHost.SilentUpdate
                 // The result starts as OK so that only a result actually returned by the launcher
                 // can raise a validation exception. A thrown exception is reported as a launch
                 // failure instead.
-                ValidationResult result = ValidationResult.ValidationOk;
+                ValidationResult result = ValidationResult.SUCCESS;
                 try
                 {
                     var secureLauncher = _serviceProvider.GetService(typeof(ISecureLauncher)) as ISecureLauncher;
@@ -203,11 +203,11 @@ namespace ATServiceHost.SilentUpdate
                     _logger.LogError("ProductUpdateRoutines.LaunchInstaller: file " + installerFile + " launch failed: " + ex.Message);
                     throw new InstallerLaunchFailedException(ex.HResult.ToString("X"), installerFile);
                 }
-                if (result != ValidationResult.ValidationOk)
+                if (result != ValidationResult.SUCCESS)
                 {
                     InstallerValidateFailedException.Validation validationFailType = (result == ValidationResult.InvalidCertChain) ?
-                                                                                      InstallerValidateFailedException.Validation.certificate :
-                                                                                      InstallerValidateFailedException.Validation.content;
+                                                                                      InstallerValidateFailedException.Validation.signature :
+                                                                                      InstallerValidateFailedException.Validation.hash;
                     _logger.LogError($"ProductUpdateRoutines.LaunchInstaller: file {installerFile} is invalid: {result}");
                     throw new InstallerValidateFailedException(installerFile, validationFailType, null);
                 }
