@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Versioning;
 using System.ServiceProcess;
-using ElnoVan;
 using Microsoft.Extensions.Logging;
 
 namespace SelnoVel 

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Vanara.PInvoke.TaskSchd;
+using static Vanara.PInvoke.TaskSchd;
 
 namespace SelnoVel.Helper
 {

@@ -1,6 +1,6 @@
 using System.Runtime.Versioning;
 using System.ServiceProcess;
-using Vanara.PInvoke.TaskSchd;
+using static Vanara.PInvoke.TaskSchd;
 
 namespace SelnoVel.Helper
 {

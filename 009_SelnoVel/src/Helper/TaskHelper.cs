@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Vanara.PInvoke.TaskSchd;
+using static Vanara.PInvoke.TaskSchd;
 
 namespace SelnoVel.Helper
 {
@@ -32,7 +32,7 @@ namespace SelnoVel.Helper
                 ITaskFolder taskfolder = schedulerInstance.GetFolder(task.Path);
                 // Hidden tasks are included, because they would otherwise be skipped by the
                 // enumeration.
-                foreach (var reTask in taskfolder.GetTasks(TASK_ENUM_FLAGS.TASK_ENUM_HIDDEN))
+                foreach (IRegisteredTask reTask in taskfolder.GetTasks(TASK_ENUM_FLAGS.TASK_ENUM_HIDDEN))
                 {
 
                     if (reTask.Name.Equals(task.Name))
@@ -72,7 +72,7 @@ namespace SelnoVel.Helper
                 }
 
                 ITaskFolder taskfolder = schedulerInstance.GetFolder(task.Path);
-                foreach (var reTask in taskfolder.GetTasks(TASK_ENUM_FLAGS.TASK_ENUM_HIDDEN))
+                foreach (IRegisteredTask reTask in taskfolder.GetTasks(TASK_ENUM_FLAGS.TASK_ENUM_HIDDEN))
                 {
 
                     if (reTask.Name.Equals(task.Name))
