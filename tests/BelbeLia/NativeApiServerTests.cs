@@ -1,0 +1,80 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using BelbeLia;
+using Xunit;
+
+namespace Tests.BelbeLia;
+
+public class NativeApiServerTests : IDisposable
+{
+    private readonly NativeApiServer _server = new(new AppConfiguration());
+    private readonly HttpClient _http = new();
+
+    public NativeApiServerTests()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        _server.Start(port);
+    }
+
+    public void Dispose()
+    {
+        _server.Dispose();
+        _http.Dispose();
+    }
+
+    private async Task<JsonElement> Call(string route, string body = null)
+    {
+        var url = $"http://127.0.0.1:{_server.Port}/{route}";
+        var response = body == null ? await _http.GetAsync(url) : await _http.PostAsync(url, new StringContent(body, Encoding.UTF8));
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+    }
+
+    [Fact]
+    public async Task Notify_Succeeds()
+    {
+        var reply = await Call("notify", """{"Title":"Test","Body":"Hello"}""");
+        Assert.True(reply.GetProperty("success").GetBoolean());
+        Assert.Equal("ok", reply.GetProperty("data").GetString());
+    }
+
+    [Fact]
+    public async Task FileWrite_ThenRead_ReturnsText()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        try
+        {
+            var request = JsonSerializer.Serialize(new { Path = path, Content = "héllo\nworld" });
+            Assert.True((await Call("file/write", request)).GetProperty("success").GetBoolean());
+            var reply = await Call("file/read", JsonSerializer.Serialize(new { Path = path }));
+            Assert.Equal("héllo\nworld", reply.GetProperty("data").GetString());
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public async Task SerialList_ReturnsArray()
+    {
+        var reply = await Call("serial/list");
+        Assert.True(reply.GetProperty("success").GetBoolean());
+        Assert.Equal(JsonValueKind.Array, reply.GetProperty("data").ValueKind);
+    }
+
+    [Theory]
+    [InlineData("no/such/route", null)]
+    [InlineData("serial/open", """{"PortName":"/dev/no-such-port-xyz","BaudRate":9600}""")]
+    public async Task Failure_AnswersSuccessFalseWithError(string route, string body)
+    {
+        var reply = await Call(route, body);
+        Assert.False(reply.GetProperty("success").GetBoolean());
+        Assert.False(string.IsNullOrEmpty(reply.GetProperty("error").GetString()));
+    }
+}
