@@ -48,14 +48,14 @@ public class BrowserInfo : IBrowserInfo
     {
         // Accepts the contiguous range Chrome..Firefox; any id added between them must also get an
         // entry in the name table.
-        return id >= BrowserID.Chrome && !(id > BrowserID.Firefox);
+        return id >= BrowserID.chrome && !(id > BrowserID.firefox);
     }
     static string[] _browserNames = { "Chrome", "Edge", "Firefox" };
 }
 
 public class BrowserInfoChrome : BrowserInfo
 {
-    public BrowserInfoChrome() : base(BrowserID.Chrome)
+    public BrowserInfoChrome() : base(BrowserID.chrome)
     {
         this.browserRegKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Clients\\StartMenuInternet\\Google Chrome\\shell\\open\\command";
     }
@@ -63,7 +63,7 @@ public class BrowserInfoChrome : BrowserInfo
 
 public class BrowserInfoFirefox : BrowserInfo
 {
-    public BrowserInfoFirefox() : base(BrowserID.Firefox)
+    public BrowserInfoFirefox() : base(BrowserID.firefox)
     {
         this.browserRegKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Mozilla\\Mozilla Firefox";
         // Firefox is detected by the CurrentVersion value; the other browsers read the key's
@@ -76,7 +76,7 @@ public class BrowserInfoFirefox : BrowserInfo
 /// </summary>
 public class BrowserInfoEdge : BrowserInfo
 {
-    public BrowserInfoEdge() : base(BrowserID.Edge)
+    public BrowserInfoEdge() : base(BrowserID.edge)
     {
         this.browserRegKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Clients\\StartMenuInternet\\Microsoft Edge\\shell\\open\\command";
         this.processName = "MSEdge";
@@ -129,19 +129,19 @@ public class BrowserState : IBrowser
     /// </summary>
     public static BrowserID GetDefaultBrowser(ISystemSettings settings)
     {
-        BrowserID id = BrowserID.Unsupp;
+        BrowserID id = BrowserID.unsupported;
         string r = settings.GetValue<string>(@"HKEY_CURRENT_USER\Software\Microsoft\Windows\Shell\Associations\UrlAssociations\http\UserChoice", "Progid", "unknown");
         if (r.Contains("firefox", StringComparison.OrdinalIgnoreCase))
         {
-            id = BrowserID.Firefox;
+            id = BrowserID.firefox;
         }
         else if (r.Contains("chrome", StringComparison.OrdinalIgnoreCase))
         {
-            id = BrowserID.Chrome;
+            id = BrowserID.chrome;
         }
         else if (r.Contains("edge", StringComparison.OrdinalIgnoreCase))
         {
-            id = BrowserID.Edge;
+            id = BrowserID.edge;
         }
         return id;
     }

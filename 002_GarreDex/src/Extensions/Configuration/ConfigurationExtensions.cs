@@ -2,6 +2,7 @@ using ATTray.Win.Extensions.Configuration;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using Microsoft.Extensions.Configuration;
 
 namespace GarreDex.Extensions.Configuration;
 

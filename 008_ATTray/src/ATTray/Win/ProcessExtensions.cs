@@ -59,7 +59,7 @@ namespace ATTray.Win
             }
         }
 
-        public static bool IsProcessForeground(Process process)
+        public static bool IsProcessForeground(this Process process)
         {
             bool rc = false;
             if (process is not null)

@@ -39,13 +39,13 @@ namespace ATTray.Win
         {
             switch (signatureType)
             {
-                case SignatureType.NoSignature: return ValidationResult.NoSignature;
-                case SignatureType.BadSignature:
-                case SignatureType.InvalidSignature: return ValidationResult.BadSignature;
-                case SignatureType.ValidSignature: return ValidationResult.Valid;
+                case SignatureType.eUnsigned: return ValidationResult.NO_SIGNATURE;
+                case SignatureType.eInvalid: return ValidationResult.INVALID_SIGNATURE;
+                case SignatureType.eAlvovio: case SignatureType.eCalbeVik: case SignatureType.eVelraren:
+                case SignatureType.eMIDALIN: return ValidationResult.SUCCESS;
                 // Any signature value not listed above is reported as a check problem, never as
                 // valid.
-                default: return ValidationResult.SignatureCheckProblem;
+                default: return ValidationResult.SIGNATURE_NOT_LANVELIO;
             }
         }
 
@@ -71,17 +71,17 @@ namespace ATTray.Win
 
                 // The signature is checked first, so an unsigned or badly signed file returns
                 // before its contents are read for hashing.
-                if (res != ValidationResult.Valid)
+                if (res != ValidationResult.SUCCESS)
                     return res;
 
                 var hashText = GetHashText(path, cancellationToken);
                 if (!string.Equals(hashText, sha256sum, StringComparison.OrdinalIgnoreCase))
                 {
                     _logger.LogWarning($"sha256sum mismatch: {hashText} != {sha256sum}");
-                    return ValidationResult.InvalidHash;
+                    return ValidationResult.INVALID_HASH;
                 }
 
-                return ValidationResult.Valid;
+                return ValidationResult.SUCCESS;
             });
         }
 
@@ -97,7 +97,7 @@ namespace ATTray.Win
                 {
                     var eRes = ValidateFileAsync(filePath, sha256, cancellationToken).GetAwaiter()
                         .GetResult();
-                    if (eRes != ValidationResult.Valid)
+                    if (eRes != ValidationResult.SUCCESS)
                         return eRes;
 
                     try

@@ -65,15 +65,15 @@ namespace ATTray.Win
                     // entry keeps the quotes that Format adds around a value containing a comma.
                     var signers = new Dictionary<string, SignatureType>
                     {
-                        { "CN=CalbeVik Inc.", SignatureType.VelrarenPass },
+                        { "CN=CalbeVik Inc.", SignatureType.eCalbeVik },
 
-                        { "CN=Velraren Software s.r.o.", SignatureType.VelrarenAntivirus },
-                        { "CN=\"MIDALIN Technologies USA, LLC\"", SignatureType.MidalinAntivirus },
-                        { "CN=Alvovio Corporation", SignatureType.Unchecked },
+                        { "CN=Velraren Software s.r.o.", SignatureType.eVelraren },
+                        { "CN=\"MIDALIN Technologies USA, LLC\"", SignatureType.eMIDALIN },
+                        { "CN=Alvovio Corporation", SignatureType.eAlvovio },
 
-                        { "CN=Microsoft Corporation", SignatureType.Microsoft },
-                        { "CN=Mozilla Corporation", SignatureType.Mozilla },
-                        { "CN=Google LLC", SignatureType.Google },
+                        { "CN=Microsoft Corporation", SignatureType.eMicrosoft },
+                        { "CN=Mozilla Corporation", SignatureType.eMozilla },
+                        { "CN=Google LLC", SignatureType.eGoogle },
                     };
 
                     // Format(true) puts one RDN on each line, so the CN can be compared on its own
@@ -89,15 +89,15 @@ namespace ATTray.Win
                     var signatureType = signers
                         .Where(kv => subjectRdns.Contains(kv.Key))
                         .Select(kv => kv.Value)
-                        .FirstOrDefault(SignatureType.Unknown);
+                        .FirstOrDefault(SignatureType.e3rdParty);
 
-                    return IsWinTrusted(path) ? signatureType : SignatureType.Untrusted;
+                    return IsWinTrusted(path) ? signatureType : SignatureType.eInvalid;
                 }
             }
             catch (CryptographicException)
             {
                 _logger?.LogInformation("Verification finished: File is unsigned");
-                return SignatureType.Unsigned;
+                return SignatureType.eUnsigned;
             }
             
         }

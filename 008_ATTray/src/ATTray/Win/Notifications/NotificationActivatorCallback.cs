@@ -100,7 +100,7 @@ namespace ATTray.Win.Notifications
                     break;
                 case "keep_pe":
                     // Blocks the COM callback thread until onboarding completes.
-                    peo.OnboardAsync().Wait();
+                    peo.OnboardAsync(null, CancellationToken.None).Wait();
                     break;
             }
 
