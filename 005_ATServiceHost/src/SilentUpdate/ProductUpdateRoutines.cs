@@ -173,7 +173,7 @@ namespace ATServiceHost.SilentUpdate
                 {
                     // Only a certificate-chain failure is reported as a certificate problem. Every
                     // other non-OK result, such as a hash mismatch, is reported as content.
-                    InstallerValidateFailedException.Validation validationFailType = (result == ValidationResult.InvalidCertChain) ?
+                    InstallerValidateFailedException.Validation validationFailType = (result == ValidationResult.INVALID_SIGNATURE) ?
                                                                                       InstallerValidateFailedException.Validation.signature :
                                                                                       InstallerValidateFailedException.Validation.hash;
                     _logger.LogError($"ProductUpdateRoutines.ValidateInstaller: file {installerFile} is invalid: {result}");
@@ -205,7 +205,7 @@ namespace ATServiceHost.SilentUpdate
                 }
                 if (result != ValidationResult.SUCCESS)
                 {
-                    InstallerValidateFailedException.Validation validationFailType = (result == ValidationResult.InvalidCertChain) ?
+                    InstallerValidateFailedException.Validation validationFailType = (result == ValidationResult.INVALID_SIGNATURE) ?
                                                                                       InstallerValidateFailedException.Validation.signature :
                                                                                       InstallerValidateFailedException.Validation.hash;
                     _logger.LogError($"ProductUpdateRoutines.LaunchInstaller: file {installerFile} is invalid: {result}");

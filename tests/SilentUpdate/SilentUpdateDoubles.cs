@@ -1,0 +1,246 @@
+// Test doubles for the service host's silent update (tests/SilentUpdate only): a loopback update
+// feed, the status-file lock without Windows ACLs, Authenticode and the installer launch, telemetry.
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using ATServiceHost.SilentUpdate;
+using ATTray.Win;
+using GarreDex.interfaces;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Telemetry;
+using Telemetry.Events;
+
+namespace Tests.SilentUpdate
+{
+    /// <summary>Update feed on 127.0.0.1: path -> (status, body); unknown paths answer 404.</summary>
+    public sealed class LoopbackFeed : IDisposable
+    {
+        private readonly HttpListener _listener = new();
+        public readonly ConcurrentDictionary<string, (int, byte[])> Files = new();
+        public readonly ConcurrentQueue<string> Requests = new();
+        public int Port { get; }
+        public string Url => $"http://127.0.0.1:{Port}/feed";
+
+        public LoopbackFeed()
+        {
+            Port = FreePort();
+            _listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
+            _listener.Start();
+            _ = Task.Run(Serve);
+        }
+
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            var port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        private async Task Serve()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext ctx;
+                try { ctx = await _listener.GetContextAsync(); } catch { return; }
+                var path = ctx.Request.Url!.AbsolutePath;
+                Requests.Enqueue(path);
+                var (status, body) = Files.TryGetValue(path, out var f) ? f : (404, Array.Empty<byte>());
+                ctx.Response.StatusCode = status;
+                await ctx.Response.OutputStream.WriteAsync(body);
+                ctx.Response.Close();
+            }
+        }
+
+        public void Dispose() => _listener.Close();
+    }
+
+    /// <summary>The status-file lock of 008 TPSFileLocker without its ACLs: main file and .bak, .bak written first.</summary>
+    public sealed class PlainFileLocker : ITPSFileLocker, ITPSLockedFile, ITPSFileWriter
+    {
+        private FileStream _main, _bak;
+        public string Folder { get; private set; }
+        public string FileName { get; private set; }
+        public ITPSFileWriter Writer => this;
+
+        public Task<ITPSLockedFile> LockAsync(string folder, string fileName, CancellationToken ct)
+        {
+            Folder = folder;
+            FileName = fileName;
+            var path = Path.Combine(folder, fileName);
+            _bak = File.Open(path + ".bak", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            _main = File.Open(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
+            return Task.FromResult<ITPSLockedFile>(this);
+        }
+
+        public async Task WriteAsync(byte[] bits, CancellationToken ct)
+        {
+            foreach (var s in new[] { _bak, _main })
+            {
+                s.SetLength(0);
+                await s.WriteAsync(bits, ct);
+                await s.FlushAsync(ct);
+            }
+        }
+
+        public void Unlock() { _main?.Dispose(); _bak?.Dispose(); _main = _bak = null; }
+        public void Dispose() => Unlock();
+    }
+
+    public sealed class SignatureDouble : IVerifyTrust
+    {
+        public SignatureType Signature;
+        public SignatureType VerifyFile(string path) => Signature;
+    }
+
+    public sealed class LauncherDouble : ILauncher
+    {
+        public readonly ConcurrentQueue<(string, string)> Launched = new();
+        public bool Launch(string path, string commandLineArgs) { Launched.Enqueue((path, commandLineArgs)); return true; }
+    }
+
+    public sealed class UiDouble : ILaunchConditions
+    {
+        public bool Running;
+        public bool IsMainUIRunning() => Running;
+    }
+
+    /// <summary>The real downloader; the main-UI check is the double.</summary>
+    public sealed class FactoriesDouble : IProductUpdateFactories
+    {
+        private readonly IServiceProvider _sp;
+        public readonly UiDouble Ui = new();
+        public FactoriesDouble(IServiceProvider sp) { _sp = sp; }
+        public IUpdateDownloader CreateUpdateDownloader() => new ProductUpdateFactories(_sp).CreateUpdateDownloader();
+        public ILaunchConditions CreateLaunchConditions() => Ui;
+    }
+
+    public sealed class TelemetryDouble : IProductUpdateTelemetry
+    {
+        public readonly ConcurrentQueue<IEvent> Sent = new();
+        public string ProductVersionFrom { get; set; }
+        public Task SendTelemetry(DateTimeOffset? initEventTime, IEvent telemetryEvent, bool silentUpdate, CancellationToken ct)
+        {
+            if (telemetryEvent != null) Sent.Enqueue(telemetryEvent);
+            return Task.CompletedTask;
+        }
+        public Task SaveCurrentTelemetryData(string transactionId, DateTimeOffset? initTime, bool silentUpdate, CancellationToken ct) => Task.CompletedTask;
+        public Task<(bool, string, string, bool, bool)> CheckFirstRunAndGetTxId(CancellationToken ct) => Task.FromResult((false, (string)null, (string)null, false, false));
+    }
+
+    public sealed class FolderClient : ICommonClient
+    {
+        private readonly string _dir;
+        public FolderClient(string dir) { _dir = dir; }
+        public string ExpandEnvironmentVariables(string name) => Environment.ExpandEnvironmentVariables(name);
+        public string ApplicationDataFolder => _dir;
+        public string UserDataFolder => _dir;
+        public string UserAppDataFolder => _dir;
+        public string UserName => Environment.UserName;
+        public string UserNameHash => UserName;
+        public string Hash(string source) => source;
+        public string OsName => "linux";
+        public string OsPlatform => "x64";
+        public string OsVersionString => Environment.OSVersion.VersionString;
+        public string OsLanguage => "en-US";
+        public Guid CreateGuid() => Guid.NewGuid();
+        public bool IsProcessRunning(string name, bool foreground) => false;
+        public DateTime GetCurrentTime => DateTime.Now;
+    }
+
+    public sealed class ProductInfoDouble : IProductInfo
+    {
+        public string ProductName => "AntiTrack";
+        public string ProductVersionString => "1.9.0.999";
+        public string ProductLanguage => "en";
+        public string Sku => "";
+        public string MID => "";
+    }
+
+    /// <summary>The service host's update services over a loopback feed and a temporary folder.</summary>
+    public sealed class SilentUpdateHost : IDisposable
+    {
+        public readonly LoopbackFeed Feed = new();
+        public readonly string Dir = Directory.CreateTempSubdirectory("silentupdate").FullName;
+        public readonly SignatureDouble Signature = new();
+        public readonly LauncherDouble Launcher = new();
+        public readonly TelemetryDouble Telemetry = new();
+        public readonly PlainFileLocker Locker = new();
+        public ServiceProvider Services { get; }
+        public FactoriesDouble Factories => (FactoriesDouble)Services.GetRequiredService<IProductUpdateFactories>();
+
+        public SilentUpdateHost(string feedUrl = null, Dictionary<string, string> settings = null)
+        {
+            var values = new Dictionary<string, string>
+            {
+                ["PRODUCTVERSION"] = "1.9.0.999",
+                ["BRANDNAME"] = "Selsarex",
+                ["ProductUpdate:URL"] = feedUrl ?? Feed.Url,
+                ["ProductUpdate:PVL:AntiTrackIcarus"] = "nat_2.0.0_alllanguages",
+                ["ProductUpdate:PVL:AntiTrack"] = "nat_1.0.0_alllanguages",
+                ["ProductUpdate:MaxAttemptsManifestDownload"] = "2",
+                ["ProductUpdate:MaxAttemptsProductDownload"] = "2",
+                ["ProductUpdate:WaitForLaunchConditionsTimeoutInMS"] = "150",
+                ["ProductUpdate:WaitForLaunchConditionsPollIntervalInMS"] = "50",
+                ["ProductUpdate:IntervalInMinutes"] = "480",
+                ["ProductUpdate:IntervalInMinutesNetworkError"] = "10",
+                ["ProductUpdate:IntervalInMinutesServerError"] = "5",
+            };
+            foreach (var kv in settings ?? new()) values[kv.Key] = kv.Value;
+            var config = new ConfigurationBuilder().AddInMemoryCollection(values).Build();
+            var services = new ServiceCollection()
+                .AddSingleton<IConfiguration>(config)
+                .AddLogging()
+                .AddSingleton<ICommonClient>(new FolderClient(Dir))
+                .AddSingleton<IProductInfo, ProductInfoDouble>()
+                .AddSingleton<System.IO.Abstractions.IFileSystem, System.IO.Abstractions.FileSystem>()
+                .AddSingleton<IProductUpdateTelemetry>(Telemetry)
+                .AddSingleton<IVerifyTrust>(Signature)
+                .AddSingleton<ILauncher>(Launcher)
+                .AddTransient<ISecureLauncher, SecureLauncher>()
+                .AddSingleton<ITPSFileLocker>(Locker)
+                .AddTransient<ITPSFileReader, TPSFileReader>()
+                .AddTransient<IProductUpdateFlow, ProductUpdateFlow>()
+                .AddTransient<IProductUpdateRoutines, ProductUpdateRoutines>()
+                .AddSingleton<IProductUpdateFactories, FactoriesDouble>();
+            services.AddHttpClient();
+            Services = services.BuildServiceProvider();
+        }
+
+        public string InstallerPath => Path.Combine(Dir, "Selsarex_AntiTrack_Installer.exe");
+
+        /// <summary>Serves {pvl}.json and the installer it names.</summary>
+        public void Publish(string pvl, string manifest, byte[] installer = null)
+        {
+            Feed.Files["/feed/" + pvl + ".json"] = (200, System.Text.Encoding.UTF8.GetBytes(manifest));
+            if (installer != null) Feed.Files["/feed/installer.exe"] = (200, installer);
+        }
+
+        /// <summary>One silent pass, as the service runs it, with the status file locked.</summary>
+        public async Task<IProductUpdateResult> RunOnceAsync()
+        {
+            using var locked = await Locker.LockAsync(Dir, ProductUpdateService.StatusUpdateFileName, default);
+            var flow = Services.GetRequiredService<IProductUpdateFlow>();
+            flow.LockedStatusUpdateFile = locked;
+            return await flow.ProductUpdateTask(Dir, true, default);
+        }
+
+        /// <summary>The status file as the tray reads it: (state, success).</summary>
+        public (int, int) Status()
+        {
+            var bytes = new TPSFileReader(new System.IO.Abstractions.FileSystem())
+                .ReadAsync(Dir, ProductUpdateService.StatusUpdateFileName, default).GetAwaiter().GetResult();
+            var json = Newtonsoft.Json.Linq.JObject.Parse(System.Text.Encoding.UTF8.GetString(bytes));
+            return ((int)json["state"], (int)json["success"]);
+        }
+
+        public void Dispose()
+        {
+            Services.Dispose();
+            Feed.Dispose();
+            Directory.Delete(Dir, true);
+        }
+    }
+}
