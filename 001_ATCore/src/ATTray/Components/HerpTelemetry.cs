@@ -54,12 +54,12 @@ namespace ATTray.Components
             return licenseStatus switch
             {
                 LicenseStatusType.Unknown => "Unknown",
-                LicenseStatusType.Trial => "Trial Active",
-                LicenseStatusType.Active => "Paid Active",
-                LicenseStatusType.Active_Renewal => "Paid Active",
-                LicenseStatusType.Active_Canceled => "Canceled",
+                LicenseStatusType.ActiveTrial => "Trial Active",
+                LicenseStatusType.ActivePaid => "Paid Active",
+                LicenseStatusType.AutoRenew => "Paid Active",
+                LicenseStatusType.Cancelled => "Canceled",
                 LicenseStatusType.Expired => "Paid Expired",
-                LicenseStatusType.Expired_Cancelled => "Paid Expired",
+                LicenseStatusType.Disabled => "Paid Expired",
                 _ => "Unknown",
             };
         }

@@ -12,14 +12,6 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace ATTray.Components
 {
-    public enum HealthType
-    {
-        Initialized,
-        Good,
-        Warning,
-        Error
-    }
-
     public class ProductHealth: BackgroundService, IProductHealth
     {
         private const int TimeInterval = 60 * 1000;
@@ -81,10 +73,10 @@ namespace ATTray.Components
                 var licensestatus = _licenseRules.Status;
                 switch (licensestatus)
                 {
-                    case LicenseStatusType.UnLicensed:
-                    case LicenseStatusType.TrialExpired:
-                    case LicenseStatusType.DevicesExceeded:
-                    case LicenseStatusType.PremiumExpired:
+                    case LicenseStatusType.Unknown:
+                    case LicenseStatusType.Expired:
+                    case LicenseStatusType.Cancelled:
+                    case LicenseStatusType.Disabled:
                         {
                             _currenthealth = HealthType.Error;
                             return;

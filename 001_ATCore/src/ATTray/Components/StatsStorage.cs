@@ -45,7 +45,7 @@ namespace ATTray.Components
             {
                 // The stats database is always opened decrypted. The key and encryption arguments
                 // of OpenConnection are not used here.
-                _connection = ConnectionFactory.Create(_source, StatsStorageConst.LegacyPassword, ATStorage.StorageConnection.Encryption.Decrypted, commonClient, settings, logger);
+                _connection = ConnectionFactory.Create(_source, StatsStorageConst.LegacyPassword, ATStorage.StorageConnection.Encryption.Static, commonClient, settings, logger);
                 _connection.Open(false);
             }
             catch (SqliteException ex)
@@ -254,7 +254,7 @@ namespace ATTray.Components
 
         protected virtual void OpenConnection(string key, StorageConnection.Encryption encryption, ICommonClient commonClient, ISystemSettings settings, ILogger logger)
         {
-            _connection = ConnectionFactory.Create(_source, StatsStorageConst.LegacyPassword, ATStorage.StorageConnection.Encryption.Decrypted, commonClient, settings, logger);
+            _connection = ConnectionFactory.Create(_source, StatsStorageConst.LegacyPassword, ATStorage.StorageConnection.Encryption.Static, commonClient, settings, logger);
             _connection.Open(false);
         }
 

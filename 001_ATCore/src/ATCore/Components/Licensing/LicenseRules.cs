@@ -32,7 +32,7 @@ namespace ATCore.Components.Licensing
                     return (LicenseType) licenseType;
                 
                 _logger.LogWarning("Unsupported or no license type: {olpLicenseType}", licenseTypeString);
-                return LicenseType.Unsupported;
+                return LicenseType.Invalid;
             }
         }
         /// <summary>
@@ -49,7 +49,7 @@ namespace ATCore.Components.Licensing
                 {
                     return serviceStatus switch
                     {
-                        HttpStatusCode.Forbidden => LicenseStatusType.PartnerCanceled,
+                        HttpStatusCode.Forbidden => LicenseStatusType.Cancelled,
                         _ => LicenseStatusType.Unknown
                     };
                 }
@@ -59,14 +59,14 @@ namespace ATCore.Components.Licensing
                     case "DISABLED":
                         return LicenseStatusType.Disabled;
                     case "PARTNER_CANCELLED":
-                        return LicenseStatusType.PartnerCanceled;
+                        return LicenseStatusType.Cancelled;
                     default:
                         return LicenseStatusType.Unknown;
                     // Placed after default but C# matches by value, so ENABLED still lands here;
                     // only non-site ENABLED licences fall through.
                     case "ENABLED":
                         if (Type == LicenseType.LeapSite)
-                            return LicenseStatusType.Perpetual;
+                            return LicenseStatusType.ActivePaid;
                         break;
                 }
 
@@ -80,24 +80,24 @@ namespace ATCore.Components.Licensing
                 if (endTime > currentTime)
                 {
                     if (isTrial)
-                        return LicenseStatusType.Trial;
+                        return LicenseStatusType.ActiveTrial;
                     if (autoRenew)
-                        return LicenseStatusType.SubscriptionRenewing;
-                    return LicenseStatusType.Perpetual;
+                        return LicenseStatusType.AutoRenew;
+                    return LicenseStatusType.ActivePaid;
                 }
                 if (endTimeWithGrace > currentTime)
-                    return LicenseStatusType.GraceTime;
+                    return LicenseStatusType.Grace;
                 // Both dates unset means a licence with no end; the flags then decide, and only
                 // DurationType "PERPETUAL" counts as perpetual.
                 if (endTime == DateTime.MinValue &&
                     endTimeWithGrace == DateTime.MinValue)
                 {
                     if (isTrial)
-                        return LicenseStatusType.Trial;
+                        return LicenseStatusType.ActiveTrial;
                     if (autoRenew)
-                        return LicenseStatusType.SubscriptionRenewing;
+                        return LicenseStatusType.AutoRenew;
                     if (durationType == "PERPETUAL")
-                        return LicenseStatusType.Perpetual;
+                        return LicenseStatusType.ActivePaid;
                     return LicenseStatusType.Unknown;
                 }
                 

@@ -349,7 +349,7 @@ namespace ATTray.Components.Storage
             ICommonClient commonClient,
             ISystemSettings settings,
             ILogger<ImplLocal> logger = null
-        ): base (Primitives.GetPathLocal(commonClient?.UserAppDataFolder), commonClient, settings, ATStorage.StorageConnection.Encryption.Decrypted, logger: logger)
+        ): base (Primitives.GetPathLocal(commonClient?.UserAppDataFolder), commonClient, settings, ATStorage.StorageConnection.Encryption.Static, logger: logger)
         {
         }
     }
@@ -362,7 +362,7 @@ namespace ATTray.Components.Storage
             ICommonClient commonClient,
             ISystemSettings settings,
             ILogger<ImplGlobal> logger = null
-        ) : base (Primitives.GetPathGlobal(commonClient?.ApplicationDataFolder), commonClient, settings, ATStorage.StorageConnection.Encryption.Encrypted, logger: logger)
+        ) : base (Primitives.GetPathGlobal(commonClient?.ApplicationDataFolder), commonClient, settings, ATStorage.StorageConnection.Encryption.Machine, logger: logger)
         {
         }
     }
@@ -375,7 +375,7 @@ namespace ATTray.Components.Storage
             ICommonClient commonClient,
             ISystemSettings settings,
             ILogger<ImplGlobalReadOnly> logger = null
-        ) : base(Primitives.GetPathGlobal(commonClient?.ApplicationDataFolder), commonClient, settings,  ATStorage.StorageConnection.Encryption.Encrypted, readOnly: true, logger: logger)
+        ) : base(Primitives.GetPathGlobal(commonClient?.ApplicationDataFolder), commonClient, settings,  ATStorage.StorageConnection.Encryption.Machine, readOnly: true, logger: logger)
         {
         }
     }
