@@ -21,7 +21,7 @@ namespace ATTray.Utils
         }
 
         [DllImport("api-ms-win-core-sysinfo-l1-2-0.dll")]
-        private static extern uint GetSystemFirmwareTable(uint FirmwareTableProviderSignature, uint FimrwareTableID, IntPtr pFirmwareTableBuffer, uint BufferSize);
+        internal static extern uint GetSystemFirmwareTable(uint FirmwareTableProviderSignature, uint FimrwareTableID, IntPtr pFirmwareTableBuffer, uint BufferSize);
 
         public bool LoadSMBIOSWindows(ISystemFirmwareWrapperWindows system_firmware, ISMBIOSTableWindows table_parser)
         {

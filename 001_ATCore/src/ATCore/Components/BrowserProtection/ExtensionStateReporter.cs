@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using GarreDex.interfaces;
 using ATTray.Components;
-using ATTray.Utils.CrashReporter;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;

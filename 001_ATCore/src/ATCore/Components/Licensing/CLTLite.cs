@@ -48,7 +48,7 @@ namespace ATCore.Components.Licensing
         /// </summary>
         public string DeviceFingerprint {
             get {
-                var val = _globalStorage.tryGetValue<string>(FINGERPRINT_CACHE_KEY_NAME);
+                var val = _globalStorage.tryGetValue<string>(FINGERPRINT_CACHE_KEY_NAME, "");
                 if (string.IsNullOrEmpty(val))
                 {
                     val = GetDeviceFingerprintWindows();
@@ -84,7 +84,7 @@ namespace ATCore.Components.Licensing
         /// <summary>
         /// Grace time counts as expired here even though the rules still report days remaining.
         /// </summary>
-        public bool IsProductExpired => (LicenseStatus == LicenseStatusType.Expired || LicenseStatus == LicenseStatusType.GraceTime);
+        public bool IsProductExpired => (LicenseStatus == LicenseStatusType.Expired || LicenseStatus == LicenseStatusType.Grace);
         public int RemainingDays => _licenseRules.DaysRemaining;
 
         public LicenseStatusType LicenseStatus => _licenseRules.Status;

@@ -7,7 +7,6 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using ATTray.Components;
-using ATTray.Utils.CrashReporter;
 
 namespace ATCore.Components.Licensing
 {

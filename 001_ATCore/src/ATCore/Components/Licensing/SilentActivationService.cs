@@ -13,7 +13,6 @@ using System.Threading.Tasks;
 using CLT.Defines;
 using Telemetry;
 using ATTray.Components;
-using ATCore.Services.License;
 
 namespace ATCore.Components.Licensing
 {

@@ -1,5 +1,4 @@
 using ATTray.Components;
-using ATTray.Utils.CrashReporter;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;

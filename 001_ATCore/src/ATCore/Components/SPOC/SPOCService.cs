@@ -10,6 +10,7 @@ using System.Collections.Immutable;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using System.Threading;
 
@@ -116,7 +117,7 @@ namespace ATCore.Components.SPOC
         /// </summary>
         protected virtual async Task RunLongPollAsync(CancellationToken ct)
         {
-            var settings = _serviceProvider.GetRequiredService<SPOCSettings>();
+            var settings = _serviceProvider.GetRequiredService<IOptions<SPOCSettings>>().Value;
             var localStorage = _serviceProvider.GetRequiredService<ILocalStorage>();
             var httpClient = _serviceProvider.GetRequiredService<IHttpClientFactory>().CreateClient();
 
@@ -223,7 +224,7 @@ namespace ATCore.Components.SPOC
                                         try
                                         {
                                             _logger.LogInformation("Updating registration {registration}", registration);
-                                            delegatesSnapshot[revisionKey].Invoke(registration.payload);
+                                            delegatesSnapshot[revisionKey].Invoke(registration.entity, registration.channel, registration.payload);
                                         }
                                         catch (Exception ex)
                                         {
