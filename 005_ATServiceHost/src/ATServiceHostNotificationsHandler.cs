@@ -76,13 +76,12 @@ internal sealed class ATServiceHostNotificationsHandler : IHostedService {
 	}
 
 	/// <summary>
-	/// Unregisters the same three keys used in StartAsync; the false argument differs from the true
-	/// passed at registration.
+	/// Unregisters the same three keys used in StartAsync, as global channels like at registration.
 	/// </summary>
 	public Task StopAsync(CancellationToken cancellationToken) {
-		_notifications.Unregister(_configuration["Notifications:Settings:AllowOSTrackBlockingOn"], false);
-		_notifications.Unregister(_configuration["Notifications:Settings:AllowOSTrackBlockingOff"], false);
-		_notifications.Unregister(_configuration["Notifications:App:ReRegisterNMH"], false);
+		_notifications.Unregister(_configuration["Notifications:Settings:AllowOSTrackBlockingOn"], true);
+		_notifications.Unregister(_configuration["Notifications:Settings:AllowOSTrackBlockingOff"], true);
+		_notifications.Unregister(_configuration["Notifications:App:ReRegisterNMH"], true);
 
 		return Task.CompletedTask;
 	}

@@ -1,7 +1,5 @@
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
-using GarreDex.Logging;
-using GarreDex.Util;
 using ATTray.Win;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;

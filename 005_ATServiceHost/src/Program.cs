@@ -2,7 +2,6 @@ using GarreDex.Extensions.Configuration;
 using GarreDex.Extensions.Logging;
 using GarreDex.Helpers;
 using GarreDex.interfaces;
-using GarreDex.Util;
 using ATServiceHost.ATTrayWatch;
 using ATServiceHost.SelnoVelWatch;
 using ATTray.Components;
@@ -61,7 +60,7 @@ internal class Program
                                 // Only the SHA-256 hex digest (64 uppercase characters) is sent as
                                 // the user id, never the raw machine id.
                                 hashedMid = Convert.ToHexString(sha256.ComputeHash(Encoding.UTF8.GetBytes(mid)));
-                                SentrySdk.ConfigureScope(scope => { scope.User = new User { Id = hashedMid }; });
+                                SentrySdk.ConfigureScope(scope => { scope.User = new SentryUser { Id = hashedMid }; });
 
                                 // Any argument selects a one-shot command instead of running the
                                 // service; unknown arguments return -1 without starting the host.
@@ -98,7 +97,7 @@ internal class Program
     public static IHostBuilder CreateHostBuilder(string[] args)
     {
         return Host.CreateDefaultBuilder(args)
-                .UseAntiTrackSerilog(consoleOutput: true, mergeATServices: false)
+                .UseAntiTrackSerilog(noConsole: false, groupByParent: false)
                 .ConfigureAppConfiguration((_, configuration) =>
                 {
                         // Clears the default sources, such as appsettings, environment variables
@@ -128,6 +127,7 @@ internal class Program
                         services.AddTransient<ILauncher, Launcher>();
                         services.AddTransient<ISecureLauncher, SecureLauncher>();
                         services.AddSingleton<IATTrayWatchUtils, ATTrayWatchUtils>();
+                        services.AddSingleton<ISessionLauncher, SessionLauncher>();
                         services.AddTransient<SessionWatch>();
                         // Registered as a singleton and then exposed as a hosted service through
                         // the same instance, so injected consumers and the host share one object.
