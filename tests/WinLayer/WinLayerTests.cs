@@ -1,0 +1,138 @@
+using System.Reflection;
+using System.Security.Cryptography;
+using ATStorage;
+using ATTray.Win;
+using GarreDex.interfaces;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging.Abstractions;
+using System.IO.Abstractions;
+using Xunit;
+
+namespace Tests.WinLayer
+{
+    public class WinLayerTests : IDisposable
+    {
+        private readonly string _dir = Directory.CreateTempSubdirectory("winlayer-").FullName;
+
+        public void Dispose()
+        {
+            SqliteConnection.ClearAllPools();
+            Directory.Delete(_dir, true);
+        }
+
+        private static CommonClient Client(params (string Name, string Value)[] map) =>
+            new(new ConfigurationBuilder().AddInMemoryCollection(
+                map.Select(m => new KeyValuePair<string, string>("Common Client:PathExpansionMap:" + m.Name, m.Value))).Build());
+
+        [Fact]
+        public void ExpandEnvironmentVariables_ResolvesNestedEntries_KeepsUnknownToken()
+        {
+            var client = Client(("APPDATA", @"%ROOT%\Data"), ("ROOT", @"C:\Root"));
+            Assert.Equal(@"C:\Root\Data\%NOPE%", client.ExpandEnvironmentVariables(@"%APPDATA%\%NOPE%"));
+        }
+
+        [Fact]
+        public void ExpandEnvironmentVariables_SelfReferenceStopsAtPassLimit()
+        {
+            Assert.Equal(new string('x', 10) + "%LOOP%", Client(("LOOP", "x%LOOP%")).ExpandEnvironmentVariables("%LOOP%"));
+        }
+
+        private StorageConnection Storage(string path, string key) =>
+            new(path, key, StorageConnection.Encryption.Static, Client(), new NoRegistrySettings());
+
+        private static object Scalar(IStorageConnection c, string sql)
+        {
+            using var cmd = c.CreateCommand();
+            cmd.CommandText = sql;
+            return cmd.ExecuteScalar();
+        }
+
+        [Fact]
+        public void StorageConnection_StaticKey_WritesAndReadsBackAfterReopen()
+        {
+            var path = Path.Combine(_dir, "local.db");
+            using (var c = Storage(path, "static-key"))
+            {
+                c.Open();
+                Scalar(c, "CREATE TABLE t (v TEXT); INSERT INTO t VALUES ('kept');");
+            }
+            using (var c = Storage(path, "static-key"))
+            {
+                c.Open();
+                Assert.Equal("kept", Scalar(c, "SELECT v FROM t"));
+            }
+        }
+
+        [Fact]
+        public void StorageConnection_OtherKey_DeletesFileAndCreatesNew()
+        {
+            var path = Path.Combine(_dir, "other.db");
+            using (var c = Storage(path, "first-key"))
+            {
+                c.Open();
+                Scalar(c, "CREATE TABLE t (v TEXT);");
+            }
+            using (var c = Storage(path, "second-key"))
+            {
+                c.Open();
+                Assert.Equal(0L, Scalar(c, "SELECT count(*) FROM sqlite_master"));
+            }
+        }
+
+        private async Task<ValidationResult> Validate(SignatureType signature, Func<string, string> expectedHash)
+        {
+            var file = Path.Combine(_dir, "setup.exe");
+            File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
+            var launcher = new SecureLauncher(new FileSystem(), new FixedVerifyTrust(signature), null, NullLogger<SecureLauncher>.Instance);
+            return await launcher.ValidateFileAsync(file, expectedHash(Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(file)))), CancellationToken.None);
+        }
+
+        [Fact]
+        public async Task SecureLauncher_OwnSignerAndRightHash_Validates()
+        {
+            Assert.Equal(ValidationResult.SUCCESS, await Validate(SignatureType.eCalbeVik, h => h.ToLowerInvariant()));
+        }
+
+        [Fact]
+        public async Task SecureLauncher_WrongHash_IsRefused()
+        {
+            Assert.Equal(ValidationResult.INVALID_HASH, await Validate(SignatureType.eAlvovio, h => new string('0', 64)));
+        }
+
+        [Fact]
+        public async Task SecureLauncher_UntrustedSigner_IsRefused()
+        {
+            Assert.Equal(ValidationResult.SIGNATURE_NOT_LANVELIO, await Validate(SignatureType.eMicrosoft, h => h));
+        }
+
+        private static ITPSFileWriter Writer(Stream main, Stream bak) =>
+            (ITPSFileWriter)Activator.CreateInstance(typeof(TPSFileWriter), BindingFlags.Instance | BindingFlags.NonPublic, null,
+                new object[] { new FileSystem(), main, bak }, null);
+
+        [Fact]
+        public async Task TPSFile_WriteThenRead_ReplacesBackupAndFile()
+        {
+            File.WriteAllText(Path.Combine(_dir, "s.json"), "old, longer content");
+            File.WriteAllText(Path.Combine(_dir, "s.json.bak"), "old, longer content");
+            using (var main = File.Open(Path.Combine(_dir, "s.json"), FileMode.Open, FileAccess.ReadWrite))
+            using (var bak = File.Open(Path.Combine(_dir, "s.json.bak"), FileMode.Open, FileAccess.ReadWrite))
+                await Writer(main, bak).WriteAsync(new byte[] { 7, 8, 9 }, CancellationToken.None);
+
+            var reader = new TPSFileReader(new FileSystem());
+            Assert.Equal(new byte[] { 7, 8, 9 }, await reader.ReadAsync(_dir, "s.json.bak", CancellationToken.None));
+            Assert.Equal(new byte[] { 7, 8, 9 }, await reader.ReadAsync(_dir, "s.json", CancellationToken.None));
+        }
+
+        [Fact]
+        public async Task TPSFile_MainWriteFails_BackupAlreadyHoldsNewData()
+        {
+            File.WriteAllBytes(Path.Combine(_dir, "s.json"), new byte[] { 1 });
+            using (var main = File.OpenRead(Path.Combine(_dir, "s.json")))
+            using (var bak = File.Create(Path.Combine(_dir, "s.json.bak")))
+                await Assert.ThrowsAnyAsync<NotSupportedException>(() => Writer(main, bak).WriteAsync(new byte[] { 5 }, CancellationToken.None));
+
+            Assert.Equal(new byte[] { 5 }, await new TPSFileReader(new FileSystem()).ReadAsync(_dir, "s.json.bak", CancellationToken.None));
+        }
+    }
+}
