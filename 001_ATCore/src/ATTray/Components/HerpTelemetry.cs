@@ -203,11 +203,11 @@ namespace ATTray.Components
 
         private static IEvent BrowserExtCtaEvent(Dictionary<string, string> eventParameters)
         {
-            eventParameters.TryGetValue("ctaData", out string? ctaData);
+            eventParameters.TryGetValue("cta_data", out string? ctaData);
             // Missing required keys throw KeyNotFoundException, while ctaData may be absent.
             var telemetryEvent = new BrowserExtCta(eventParameters["browserName"], eventParameters["browserVersion"],
                                                         eventParameters["extensionName"], eventParameters["extensionVersion"],
-                                                        eventParameters["ctaName"], ctaData);
+                                                        eventParameters["cta_name"], ctaData);
             return telemetryEvent;
         }
     }

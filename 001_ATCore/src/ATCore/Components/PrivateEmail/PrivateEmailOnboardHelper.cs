@@ -55,7 +55,7 @@ namespace ATCore.Components.PrivateEmail
             if (browser == null)
             {
                 var defaultBrowser = ElnoVan.BrowserState.GetDefaultBrowser(systemSettings);
-                if (defaultBrowser == BrowserID.undefined)
+                if (defaultBrowser == BrowserID.unsupported)
                 {
                     _logger.LogWarning("Unsupported default browser is found. Launching Private Email dashboard in the default browser ...");
                 }
@@ -66,7 +66,7 @@ namespace ATCore.Components.PrivateEmail
                 else
                 {
                     // The scan relies on the enum values running in order from Chrome to Edge.
-                    for (BrowserID b = BrowserID.Chrome; b <= BrowserID.Edge; ++b)
+                    for (BrowserID b = BrowserID.chrome; b <= BrowserID.edge; ++b)
                     {
                         if (ext.BrowserProtectedStateOf(b))
                         {

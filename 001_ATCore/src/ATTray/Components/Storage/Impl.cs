@@ -6,6 +6,7 @@ using System.IO;
 using GarreDex.interfaces;
 using ATTray.Exceptions;
 using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Configuration;
 
 namespace ATTray.Components.Storage
 {
@@ -274,7 +275,7 @@ namespace ATTray.Components.Storage
             return temp;
         }
 
-        public (bool Success, T Value) tryGetValue<T>(string name)
+        public (bool, T) tryGetValue<T>(string name)
         {
             var temp = default(T);
             var defv = default(T);
@@ -348,10 +349,23 @@ namespace ATTray.Components.Storage
         public ImplLocal(
             ICommonClient commonClient,
             ISystemSettings settings,
+            IConfiguration configuration,
             ILogger<ImplLocal> logger = null
         ): base (Primitives.GetPathLocal(commonClient?.UserAppDataFolder), commonClient, settings, ATStorage.StorageConnection.Encryption.Static, logger: logger)
         {
+            _configuration = configuration;
         }
+
+        private readonly IConfiguration _configuration;
+
+        public string SystemProductName => _configuration["PRODUCTNAME"];
+
+        public string GetAppVersion() => _configuration["PRODUCTVERSION"];
+
+        /// <summary>
+        /// The UI culture of the calling thread, e.g. en-US.
+        /// </summary>
+        public string LocaleName => System.Globalization.CultureInfo.CurrentUICulture.Name;
     }
     /// <summary>
     /// Machine-wide store in the application data folder, opened encrypted.
