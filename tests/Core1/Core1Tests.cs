@@ -1,0 +1,151 @@
+using System.Net;
+using System.Xml.Linq;
+using ATCore.Components.BrowserProtection;
+using ATCore.Components.Licensing;
+using ATTray.Components;
+using ATTray.Components.Storage;
+using ATTray.Exceptions;
+using ATTray.Extension;
+using GarreDex.interfaces;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests.Core1
+{
+    // Every test runs without a licence: the licence store is empty.
+    public class Core1Tests
+    {
+        private static IConfiguration Config(string telemetryUrl = null) => new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string>
+            {
+                { "Telemetry:Url", telemetryUrl },
+                { "Identifiers:MID", "mid-1" },
+                { "ProductInfo:TenantId", "tenant-1" },
+                { "ProductInfo:SKUm", "sku-1" },
+                { "PRODUCTNAME", "Product" },
+                { "PRODUCTVERSION", "1.0.0.1" },
+            }).Build();
+
+        private static ServiceCollection Unlicensed(TempCommonClient commonClient, IConfiguration config)
+        {
+            var services = new ServiceCollection();
+            services.AddLogging()
+                .AddSingleton(config)
+                .AddSingleton<ICommonClient>(commonClient)
+                .AddSingleton<IGlobalStorage>(new StaticGlobalStorage(commonClient))
+                .AddSingleton<ILicenseDataStore, LicenseDataStore>()
+                .AddSingleton<ILicenseRules, LicenseRules>();
+            return services;
+        }
+
+        [Fact]
+        public void LicenseFactsReachTheTelemetryServerAndUnknownEventsAreNotSent()
+        {
+            using var commonClient = new TempCommonClient();
+            var url = $"http://127.0.0.1:{Loopback.FreePort()}/herp/";
+            using var listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            var received = Task.Run(async () =>
+            {
+                var context = await listener.GetContextAsync();
+                var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
+                context.Response.StatusCode = 200;
+                context.Response.Close();
+                return (context.Request.HttpMethod, body);
+            });
+            using var provider = Unlicensed(commonClient, Config(url)).AddAntiTrackTelemetry().BuildServiceProvider();
+            var telemetry = provider.GetRequiredService<IHerpTelemetry>();
+
+            var (sent, eventId) = telemetry.SendEvent("license_facts", new Dictionary<string, string> { { "op_name", "REFRESH" } });
+
+            Assert.True(sent);
+            var (method, body) = received.Result;
+            var posted = JObject.Parse(body);
+            Assert.Equal("POST", method);
+            Assert.Equal("license_facts", (string)posted["name"]);
+            Assert.Equal(eventId, (string)posted["event_id"]);
+            Assert.Equal("mid-1", (string)posted["device_id"]);
+            Assert.Equal("sku-1", (string)posted["sku"]);
+            Assert.Equal("tenant-1", (string)posted["tenant_id"]);
+            Assert.Equal("REFRESH", (string)posted["fields"]["op_name"]);
+            Assert.Equal("Unknown", (string)posted["fields"]["subscription_state"]);
+            Assert.Equal(-1, (int)posted["fields"]["trial_days_left"]);
+
+            Assert.Equal((false, null), telemetry.SendEvent("no_such_event", new Dictionary<string, string>()));
+        }
+
+        [Fact]
+        public void ProductHealthWithoutLicenceIsErrorStoredAndSentOnce()
+        {
+            using var commonClient = new TempCommonClient();
+            var config = Config();
+            var telemetry = new RecordingTelemetry();
+            using var localStorage = new ImplLocal(commonClient, new EmptySettings(), config);
+            using var provider = Unlicensed(commonClient, config)
+                .AddSingleton<ILocalStorage>(localStorage)
+                .AddSingleton<IExtensionStateReader, UnprotectedReader>()
+                .AddSingleton<ITaskScheduler, ATTray.Components.TaskScheduler>()
+                .AddSingleton<IHerpTelemetry>(telemetry)
+                .BuildServiceProvider();
+            var health = new ProductHealth(provider);
+
+            Assert.Equal(HealthType.Error, health.GetHealth(true));
+            Assert.Equal(HealthType.Error, localStorage.tryGetValue("product_health", HealthType.Initialized));
+            health.GetHealth(true);
+            Assert.Equal(new[] { "app_state" }, telemetry.Sent);
+        }
+
+        [Fact]
+        public void LocalStorageRoundTripsWithTheStaticKey()
+        {
+            using var commonClient = new TempCommonClient();
+            using var localStorage = new ImplLocal(commonClient, new EmptySettings(), Config());
+
+            Assert.True(localStorage.setValue("name", "value"));
+            Assert.Equal("value", localStorage.getValue<string>("name"));
+            Assert.True(localStorage.deleteValue("name"));
+            Assert.Equal((false, null), localStorage.tryGetValue<string>("name"));
+            Assert.Throws<ValueNotFoundException>(() => localStorage.getValue<string>("name"));
+        }
+
+        [Fact]
+        public void TrackerReportOfAHostCountsItsUpdatedStats()
+        {
+            using var commonClient = new TempCommonClient();
+            // tracker -> [.., .., level 2 (high), type 1 (soc)]
+            File.WriteAllText(Path.Combine(commonClient.ApplicationDataFolder, "TL.dat"), "{\"tracker.example\": [0, 0, 2, 1]}");
+            using var localStorage = new ImplLocal(commonClient, new EmptySettings(), Config());
+            using var stats = new StatsStorage(commonClient, localStorage, Config(), new EmptySettings());
+
+            stats.UpdateStats("{\"version\": 1, \"host\": \"site.example\", \"trackers\": [{\"name\": \"tracker.example\", \"fp\": 1}]}");
+
+            var report = JsonConvert.DeserializeObject<TrackerReport>(stats.GetTrackers(7, "site.example"));
+            Assert.Equal(1, report.Fp);
+            Assert.Equal(1, report.Trackers.Soc.High);
+            var other = JsonConvert.DeserializeObject<TrackerReport>(stats.GetTrackers(7, "other.example"));
+            Assert.Equal(0, other.Fp);
+            Assert.Equal(0, other.Trackers.Soc.High);
+        }
+
+        [Fact]
+        public void ToastsAreBuiltFromTheResourceTexts()
+        {
+            var manager = new RecordingNotificationManager();
+
+            var update = XDocument.Parse(manager.GetProductUpdateAvailableToaster("Product"));
+            var expiring = XDocument.Parse(manager.GetSubscriptionStateExpiringToaster(3, "Product"));
+
+            Assert.Equal(2, manager.Created.Count);
+            Assert.Equal(new[] { "A new version of Product is available", "Install the update to get the latest protection." },
+                update.Descendants("text").Select(t => t.Value));
+            Assert.Equal("Update now", (string)update.Descendants("action").Single().Attribute("content"));
+            Assert.Equal("update", (string)update.Root.Attribute("launch"));
+            Assert.Equal("Product will expire in 3 days", expiring.Descendants("text").First().Value);
+            Assert.EndsWith("icon-status-dark-alert-48.png", (string)expiring.Descendants("image").Single().Attribute("src"));
+        }
+    }
+}
