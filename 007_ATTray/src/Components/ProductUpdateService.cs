@@ -81,8 +81,8 @@ namespace ATTray.Components
                     // A missing state maps to 0; an Unknown or WaitingInstallCommandFromWndCom
                     // state still present means the silent run never recorded a final result.
                     var state = (ProductUpdateResultState)(status.state == null ? 0 : status.state);
-                    if (state == ProductUpdateResultState.WaitingInstallCommandFromWndCom ||
-                        state == ProductUpdateResultState.Unknown)
+                    if (state == ProductUpdateResultState.waiting_for_installer_launch_condition_failed ||
+                        state == ProductUpdateResultState.not_started)
                     {
                         _logger?.LogWarning($"The last silent update activity state {state} expected to be overwriten - it is still there - should run the loud update.");
                         return true;
@@ -139,7 +139,7 @@ namespace ATTray.Components
                                 _logger?.LogInformation($"installing \"{installerPath}\" ...");
                                 var validationResult = await secureLauncher
                                     .ValidateAndLaunchAsync(installerPath, args, sha256sum, stoppingToken);
-                                if (validationResult != ValidationResult.Valid)
+                                if (validationResult != ValidationResult.SUCCESS)
                                 {
                                     await (_serviceProvider.GetService(typeof(IProductUpdateTelemetry)) as IProductUpdateTelemetry).SaveCurrentTelemetryData(null, null, true, stoppingToken);
                                     _logger?.LogError($"(ProductUpdateService) ValidateAndLaunchAsync was not successful: {validationResult}");
@@ -212,7 +212,7 @@ namespace ATTray.Components
                         {
                             var validationResult = await secureLauncher
                                 .ValidateFileAsync(installerPath, expando.sha256sum, cancellationToken);
-                            if (validationResult == ValidationResult.Corrupted)
+                            if (validationResult == ValidationResult.INVALID_HASH)
                             {
                                 _logger?.LogInformation($"deleting corrupted downloaded file ...");
                                 File.Delete(installerPath);
@@ -241,7 +241,7 @@ namespace ATTray.Components
                         // on, so the launcher validates the same hash before running.
                         var validationResult2 = await secureLauncher
                                 .ValidateFileAsync(installerPath, expando.sha256sum, cancellationToken);
-                        if (validationResult2 == ValidationResult.Corrupted)
+                        if (validationResult2 == ValidationResult.INVALID_HASH)
                         {
                             _logger?.LogWarning($"sha256sum mismatch!");
                             File.Delete(installerPath);

@@ -76,7 +76,7 @@ namespace ATTray.Components
 
             try
             {
-                if (_clt.LicenseStatus == LicenseStatusType.Unlicensed)
+                if (_clt.LicenseStatus == LicenseStatusType.Unknown)
                 {
                     return;
                 }
