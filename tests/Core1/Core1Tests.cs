@@ -100,6 +100,24 @@ namespace Tests.Core1
         }
 
         [Fact]
+        public async Task SavedUpdateIsAFirstRunOnlyOnceTheVersionChanged()
+        {
+            using var commonClient = new TempCommonClient();
+            var config = Config("http://127.0.0.1:1/");
+            using var provider = Unlicensed(commonClient, config).BuildServiceProvider();
+            var telemetry = new Telemetry.ProductUpdateTelemetry(provider);
+
+            await telemetry.SaveCurrentTelemetryData("tx-1", null, true, default);
+            Assert.Equal((false, "tx-1", "1.0.0.1", true, true), await telemetry.CheckFirstRunAndGetTxId(default));
+            config["PRODUCTVERSION"] = "1.0.0.2";
+            Assert.Equal((true, "tx-1", "1.0.0.1", true, true), await telemetry.CheckFirstRunAndGetTxId(default));
+            // The flow hands a null event after a successful launch: nothing to send.
+            await telemetry.SendTelemetry(null, null, true, default);
+            await telemetry.SaveCurrentTelemetryData(null, null, true, default);
+            Assert.False((await telemetry.CheckFirstRunAndGetTxId(default)).Item1);
+        }
+
+        [Fact]
         public void LocalStorageRoundTripsWithTheStaticKey()
         {
             using var commonClient = new TempCommonClient();
