@@ -101,14 +101,14 @@ namespace Tests.SilentUpdate
         public bool Launch(string path, string commandLineArgs) { Launched.Enqueue((path, commandLineArgs)); return true; }
     }
 
-    public sealed class UiDouble : ILaunchConditions
+    internal sealed class UiDouble : ILaunchConditions
     {
         public bool Running;
         public bool IsMainUIRunning() => Running;
     }
 
     /// <summary>The real downloader; the main-UI check is the double.</summary>
-    public sealed class FactoriesDouble : IProductUpdateFactories
+    internal sealed class FactoriesDouble : IProductUpdateFactories
     {
         private readonly IServiceProvider _sp;
         public readonly UiDouble Ui = new();
@@ -160,7 +160,7 @@ namespace Tests.SilentUpdate
     }
 
     /// <summary>The service host's update services over a loopback feed and a temporary folder.</summary>
-    public sealed class SilentUpdateHost : IDisposable
+    internal sealed class SilentUpdateHost : IDisposable
     {
         public readonly LoopbackFeed Feed = new();
         public readonly string Dir = Directory.CreateTempSubdirectory("silentupdate").FullName;
