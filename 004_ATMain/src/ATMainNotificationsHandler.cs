@@ -96,7 +96,7 @@ namespace ATMain
                     {
                         // The old status is not updated here because the app relaunches, and the
                         // new process reads a fresh baseline.
-                        case LicenseStatusType.NotActivated:
+                        case LicenseStatusType.Unknown:
                             _serviceProvider.GetRequiredService<ISingleInstanceGuiApp>().Relaunch();
                             break;
                         default:
@@ -144,7 +144,7 @@ namespace ATMain
                 var subscriptionHelper = _serviceProvider.GetRequiredService<ISubscriptionHelper>();
                 // Blocks the notification callback until binding finishes, so SPOC registration
                 // only starts once binding has completed.
-                _ = subscriptionHelper.BindOxygenAsync().Result;
+                _ = subscriptionHelper.BindOxygenAsync(CancellationToken.None).Result;
                 subscriptionHelper.RegisterForSPOCUpdates();
             }, true);
 

@@ -1,16 +1,12 @@
-using ATCore.Components.Settings;
 using GarreDex.Extensions.Configuration;
 using GarreDex.Extensions.Logging;
-using ATInterfaces.Components.SSO;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Chromely.Core.Network;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Serilog;
-using ATCore.Components.NALM;
 using GarreDex.interfaces;
-using GarreDex.Extensions.Configuration.Models;
 using Chromely.Core;
 using Chromely.Core.Configuration;
 
@@ -38,7 +34,7 @@ namespace ATMain
             using var tempProvider = services.BuildServiceProvider();
             var configuration = tempProvider.GetRequiredService<IConfiguration>();
             Log.Logger = new LoggerConfiguration()
-                .UseSerilogConfiguration(configuration, hasMainThread: false, hasEventViewer: false, hasOutputTemplate: true) 
+                .UseSerilogConfiguration(configuration, noConsole: false, singleFile: false, groupByParent: true) 
                 .CreateLogger();
 
             

@@ -59,7 +59,7 @@ namespace ATMain
 
                     SentrySdk.ConfigureScope(scope =>
                     {
-                            scope.User = new User
+                            scope.User = new SentryUser
                             {
                                 // Sentry uses the current UUID of the server as a unique
                                 // user ID, but it might be useful to set MID here so
@@ -148,7 +148,7 @@ namespace ATMain
 .AddSingleton<IFileSystem, FileSystem>()
 .AddSingleton<IATNotifications, ATNotifications>()
 .AddAntiTrackStorage()
-.AddAntiTrackLicensing(_configuration, checkAtProcIsRunning: false, preInitializeLicense: true)
+.AddAntiTrackLicensing(_configuration, noSilentActivation: true)
 .AddAntiTrackTelemetry()
 .AddHostedService<ATMainNotificationsHandler>()
 .AddSingleton<IMainUIManager, MainUIManager>()

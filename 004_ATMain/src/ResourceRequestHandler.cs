@@ -64,7 +64,7 @@ namespace ATMain
                 headers.Set("X-Syvenor-User-Agent", _configuration["Licensing:CCT:UserAgent"]);
                 // Blocks the IO thread until the token is available; the Authorization header is
                 // omitted when the token is empty.
-                var bearerToken = _sso.GetAccessToken().Result;
+                var bearerToken = _sso.GetAccessToken(CancellationToken.None).Result;
                 _logger.LogInformation("Injecting token bearer header");
                 if (!string.IsNullOrEmpty(bearerToken))
                 {

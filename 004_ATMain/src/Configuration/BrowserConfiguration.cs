@@ -1,3 +1,4 @@
+using Chromely.Core;
 using Chromely.Core.Configuration;
 using Chromely.Core.Host;
 using Microsoft.Extensions.Configuration;

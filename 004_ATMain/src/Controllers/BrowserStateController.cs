@@ -24,9 +24,9 @@ namespace ATMain.Controllers
         /// </summary>
         private readonly Dictionary<BrowserID, IBrowser> _browsers = new()
         {
-            { BrowserID.Chrome,   new BrowserState(new BrowserInfoChrome())   },
-            { BrowserID.Edge,     new BrowserState(new BrowserInfoEdge())     },
-            { BrowserID.Firefox,  new BrowserState(new BrowserInfoFirefox())  },
+            { BrowserID.chrome,   new BrowserState(new BrowserInfoChrome())   },
+            { BrowserID.edge,     new BrowserState(new BrowserInfoEdge())     },
+            { BrowserID.firefox,  new BrowserState(new BrowserInfoFirefox())  },
         };
 
         private readonly ISystemSettings _settings;
@@ -88,21 +88,21 @@ namespace ATMain.Controllers
             {
                 new BrowserInfo
                 {
-                    Browser = browserString(BrowserID.Chrome),
-                    IsBrowserInstalled = IsBrowserInstalled(BrowserID.Chrome),
-                    IsExtensionEnabled = IsExtensionEnabled(BrowserID.Chrome),
+                    Browser = browserString(BrowserID.chrome),
+                    IsBrowserInstalled = IsBrowserInstalled(BrowserID.chrome),
+                    IsExtensionEnabled = IsExtensionEnabled(BrowserID.chrome),
                 },
                 new BrowserInfo
                 {
-                    Browser = browserString(BrowserID.Firefox),
-                    IsBrowserInstalled = IsBrowserInstalled(BrowserID.Firefox),
-                    IsExtensionEnabled = IsExtensionEnabled(BrowserID.Firefox),
+                    Browser = browserString(BrowserID.firefox),
+                    IsBrowserInstalled = IsBrowserInstalled(BrowserID.firefox),
+                    IsExtensionEnabled = IsExtensionEnabled(BrowserID.firefox),
                 },
                 new BrowserInfo
                 {
-                    Browser = browserString(BrowserID.Edge),
-                    IsBrowserInstalled = IsBrowserInstalled(BrowserID.Edge),
-                    IsExtensionEnabled = IsExtensionEnabled(BrowserID.Edge),
+                    Browser = browserString(BrowserID.edge),
+                    IsBrowserInstalled = IsBrowserInstalled(BrowserID.edge),
+                    IsExtensionEnabled = IsExtensionEnabled(BrowserID.edge),
                 },
             };
         }

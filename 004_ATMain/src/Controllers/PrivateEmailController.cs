@@ -43,7 +43,7 @@ internal class PrivateEmailController : ChromelyController
         var peOnboardHelper = _serviceProvider.GetRequiredService<IPrivateEmailOnboardHelper>();
         // The response waits until onboarding finishes, and any exception from it reaches the
         // caller.
-        await peOnboardHelper.OnboardAsync();
+        await peOnboardHelper.OnboardAsync(null, CancellationToken.None);
         var res = new ChromelyResponse(request.Id)
         {
             Status = 200

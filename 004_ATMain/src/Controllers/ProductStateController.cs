@@ -40,7 +40,7 @@ namespace ATMain.Controllers
 
             _localStorage.getValue("statsLastCleanupDate", ref retVal, 0);
 
-            int pid = _licenseDataStore.GetLicenseObject<int>(LicenseDataKeyID.PID);
+            int pid = _licenseDataStore.GetLicenseObject<int>(LicenseDataKeyID.PartnerID);
             // Zero means the license store has no value, so the configured product id is used;
             // Int32.Parse throws if that setting is missing or not numeric.
             if (pid == 0)
@@ -48,13 +48,13 @@ namespace ATMain.Controllers
                 pid = Int32.Parse(_configuration["ProductInfo:PID"]);
             }
 
-            int puid = _licenseDataStore.GetLicenseObject<int>(LicenseDataKeyID.PUID);
+            int puid = _licenseDataStore.GetLicenseObject<int>(LicenseDataKeyID.PartnerUnitID);
             if (puid == 0)
             {
                 puid = Int32.Parse(_configuration["ProductInfo:PUID"]);
             }
 
-            string skup = _licenseDataStore.GetLicenseData(LicenseDataKeyID.ActivationSKU);
+            string skup = _licenseDataStore.GetLicenseData(LicenseDataKeyID.SKUP);
             // An empty SKU from the license store also falls back to configuration.
             if (string.IsNullOrEmpty(skup))
             {
@@ -68,7 +68,7 @@ namespace ATMain.Controllers
                     { "entitlementState", getEntitlementState() },
                     { "trackerSinceDate", retVal  == 0 ? 0 : retVal},
                     { "licensed", _clt.IsProductLicensed},
-                    { "isPrivateEmailEnabled", !string.IsNullOrEmpty(_licenseDataStore.GetLicenseData(LicenseDataKeyID.UserEmail)) },
+                    { "isPrivateEmailEnabled", !string.IsNullOrEmpty(_licenseDataStore.GetLicenseData(LicenseDataKeyID.PrivateEmailEnabled)) },
                     { "pid", pid },
                     { "puid", puid },
                     { "skup", skup }
@@ -86,11 +86,11 @@ namespace ATMain.Controllers
             string state;
             switch (_clt.LicenseStatus)
             {
-                case LicenseStatusType.Licensed:
+                case LicenseStatusType.ActivePaid:
                     state = "activePaid";
                     break;
 
-                case LicenseStatusType.Trial:
+                case LicenseStatusType.ActiveTrial:
                     state = "activeTrial";
                     break;
 
