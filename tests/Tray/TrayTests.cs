@@ -1,0 +1,169 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using ATCore.Components.Licensing;
+using ATCore.Components.PrivateEmail;
+using ATTray;
+using ATTray.Components;
+using ATTray.Components.PrivateEmail;
+using GarreDex.interfaces;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Xunit;
+
+namespace Tests.Tray
+{
+    public class TrayTests
+    {
+        sealed class PrivateEmailProbe : PrivateEmailNotification
+        {
+            public PrivateEmailProbe(IServiceProvider sp) : base(sp) { }
+            public void Check() => CheckToasterCondition();
+        }
+
+        sealed class OnboardProbe : PrivateEmailOnboardHelper
+        {
+            public OnboardProbe(IServiceProvider sp) : base(sp, sp.GetRequiredService<ILogger<PrivateEmailOnboardHelper>>()) { }
+            public void Suppress() => SuppressFutureNotifications();
+        }
+
+        [Fact]
+        public void EveryHostedServiceResolves()
+        {
+            using var tray = new TrayServices();
+            var hosted = tray.Provider.GetServices<IHostedService>().ToList();
+            Assert.DoesNotContain(null, hosted);
+            Assert.Contains(hosted, h => h is ATTrayNotificationsHandler);
+            Assert.Contains(hosted, h => h is PrivateEmailNotification);
+            Assert.Contains(hosted, h => h is IProductUpdateService);
+            // The Windows-only parts (tray icon, toast clicks, /install helpers) find their services too.
+            Assert.NotNull(ActivatorUtilities.CreateInstance<ATTray.Win.TrayIconService>(tray.Provider));
+            Assert.NotNull(ActivatorUtilities.CreateInstance<ATTray.Win.Notifications.NotificationActivatorCallback>(tray.Provider));
+            Assert.NotNull(ActivatorUtilities.CreateInstance<ATTray.Win.CustomInstallActions>(tray.Provider));
+        }
+
+        [Fact]
+        public void ToastsWithoutLicenceShowNothing()
+        {
+            using var tray = new TrayServices();
+            var sp = tray.Provider;
+            Assert.False(sp.GetRequiredService<ICLTLite>().IsProductLicensed);
+            sp.GetRequiredService<IExtensionNotification>().FireToaster();
+            sp.GetRequiredService<IMonthlyNotification>().Evaluate();
+            sp.GetRequiredService<ISubscriptionStateNotification>().TriggerSubscriptionStateToaster();
+            new PrivateEmailProbe(sp).Check();
+            // The onboarding's own suppression is what the private-email toast reads.
+            new OnboardProbe(sp).Suppress();
+            Assert.True(sp.GetRequiredService<IPrivateEmailStatesAccessor>().States.notificationSuppressed);
+            new PrivateEmailProbe(sp).Check();
+            Assert.Empty(tray.Toasts.Tags);
+        }
+
+        // A loopback feed: {pvl}.json with version, url and sha256sum, and the installer file.
+        sealed class Feed : IDisposable
+        {
+            readonly HttpListener _listener = new();
+            public readonly string Url;
+            public int Requests;
+            public Feed(byte[] installer, string sha256sum)
+            {
+                var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
+                var port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+                Url = $"http://127.0.0.1:{port}";
+                _listener.Prefixes.Add(Url + "/");
+                _listener.Start();
+                Task.Run(async () =>
+                {
+                    while (_listener.IsListening)
+                    {
+                        HttpListenerContext ctx;
+                        try { ctx = await _listener.GetContextAsync(); } catch (Exception) { return; }
+                        Interlocked.Increment(ref Requests);
+                        var body = ctx.Request.Url.AbsolutePath.EndsWith(".json")
+                            ? Encoding.UTF8.GetBytes($"{{\"version\":\"99.0.0.0\",\"url\":\"setup.exe\",\"sha256sum\":\"{sha256sum}\"}}")
+                            : installer;
+                        ctx.Response.OutputStream.Write(body);
+                        ctx.Response.Close();
+                    }
+                });
+            }
+            public void Dispose() => _listener.Close();
+        }
+
+        static (TrayServices, IProductUpdateService, Feed) StartUpdate(string sha256sum, SignatureType signature, Action<string> before = null)
+        {
+            var installer = Encoding.ASCII.GetBytes("MZ installer");
+            var feed = new Feed(installer, sha256sum ?? Convert.ToHexString(SHA256.HashData(installer)));
+            var tray = new TrayServices(new Dictionary<string, string>
+            {
+                ["ProductUpdate:URL"] = feed.Url,
+                ["ProductUpdate:LoudUpdateDelayAfterLaunchMS"] = "0",
+                ["ProductUpdate:IntervalInMinutes"] = "10",
+            });
+            tray.Trust.Signature = signature;
+            before?.Invoke(tray.Dir);
+            var update = tray.Provider.GetRequiredService<IProductUpdateService>();
+            ((IHostedService)update).StartAsync(CancellationToken.None).Wait();
+            return (tray, update, feed);
+        }
+
+        [Fact]
+        public void LoudUpdateShowsToastAndLaunchesNoUntrustedInstaller()
+        {
+            var (tray, update, feed) = StartUpdate(null, SignatureType.eUnsigned);
+            using (tray) using (feed)
+            {
+                Assert.True(SpinWait.SpinUntil(() => tray.Toasts.Tags.Contains("update"), 10000));
+                update.Install();
+                Assert.True(tray.Log.WaitFor("is not trusted!"));
+                ((IHostedService)update).StopAsync(CancellationToken.None).Wait();
+                Assert.Empty(tray.Launcher.Launched);
+            }
+        }
+
+        [Fact]
+        public void LoudUpdateLaunchesNoInstallerWithWrongHash()
+        {
+            var (tray, update, feed) = StartUpdate(new string('0', 64), SignatureType.eCalbeVik);
+            using (tray) using (feed)
+            {
+                Assert.True(tray.Log.WaitFor("sha256sum mismatch!"));
+                update.Install();
+                Assert.True(SpinWait.SpinUntil(() => tray.Log.Messages.Count(m => m.Contains("sha256sum mismatch!")) >= 2, 10000));
+                ((IHostedService)update).StopAsync(CancellationToken.None).Wait();
+                Assert.Empty(tray.Launcher.Launched);
+                Assert.Empty(tray.Toasts.Tags);
+            }
+        }
+
+        [Fact]
+        public void FreshSuccessfulSilentUpdateSkipsLoudUpdate()
+        {
+            // The status file as the service host writes it (005 ProductUpdateRoutines).
+            var (tray, update, feed) = StartUpdate(null, SignatureType.eUnsigned, dir => File.WriteAllText(Path.Combine(dir, "d65m65aueb3x.dat"),
+                $"{{\"utcTime\": {DateTime.UtcNow.ToFileTimeUtc()}, \"state\": {(int)ProductUpdateResultState.installer_launched}, \"success\": 1}}"));
+            using (tray) using (feed)
+            {
+                Assert.True(tray.Log.WaitFor("skipping the loud update"));
+                Assert.Equal(0, feed.Requests);
+            }
+        }
+
+        [Fact]
+        public void UnbindOxygenUnregistersSpocThenUnbinds()
+        {
+            var calls = new List<string>();
+            using var tray = new TrayServices(extra: s => s.AddSingleton<ISubscriptionHelper>(new RecordingSubscriptionHelper(calls)));
+            var handler = tray.Provider.GetServices<IHostedService>().OfType<ATTrayNotificationsHandler>().Single();
+            handler.StartAsync(CancellationToken.None).Wait();
+            var unbind = tray.Provider.GetRequiredService<IConfiguration>()["Notifications:Licensing:UnbindOxygen"];
+            tray.Provider.GetRequiredService<IATNotifications>().Post(unbind, true);
+            Assert.True(SpinWait.SpinUntil(() => calls.Count == 2, 10000));
+            Assert.Equal(new[] { "UnRegisterSPOCUpdates", "UnbindOxygen" }, calls);
+            handler.StopAsync(CancellationToken.None).Wait();
+        }
+    }
+}
