@@ -15,6 +15,7 @@ using GarreDex.Extensions.Configuration;
 using GarreDex.interfaces;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
 using System.Diagnostics.Abstractions;
 using System.IO.Abstractions;
@@ -148,6 +149,7 @@ namespace Tests.Tray
         public readonly RecordingLauncher Launcher = new();
         public readonly RecordingLoggerProvider Log = new();
         public ServiceProvider Provider;
+        public IServiceCollection Services;
 
         public TrayServices(IDictionary<string, string> settings = null, Action<IServiceCollection> extra = null)
         {
@@ -204,9 +206,10 @@ namespace Tests.Tray
             // ATNotifications watches a \\?\ path and the global store's key is kept with DPAPI:
             // both exist only on Windows.
             if (!OperatingSystem.IsWindows())
-                services.AddSingleton<IATNotifications, DirectNotifications>()
-                    .AddSingleton<IGlobalStorage, StaticKeyGlobalStorage>();
+                services.Replace(ServiceDescriptor.Singleton<IATNotifications, DirectNotifications>())
+                    .Replace(ServiceDescriptor.Singleton<IGlobalStorage, StaticKeyGlobalStorage>());
             extra?.Invoke(services);
+            Services = services;
             Provider = services.BuildServiceProvider();
         }
 

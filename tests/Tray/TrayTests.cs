@@ -31,9 +31,11 @@ namespace Tests.Tray
         }
 
         [Fact]
-        public void EveryHostedServiceResolves()
+        public void EveryRegistrationResolves()
         {
             using var tray = new TrayServices();
+            foreach (var type in tray.Services.Select(d => d.ServiceType).Where(t => !t.IsGenericTypeDefinition).Distinct())
+                Assert.NotEmpty(tray.Provider.GetServices(type));
             var hosted = tray.Provider.GetServices<IHostedService>().ToList();
             Assert.DoesNotContain(null, hosted);
             Assert.Contains(hosted, h => h is ATTrayNotificationsHandler);
