@@ -159,7 +159,7 @@ namespace ATCore.Components.Licensing
         }
 
         /// <summary>
-        /// Never without a PSN. An active licence (trial, renewing, perpetual) syncs every
+        /// Never without a PSN. An active licence (trial, auto-renewing, paid) syncs every
         /// ActiveSubSyncSeconds; any other status (grace, expired, disabled, cancelled, unknown)
         /// every ExpiredSubSyncSeconds.
         /// </summary>
@@ -171,9 +171,9 @@ namespace ATCore.Components.Licensing
             var olpSettings = _serviceProvider.GetRequiredService<IOptions<OLPSettings>>().Value;
             switch (licenseStatus)
             {
-                case LicenseStatusType.Trial:
-                case LicenseStatusType.SubscriptionRenewing:
-                case LicenseStatusType.Perpetual:
+                case LicenseStatusType.ActiveTrial:
+                case LicenseStatusType.AutoRenew:
+                case LicenseStatusType.ActivePaid:
                     return secondsSinceLastSubSync >= olpSettings.ActiveSubSyncSeconds;
                 default:
                     return secondsSinceLastSubSync >= olpSettings.ExpiredSubSyncSeconds;
