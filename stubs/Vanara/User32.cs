@@ -30,7 +30,6 @@ namespace Vanara.PInvoke
         public enum MB_RESULT
         {
             IDOK = 1,
-            IDCANCEL = 2,
         }
 
         [Flags]
@@ -96,7 +95,7 @@ namespace Vanara.PInvoke
         [DllImport("user32.dll")]
         public static extern void PostQuitMessage(int nExitCode);
 
-        /// <summary>False on WM_QUIT (and, as in the package, on the error value -1).</summary>
+        /// <summary>False on WM_QUIT; the error value -1 reads as true.</summary>
         [DllImport("user32.dll", SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool GetMessage(out MSG lpMsg, HWND hWnd, uint wMsgFilterMin, uint wMsgFilterMax);

@@ -10,10 +10,7 @@ namespace Vanara.PInvoke
     {
         public enum WTD_UI : uint
         {
-            WTD_UI_ALL = 1,
             WTD_UI_NONE = 2,
-            WTD_UI_NOBAD = 3,
-            WTD_UI_NOGOOD = 4,
         }
 
         [StructLayout(LayoutKind.Sequential)]
