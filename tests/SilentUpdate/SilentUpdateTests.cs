@@ -12,7 +12,7 @@ namespace Tests.SilentUpdate
     {
         // Signatures SecureLauncher (008) takes as valid and as untrusted.
         private const SignatureType Trusted = SignatureType.eAlvovio;
-        private const SignatureType Untrusted = SignatureType.e3rdParty;
+        private const SignatureType Untrusted = SignatureType.eInvalid;
 
         private static readonly byte[] Installer = { 0x4d, 0x5a, 1, 2, 3 };
         private static readonly string InstallerHash = Convert.ToHexString(SHA256.HashData(Installer));
@@ -23,8 +23,10 @@ namespace Tests.SilentUpdate
 
         private static async Task WaitUntil(Func<bool> condition)
         {
-            for (int i = 0; i < 200 && !condition(); i++) await Task.Delay(25);
-            Assert.True(condition());
+            // The status file is empty for a moment while the service rewrites it.
+            bool Holds() { try { return condition(); } catch (Newtonsoft.Json.JsonReaderException) { return false; } }
+            for (int i = 0; i < 200 && !Holds(); i++) await Task.Delay(25);
+            Assert.True(Holds());
         }
 
         /// <summary>The tray's loud updater reads the status file: false means "the silent update succeeded recently".</summary>
