@@ -42,21 +42,22 @@ namespace Tests.Core1
         }
 
         [Fact]
-        public void LicenseFactsReachTheTelemetryServerAndUnknownEventsAreNotSent()
+        public void LicenseFactsAndTrayCtaReachTheTelemetryServerAndUnknownEventsAreNotSent()
         {
             using var commonClient = new TempCommonClient();
             var url = $"http://127.0.0.1:{Loopback.FreePort()}/herp/";
             using var listener = new HttpListener();
             listener.Prefixes.Add(url);
             listener.Start();
-            var received = Task.Run(async () =>
+            async Task<(string, string)> Receive()
             {
                 var context = await listener.GetContextAsync();
                 var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
                 context.Response.StatusCode = 200;
                 context.Response.Close();
                 return (context.Request.HttpMethod, body);
-            });
+            }
+            var received = Task.Run(Receive);
             using var provider = Unlicensed(commonClient, Config(url)).AddAntiTrackTelemetry().BuildServiceProvider();
             var telemetry = provider.GetRequiredService<IHerpTelemetry>();
 
@@ -76,6 +77,14 @@ namespace Tests.Core1
             Assert.Equal(-1, (int)posted["fields"]["trial_days_left"]);
 
             Assert.Equal((false, null), telemetry.SendEvent("no_such_event", new Dictionary<string, string>()));
+
+            // A tray CTA names no browser: it is still sent.
+            received = Task.Run(Receive);
+            Assert.True(telemetry.SendEvent("ui_cta", new Dictionary<string, string> { { "cta_name", "desktop_uilaunch" }, { "cta_data", "about" } }).Item1);
+            var cta = JObject.Parse(received.Result.Item2);
+            Assert.Equal("ui_cta", (string)cta["name"]);
+            Assert.Equal("desktop_uilaunch", (string)cta["fields"]["cta_name"]);
+            Assert.Equal("about", (string)cta["fields"]["cta_data"]);
         }
 
         [Fact]

@@ -204,9 +204,10 @@ namespace ATTray.Components
         private static IEvent BrowserExtCtaEvent(Dictionary<string, string> eventParameters)
         {
             eventParameters.TryGetValue("cta_data", out string? ctaData);
-            // Missing required keys throw KeyNotFoundException, while ctaData may be absent.
-            var telemetryEvent = new BrowserExtCta(eventParameters["browserName"], eventParameters["browserVersion"],
-                                                        eventParameters["extensionName"], eventParameters["extensionVersion"],
+            // A missing cta_name throws KeyNotFoundException, while ctaData may be absent. The tray's
+            // CTAs name no browser, so the browser and extension fields are then sent as null.
+            var telemetryEvent = new BrowserExtCta(eventParameters.GetValueOrDefault("browserName"), eventParameters.GetValueOrDefault("browserVersion"),
+                                                        eventParameters.GetValueOrDefault("extensionName"), eventParameters.GetValueOrDefault("extensionVersion"),
                                                         eventParameters["cta_name"], ctaData);
             return telemetryEvent;
         }
