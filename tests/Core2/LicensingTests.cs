@@ -232,6 +232,29 @@ public class LicensingTests
         Assert.Contains("<entity name=\"ep1\" channel=\"1\" revision=\"5\" />", poll.Body);
     }
 
+    /// <summary>What the BindOxygen notification does after the bind: the bound machine polls SPOC and a push syncs the subscription.</summary>
+    [Fact]
+    public async Task SpocRegistration_OfBoundMachine_PushRunsSubscriptionSync()
+    {
+        using var host = new Core2Host((req, resp) =>
+        {
+            if (req.Url.StartsWith("/rest/channel"))
+                return """{"registration":[{"entity":"ep1","channel":1,"revision":1,"payload":"p"}]}""";
+            resp.StatusCode = 403;
+            return "";
+        });
+        host.Global.setValue("Fingerprint", "fp1");
+        host.Get<ILicenseDataStore>().SetOxygenBindResponse(new JObject { ["EndpointId"] = "ep1", ["MachineKey"] = "mk1" });
+        var helper = host.Get<ISubscriptionHelper>();
+
+        helper.RegisterForSPOCUpdates();
+        await Core2Host.Until(() => host.Get<ICLTLite>().LicenseStatus == LicenseStatusType.Cancelled);
+        helper.UnRegisterSPOCUpdates();
+
+        Assert.Contains("<entity name=\"ep1\" channel=\"1\" revision=\"-1\" />", host.Server.To("/rest/channel").First().Body);
+        Assert.Single(host.Server.To("/licenseservice/api/license_refreshes"));
+    }
+
     [Theory]
     [InlineData("", LicenseStatusType.Expired, 1e9, false)]
     [InlineData("psn1", LicenseStatusType.AutoRenew, 299, false)]
