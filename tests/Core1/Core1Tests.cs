@@ -1,4 +1,3 @@
-using System.Net;
 using System.Xml.Linq;
 using ATCore.Components.BrowserProtection;
 using ATCore.Components.Licensing;
@@ -11,6 +10,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Tests.Common;
 using Xunit;
 
 namespace Tests.Core1
@@ -29,13 +29,13 @@ namespace Tests.Core1
                 { "PRODUCTVERSION", "1.0.0.1" },
             }).Build();
 
-        private static ServiceCollection Unlicensed(TempCommonClient commonClient, IConfiguration config)
+        private static ServiceCollection Unlicensed(FolderClient commonClient, IConfiguration config)
         {
             var services = new ServiceCollection();
             services.AddLogging()
                 .AddSingleton(config)
                 .AddSingleton<ICommonClient>(commonClient)
-                .AddSingleton<IGlobalStorage>(new StaticGlobalStorage(commonClient))
+                .AddSingleton<IGlobalStorage>(new StaticKeyGlobalStorage(commonClient))
                 .AddSingleton<ILicenseDataStore, LicenseDataStore>()
                 .AddSingleton<ILicenseRules, LicenseRules>();
             return services;
@@ -44,29 +44,18 @@ namespace Tests.Core1
         [Fact]
         public void LicenseFactsAndTrayCtaReachTheTelemetryServerAndUnknownEventsAreNotSent()
         {
-            using var commonClient = new TempCommonClient();
-            var url = $"http://127.0.0.1:{Loopback.FreePort()}/herp/";
-            using var listener = new HttpListener();
-            listener.Prefixes.Add(url);
-            listener.Start();
-            async Task<(string, string)> Receive()
-            {
-                var context = await listener.GetContextAsync();
-                var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
-                context.Response.StatusCode = 200;
-                context.Response.Close();
-                return (context.Request.HttpMethod, body);
-            }
-            var received = Task.Run(Receive);
+            using var commonClient = new FolderClient();
+            using var server = new LoopbackServer((request, response) => "", $"http://127.0.0.1:{Loopback.FreePort()}/herp/");
+            var url = server.Http + "herp/";
             using var provider = Unlicensed(commonClient, Config(url)).AddAntiTrackTelemetry().BuildServiceProvider();
             var telemetry = provider.GetRequiredService<IHerpTelemetry>();
 
             var (sent, eventId) = telemetry.SendEvent("license_facts", new Dictionary<string, string> { { "op_name", "REFRESH" } });
 
             Assert.True(sent);
-            var (method, body) = received.Result;
-            var posted = JObject.Parse(body);
-            Assert.Equal("POST", method);
+            var request = server.Next().Result;
+            var posted = JObject.Parse(request.Body);
+            Assert.Equal("POST", request.Method);
             Assert.Equal("license_facts", (string)posted["name"]);
             Assert.Equal(eventId, (string)posted["event_id"]);
             Assert.Equal("mid-1", (string)posted["device_id"]);
@@ -79,9 +68,8 @@ namespace Tests.Core1
             Assert.Equal((false, null), telemetry.SendEvent("no_such_event", new Dictionary<string, string>()));
 
             // A tray CTA names no browser: it is still sent.
-            received = Task.Run(Receive);
             Assert.True(telemetry.SendEvent("ui_cta", new Dictionary<string, string> { { "cta_name", "desktop_uilaunch" }, { "cta_data", "about" } }).Item1);
-            var cta = JObject.Parse(received.Result.Item2);
+            var cta = JObject.Parse(server.Next().Result.Body);
             Assert.Equal("ui_cta", (string)cta["name"]);
             Assert.Equal("desktop_uilaunch", (string)cta["fields"]["cta_name"]);
             Assert.Equal("about", (string)cta["fields"]["cta_data"]);
@@ -90,13 +78,13 @@ namespace Tests.Core1
         [Fact]
         public void ProductHealthWithoutLicenceIsErrorStoredAndSentOnce()
         {
-            using var commonClient = new TempCommonClient();
+            using var commonClient = new FolderClient();
             var config = Config();
             var telemetry = new RecordingTelemetry();
-            using var localStorage = new ImplLocal(commonClient, new EmptySettings(), config);
+            using var localStorage = new ImplLocal(commonClient, new DictionarySettings(), config);
             using var provider = Unlicensed(commonClient, config)
                 .AddSingleton<ILocalStorage>(localStorage)
-                .AddSingleton<IExtensionStateReader, UnprotectedReader>()
+                .AddSingleton<IExtensionStateReader, ExtensionReaderDouble>()
                 .AddSingleton<ITaskScheduler, ATTray.Components.TaskScheduler>()
                 .AddSingleton<IHerpTelemetry>(telemetry)
                 .BuildServiceProvider();
@@ -105,13 +93,13 @@ namespace Tests.Core1
             Assert.Equal(HealthType.Error, health.GetHealth(true));
             Assert.Equal(HealthType.Error, localStorage.tryGetValue("product_health", HealthType.Initialized));
             health.GetHealth(true);
-            Assert.Equal(new[] { "app_state" }, telemetry.Sent);
+            Assert.Equal(new[] { "app_state" }, telemetry.Events.Select(e => e.Name));
         }
 
         [Fact]
         public async Task SavedUpdateIsAFirstRunOnlyOnceTheVersionChanged()
         {
-            using var commonClient = new TempCommonClient();
+            using var commonClient = new FolderClient();
             var config = Config("http://127.0.0.1:1/");
             using var provider = Unlicensed(commonClient, config).BuildServiceProvider();
             var telemetry = new Telemetry.ProductUpdateTelemetry(provider);
@@ -129,8 +117,8 @@ namespace Tests.Core1
         [Fact]
         public void LocalStorageRoundTripsWithTheStaticKey()
         {
-            using var commonClient = new TempCommonClient();
-            using var localStorage = new ImplLocal(commonClient, new EmptySettings(), Config());
+            using var commonClient = new FolderClient();
+            using var localStorage = new ImplLocal(commonClient, new DictionarySettings(), Config());
 
             Assert.True(localStorage.setValue("name", "value"));
             Assert.Equal("value", localStorage.getValue<string>("name"));
@@ -142,11 +130,11 @@ namespace Tests.Core1
         [Fact]
         public void TrackerReportOfAHostCountsItsUpdatedStats()
         {
-            using var commonClient = new TempCommonClient();
+            using var commonClient = new FolderClient();
             // tracker -> [.., .., level 2 (high), type 1 (soc)]
             File.WriteAllText(Path.Combine(commonClient.ApplicationDataFolder, "TL.dat"), "{\"tracker.example\": [0, 0, 2, 1]}");
-            using var localStorage = new ImplLocal(commonClient, new EmptySettings(), Config());
-            using var stats = new StatsStorage(commonClient, localStorage, Config(), new EmptySettings());
+            using var localStorage = new ImplLocal(commonClient, new DictionarySettings(), Config());
+            using var stats = new StatsStorage(commonClient, localStorage, Config(), new DictionarySettings());
 
             stats.UpdateStats("{\"version\": 1, \"host\": \"site.example\", \"trackers\": [{\"name\": \"tracker.example\", \"fp\": 1}]}");
 

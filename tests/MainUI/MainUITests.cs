@@ -1,4 +1,3 @@
-using System.Net;
 using ATMain;
 using ATMain.Controllers;
 using Chromely.Core.Configuration;
@@ -8,6 +7,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json.Linq;
+using Tests.Common;
 using Xunit;
 
 namespace Tests.MainUI
@@ -126,21 +126,11 @@ namespace Tests.MainUI
         public void TelemetryFromThePageReachesTheTelemetryServer()
         {
             using var host = new MainUIHost();
-            using var listener = new HttpListener();
-            listener.Prefixes.Add(host.TelemetryUrl);
-            listener.Start();
-            var received = Task.Run(async () =>
-            {
-                var context = await listener.GetContextAsync();
-                var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
-                context.Response.StatusCode = 200;
-                context.Response.Close();
-                return JObject.Parse(body);
-            });
+            using var server = new LoopbackServer((request, response) => "", host.TelemetryUrl);
             var payload = new JObject { ["eventPayload"] = new JObject { ["component"] = "settings", ["eventName"] = "license_facts", ["eventProps"] = "{\"op_name\":\"REFRESH\"}" } };
 
             Assert.Equal(200, (int)host.Call("/telemetryController/sendTelemetry", payload)["Status"]);
-            var posted = received.Result;
+            var posted = JObject.Parse(server.Next().Result.Body);
             Assert.Equal("license_facts", (string)posted["name"]);
             Assert.Equal("REFRESH", (string)posted["fields"]["op_name"]);
 
