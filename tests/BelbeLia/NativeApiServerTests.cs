@@ -1,8 +1,8 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using BelbeLia;
+using Tests.Common;
 using Xunit;
 
 namespace Tests.BelbeLia;
@@ -14,11 +14,7 @@ public class NativeApiServerTests : IDisposable
 
     public NativeApiServerTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _server.Start(port);
+        _server.Start(Loopback.FreePort());
     }
 
     public void Dispose()

@@ -1,11 +1,8 @@
-// Test doubles for the 001 licensing tests: a loopback HTTP server, in-memory storage, recording
-// telemetry/UI/notifications, a host lifetime the test starts, and the service provider that wires
-// them to AddAntiTrackLicensing.
+// Test doubles for the 001 licensing tests: in-memory storage, a recording main UI, a host lifetime
+// the test starts, and the service provider that wires them (with the shared loopback server,
+// telemetry and notifications of Tests.Common) to AddAntiTrackLicensing.
 using System.Collections.Concurrent;
-using System.Collections.Specialized;
 using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using ATCore.Components.Licensing;
 using GarreDex.interfaces;
 using Microsoft.Extensions.Configuration;
@@ -13,55 +10,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json.Linq;
-using Xunit;
+using Tests.Common;
 
 namespace Tests.Core2;
-
-public record LoopbackRequest(string Method, string Url, NameValueCollection Headers, string Body);
-
-/// <summary>HttpListener on 127.0.0.1 with a free port; the handler sets status and headers and returns the body.</summary>
-public sealed class LoopbackServer : IDisposable
-{
-    private readonly HttpListener _listener = new();
-    private readonly Func<LoopbackRequest, HttpListenerResponse, string> _handler;
-    public ConcurrentQueue<LoopbackRequest> Requests { get; } = new();
-    public int Port { get; }
-    public string Http => $"http://127.0.0.1:{Port}/";
-    public string Https => $"https://127.0.0.1:{Port}/";
-
-    public LoopbackServer(Func<LoopbackRequest, HttpListenerResponse, string> handler)
-    {
-        _handler = handler;
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _listener.Prefixes.Add(Http);
-        _listener.Start();
-        _ = Task.Run(LoopAsync);
-    }
-
-    private async Task LoopAsync()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext ctx;
-            try { ctx = await _listener.GetContextAsync(); } catch { return; }
-            var request = new LoopbackRequest(ctx.Request.HttpMethod, ctx.Request.RawUrl, ctx.Request.Headers,
-                new StreamReader(ctx.Request.InputStream).ReadToEnd());
-            Requests.Enqueue(request);
-            string body;
-            try { body = _handler(request, ctx.Response) ?? ""; }
-            catch { ctx.Response.StatusCode = 500; body = ""; }
-            var bytes = Encoding.UTF8.GetBytes(body);
-            try { ctx.Response.OutputStream.Write(bytes); ctx.Response.Close(); } catch { }
-        }
-    }
-
-    public LoopbackRequest[] To(string pathStart) => Requests.Where(r => r.Url.StartsWith(pathStart)).ToArray();
-
-    public void Dispose() => _listener.Close();
-}
 
 /// <summary>Lets configured https URLs reach the plain-http loopback server.</summary>
 public sealed class LoopbackSchemeHandler : DelegatingHandler
@@ -104,33 +55,11 @@ public sealed class MemoryStorage : IGlobalStorage, ILocalStorage
     public void Dispose() { }
 }
 
-public sealed class RecordingTelemetry : IHerpTelemetry
-{
-    public ConcurrentQueue<(string, Dictionary<string, string>)> Events { get; } = new();
-    public (bool, string) SendEvent(string eventName, Dictionary<string, string> eventParameters)
-    {
-        Events.Enqueue((eventName, eventParameters));
-        return (true, "");
-    }
-}
-
 public sealed class RecordingMainUI : IMainUIManager
 {
     public TaskCompletionSource<string> Shown { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
     public void Show(string page = null) => Shown.TrySetResult(page);
     public void Close() { }
-}
-
-public sealed class RecordingNotifications : IATNotifications
-{
-    public ConcurrentQueue<string> Posted { get; } = new();
-    public bool Register(string name, Action<string> callback, bool global = false) => true;
-    public bool Unregister(string name, bool global = false) => true;
-    public void Post(string name, bool global = false) => Posted.Enqueue(name);
-    public bool Register(ATEventChannel channel, Action<ATEvent> callback) => true;
-    public bool Unregister(ATEventChannel channel) => true;
-    public void Post(ATEvent atEvent) { }
-    public void Dispose() { }
 }
 
 public sealed class TestLifetime : IHostApplicationLifetime
@@ -151,7 +80,7 @@ public sealed class Core2Host : IDisposable
     public MemoryStorage Local { get; } = new();
     public RecordingTelemetry Telemetry { get; } = new();
     public RecordingMainUI MainUI { get; } = new();
-    public RecordingNotifications Notifications { get; } = new();
+    public NotificationsDouble Notifications { get; } = new();
     public TestLifetime Lifetime { get; } = new();
     public ServiceProvider Services { get; }
 
@@ -212,13 +141,6 @@ public sealed class Core2Host : IDisposable
     /// <summary>An unsigned JWT-shaped string; nothing in the product accepts it as a licence.</summary>
     public static string UnsignedJwt(JObject payload) =>
         Base64UrlEncoder.Encode("""{"alg":"none","typ":"JWT"}""") + "." + Base64UrlEncoder.Encode(payload.ToString()) + ".";
-
-    public static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 200 && !condition(); i++)
-            await Task.Delay(50);
-        Assert.True(condition());
-    }
 
     public void Dispose()
     {

@@ -9,6 +9,7 @@ using CLT.Defines;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json.Linq;
+using Tests.Common;
 using Xunit;
 
 namespace Tests.Core2;
@@ -221,7 +222,7 @@ public class LicensingTests
         spoc.Register("ep1", 1, (e, c, p) => calls.Add((e, c, p)));
 
         spoc.Run();
-        await Core2Host.Until(() => host.Local.tryGetValue($"SPOC_revision_ep1_1_{exe}", -1) == 6);
+        await Wait.Until(() => host.Local.tryGetValue($"SPOC_revision_ep1_1_{exe}", -1) == 6);
         spoc.Stop();
 
         Assert.Equal(("ep1", 1, "p-new"), Assert.Single(calls));
@@ -248,7 +249,7 @@ public class LicensingTests
         var helper = host.Get<ISubscriptionHelper>();
 
         helper.RegisterForSPOCUpdates();
-        await Core2Host.Until(() => host.Get<ICLTLite>().LicenseStatus == LicenseStatusType.Cancelled);
+        await Wait.Until(() => host.Get<ICLTLite>().LicenseStatus == LicenseStatusType.Cancelled);
         helper.UnRegisterSPOCUpdates();
 
         Assert.Contains("<entity name=\"ep1\" channel=\"1\" revision=\"-1\" />", host.Server.To("/rest/channel").First().Body);

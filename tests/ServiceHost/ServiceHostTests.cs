@@ -9,6 +9,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using SelnoVel;
 using SelnoVel.Helper;
+using Tests.Common;
 using Xunit;
 
 namespace Tests.ServiceHost
@@ -83,7 +84,7 @@ namespace Tests.ServiceHost
         public async Task NotificationsHandler_BlockingOnOff_UpdateState_AndNothingAfterStop()
         {
             var settings = new DictionarySettings();
-            var notifications = new RecordingNotifications();
+            var notifications = new NotificationsDouble();
             var winPrivacy = new FakeWinPrivacy();
             IConfiguration config = Config();
             IServiceProvider services = new ServiceCollection().AddSingleton<IWinPrivacy>(winPrivacy).BuildServiceProvider();
@@ -103,7 +104,7 @@ namespace Tests.ServiceHost
             Assert.Equal(2, winPrivacy.Updates.Count);
         }
 
-        private static (SessionWatch, ATTrayWatchUtils) NewSessionWatch(RecordingLauncher launcher, DictionarySettings settings)
+        private static (SessionWatch, ATTrayWatchUtils) NewSessionWatch(RecordingSessionLauncher launcher, DictionarySettings settings)
         {
             IConfiguration config = Config();
             var utils = new ATTrayWatchUtils(settings, NullLogger<ATTrayWatchUtils>.Instance, config);
@@ -113,7 +114,7 @@ namespace Tests.ServiceHost
         [Fact]
         public async Task SessionWatchService_StartsTrayInEachActiveSessionWithoutOne()
         {
-            var launcher = new RecordingLauncher { Sessions = new List<int> { 1, 2 } };
+            var launcher = new RecordingSessionLauncher { Sessions = new List<int> { 1, 2 } };
             var settings = new DictionarySettings();
             IConfiguration config = Config();
             ServiceProvider services = new ServiceCollection()
@@ -134,7 +135,7 @@ namespace Tests.ServiceHost
         [Fact]
         public async Task SessionWatch_KeepAliveDisabled_StartsNothing()
         {
-            var launcher = new RecordingLauncher();
+            var launcher = new RecordingSessionLauncher();
             var (watch, utils) = NewSessionWatch(launcher, new DictionarySettings());
             utils.SetKeepAliveState(false, launcher.GetUserSID(3), 3);
 
@@ -146,7 +147,7 @@ namespace Tests.ServiceHost
         [Fact]
         public async Task SessionWatch_GivesUpAfterMaxShortLives()
         {
-            var launcher = new RecordingLauncher { ExitAtOnce = true };
+            var launcher = new RecordingSessionLauncher { ExitAtOnce = true };
             var (watch, _) = NewSessionWatch(launcher, new DictionarySettings());
 
             await watch.RunAsync(1, CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(5));
@@ -165,17 +166,11 @@ namespace Tests.ServiceHost
 
             await service.StartAsync(CancellationToken.None);
             Assert.Null(settings.GetValue<string>(StatePath, "State"));
-            await WaitFor(() => settings.GetValue<string>(StatePath, "State") == "1");
+            await Wait.Until(() => settings.GetValue<string>(StatePath, "State") == "1", 100, 20);
 
             winPrivacy.State = false;
-            await WaitFor(() => settings.GetValue<string>(StatePath, "State") == "0");
+            await Wait.Until(() => settings.GetValue<string>(StatePath, "State") == "0", 100, 20);
             await service.StopAsync(CancellationToken.None);
-        }
-
-        private static async Task WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 100 && !condition(); i++) await Task.Delay(20);
-            Assert.True(condition());
         }
     }
 }

@@ -1,8 +1,6 @@
 // Test doubles for the service host's silent update (tests/SilentUpdate only): a loopback update
-// feed, the status-file lock without Windows ACLs, Authenticode and the installer launch, telemetry.
+// feed, the status-file lock without Windows ACLs, the main-UI check, telemetry, product info.
 using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Sockets;
 using ATServiceHost.SilentUpdate;
 using ATTray.Win;
 using GarreDex.interfaces;
@@ -10,51 +8,29 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Telemetry;
 using Telemetry.Events;
+using Tests.Common;
 
 namespace Tests.SilentUpdate
 {
-    /// <summary>Update feed on 127.0.0.1: path -> (status, body); unknown paths answer 404.</summary>
+    /// <summary>Update feed on the loopback server: path -> (status, body); unknown paths answer 404.</summary>
     public sealed class LoopbackFeed : IDisposable
     {
-        private readonly HttpListener _listener = new();
+        private readonly LoopbackServer _server;
         public readonly ConcurrentDictionary<string, (int, byte[])> Files = new();
-        public readonly ConcurrentQueue<string> Requests = new();
-        public int Port { get; }
-        public string Url => $"http://127.0.0.1:{Port}/feed";
+        public IEnumerable<string> Requests => _server.Requests.Select(r => r.Path);
+        public string Url => _server.Http + "feed";
 
         public LoopbackFeed()
         {
-            Port = FreePort();
-            _listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
-            _listener.Start();
-            _ = Task.Run(Serve);
-        }
-
-        public static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            var port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
-        private async Task Serve()
-        {
-            while (_listener.IsListening)
+            _server = new LoopbackServer((request, response) =>
             {
-                HttpListenerContext ctx;
-                try { ctx = await _listener.GetContextAsync(); } catch { return; }
-                var path = ctx.Request.Url!.AbsolutePath;
-                Requests.Enqueue(path);
-                var (status, body) = Files.TryGetValue(path, out var f) ? f : (404, Array.Empty<byte>());
-                ctx.Response.StatusCode = status;
-                await ctx.Response.OutputStream.WriteAsync(body);
-                ctx.Response.Close();
-            }
+                var (status, body) = Files.TryGetValue(request.Path, out var f) ? f : (404, Array.Empty<byte>());
+                response.StatusCode = status;
+                return body;
+            });
         }
 
-        public void Dispose() => _listener.Close();
+        public void Dispose() => _server.Dispose();
     }
 
     /// <summary>The status-file lock of 008 TPSFileLocker without its ACLs: main file and .bak, .bak written first.</summary>
@@ -89,18 +65,6 @@ namespace Tests.SilentUpdate
         public void Dispose() => Unlock();
     }
 
-    public sealed class SignatureDouble : IVerifyTrust
-    {
-        public SignatureType Signature;
-        public SignatureType VerifyFile(string path) => Signature;
-    }
-
-    public sealed class LauncherDouble : ILauncher
-    {
-        public readonly ConcurrentQueue<(string, string)> Launched = new();
-        public bool Launch(string path, string commandLineArgs) { Launched.Enqueue((path, commandLineArgs)); return true; }
-    }
-
     internal sealed class UiDouble : ILaunchConditions
     {
         public bool Running;
@@ -130,26 +94,6 @@ namespace Tests.SilentUpdate
         public Task<(bool, string, string, bool, bool)> CheckFirstRunAndGetTxId(CancellationToken ct) => Task.FromResult((false, (string)null, (string)null, false, false));
     }
 
-    public sealed class FolderClient : ICommonClient
-    {
-        private readonly string _dir;
-        public FolderClient(string dir) { _dir = dir; }
-        public string ExpandEnvironmentVariables(string name) => Environment.ExpandEnvironmentVariables(name);
-        public string ApplicationDataFolder => _dir;
-        public string UserDataFolder => _dir;
-        public string UserAppDataFolder => _dir;
-        public string UserName => Environment.UserName;
-        public string UserNameHash => UserName;
-        public string Hash(string source) => source;
-        public string OsName => "linux";
-        public string OsPlatform => "x64";
-        public string OsVersionString => Environment.OSVersion.VersionString;
-        public string OsLanguage => "en-US";
-        public Guid CreateGuid() => Guid.NewGuid();
-        public bool IsProcessRunning(string name, bool foreground) => false;
-        public DateTime GetCurrentTime => DateTime.Now;
-    }
-
     public sealed class ProductInfoDouble : IProductInfo
     {
         public string ProductName => "AntiTrack";
@@ -164,8 +108,8 @@ namespace Tests.SilentUpdate
     {
         public readonly LoopbackFeed Feed = new();
         public readonly string Dir = Directory.CreateTempSubdirectory("silentupdate").FullName;
-        public readonly SignatureDouble Signature = new();
-        public readonly LauncherDouble Launcher = new();
+        public readonly FixedVerifyTrust Signature = new();
+        public readonly RecordingLauncher Launcher = new();
         public readonly TelemetryDouble Telemetry = new();
         public readonly PlainFileLocker Locker = new();
         public ServiceProvider Services { get; }

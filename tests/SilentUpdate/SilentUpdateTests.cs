@@ -4,6 +4,7 @@ using ATServiceHost.SilentUpdate;
 using GarreDex.interfaces;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Tests.Common;
 using Xunit;
 
 namespace Tests.SilentUpdate
@@ -25,8 +26,7 @@ namespace Tests.SilentUpdate
         {
             // The status file is empty for a moment while the service rewrites it.
             bool Holds() { try { return condition(); } catch (Newtonsoft.Json.JsonReaderException) { return false; } }
-            for (int i = 0; i < 200 && !Holds(); i++) await Task.Delay(25);
-            Assert.True(Holds());
+            await Wait.Until(Holds, 200, 25);
         }
 
         /// <summary>The tray's loud updater reads the status file: false means "the silent update succeeded recently".</summary>
@@ -110,7 +110,7 @@ namespace Tests.SilentUpdate
         [Fact]
         public async Task UnreachableFeedIsANetworkError()
         {
-            using var host = new SilentUpdateHost($"http://127.0.0.1:{LoopbackFeed.FreePort()}/feed");
+            using var host = new SilentUpdateHost($"http://127.0.0.1:{Loopback.FreePort()}/feed");
 
             var result = await host.RunOnceAsync();
 

@@ -1,8 +1,6 @@
-// Test doubles for the tray tests: the Windows host services that AddCommonClientServices and
-// AddTrayIconService register on Windows, a recording launcher and a recording logger.
+// Test doubles for the tray tests: a recording subscription helper and logger, and the tray's
+// services with the shared doubles (Tests.Common) in place of the Windows host services.
 using System.Collections.Concurrent;
-using System.Security.Cryptography;
-using System.Text;
 using ATCore.Components.BrowserProtection;
 using ATCore.Components.Licensing;
 using ATCore.Components.PrivateEmail;
@@ -11,7 +9,6 @@ using ATTray.Components;
 using ATTray.Components.PrivateEmail;
 using ATTray.Components.Storage;
 using ElnoVan;
-using GarreDex.Extensions.Configuration;
 using GarreDex.interfaces;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -21,97 +18,10 @@ using System.Diagnostics.Abstractions;
 using System.IO.Abstractions;
 using ATTray.Win;
 using Telemetry;
+using Tests.Common;
 
 namespace Tests.Tray
 {
-    public sealed class RecordingNotificationManager : INotificationManager
-    {
-        public readonly ConcurrentQueue<string> Tags = new();
-        public INotification Create() => new TextNotification();
-        public void Show(string content, string appId, string tag, bool suppressPopup = false, string group = null) => Tags.Enqueue(tag);
-        public int GetCount(string appId) => Tags.Count;
-        public void Remove(string appId = null, string group = null, string tag = null) { }
-        public void RegisterActivator(string commandLine, string CLSID, string appId, string shortcutPath, bool additionalDataOnly) { }
-        public void UnregisterActivator(string CLSID) { }
-    }
-
-    public sealed class TextNotification : INotification
-    {
-        private readonly StringBuilder _text = new();
-        private INotification Add(string part) { _text.AppendLine(part); return this; }
-        public INotification AddTitle(string text) => Add(text);
-        public INotification AddContent(string text) => Add(text);
-        public INotification AddArguments(string text) => Add(text);
-        public INotification AddLogo(Uri uri) => Add(uri.ToString());
-        public INotification AddAction(string content, string arguments) => Add(content + " " + arguments);
-        public string NativeContent => _text.ToString();
-    }
-
-    /// <summary>The global store on the static key, since DPAPI (its machine key) is Windows only.</summary>
-    public sealed class StaticKeyGlobalStorage : Impl, IGlobalStorage
-    {
-        public StaticKeyGlobalStorage(ICommonClient commonClient, ISystemSettings settings)
-            : base(Path.Combine(commonClient.ApplicationDataFolder, "global.db"), commonClient, settings, ATStorage.StorageConnection.Encryption.Static) { }
-    }
-
-    public sealed class DictionarySystemSettings : ISystemSettings
-    {
-        private readonly ConcurrentDictionary<string, object> _values = new();
-        public void SetValue(string key, string name, object value) => _values[key + "\\" + name] = value;
-        public void SetVolatileValue(string key, string name, object value) => SetValue(key, name, value);
-        public T GetValue<T>(string keyName, string valueName, T defaultValue = default) =>
-            _values.TryGetValue(keyName + "\\" + valueName, out var v) ? (T)v : defaultValue;
-        public T GetValue64<T>(string keyName, string valueName, T defaultValue = default) => GetValue(keyName, valueName, defaultValue);
-        public void DeleteKeyTree(string keyName) { foreach (var k in _values.Keys.Where(k => k.StartsWith(keyName + "\\"))) _values.TryRemove(k, out _); }
-        public void DeleteValue(string keyName) => DeleteKeyTree(keyName);
-        public void DeleteValue(string keyName, string value) => _values.TryRemove(keyName + "\\" + value, out _);
-    }
-
-    public sealed class FolderCommonClient : ICommonClient
-    {
-        private readonly string _dir;
-        public FolderCommonClient(string dir) { _dir = dir; }
-        public string ExpandEnvironmentVariables(string name) => Environment.ExpandEnvironmentVariables(name);
-        public string ApplicationDataFolder => _dir;
-        public string UserDataFolder => _dir;
-        public string UserAppDataFolder => _dir;
-        public string UserName => Environment.UserName;
-        public string UserNameHash => Hash(UserName);
-        public string Hash(string source) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(source)));
-        public string OsName => "linux";
-        public string OsPlatform => "unknown";
-        public string OsVersionString => Environment.OSVersion.VersionString;
-        public string OsLanguage => "en-US";
-        public Guid CreateGuid() => Guid.NewGuid();
-        public bool IsProcessRunning(string name, bool foreground) => false;
-        public DateTime GetCurrentTime => DateTime.Now;
-    }
-
-    public sealed class FixedVerifyTrust : IVerifyTrust
-    {
-        public SignatureType Signature = SignatureType.eUnsigned;
-        public SignatureType VerifyFile(string path) => Signature;
-    }
-
-    public sealed class RecordingLauncher : ILauncher
-    {
-        public readonly ConcurrentQueue<string> Launched = new();
-        public bool Launch(string path, string commandLineArgs) { Launched.Enqueue(path); return true; }
-    }
-
-    /// <summary>In-process notifications: Post calls the callback registered for the name.</summary>
-    public sealed class DirectNotifications : IATNotifications
-    {
-        private readonly ConcurrentDictionary<(string, bool), Action<string>> _callbacks = new();
-        public bool Register(string name, Action<string> callback, bool global = false) => _callbacks.TryAdd((name, global), callback);
-        public bool Unregister(string name, bool global = false) => _callbacks.TryRemove((name, global), out _);
-        public void Post(string name, bool global = false) { if (_callbacks.TryGetValue((name, global), out var c)) c(name); }
-        public bool Register(ATEventChannel channel, Action<ATEvent> callback) => throw new NotSupportedException();
-        public bool Unregister(ATEventChannel channel) => throw new NotSupportedException();
-        public void Post(ATEvent atEvent) => throw new NotSupportedException();
-        public void Dispose() { }
-    }
-
     public sealed class RecordingSubscriptionHelper : ISubscriptionHelper
     {
         private readonly List<string> _calls;
@@ -153,8 +63,8 @@ namespace Tests.Tray
 
         public TrayServices(IDictionary<string, string> settings = null, Action<IServiceCollection> extra = null)
         {
-            var configuration = new ConfigurationBuilder().AddAntiTrackDefaultValues()
-                .AddInMemoryCollection(settings ?? new Dictionary<string, string>()).Build();
+            // The product's defaults with every server address on this machine.
+            var configuration = Loopback.Configuration(settings);
             var services = new ServiceCollection()
                 .AddSingleton<IConfiguration>(configuration)
                 .AddLogging(b => b.AddProvider(Log))
@@ -187,9 +97,9 @@ namespace Tests.Tray
                 .AddSingleton<IProductInfo, ProductInfo>()
                 .AddSingleton<IProductUpdateTelemetry, ProductUpdateTelemetry>()
                 // AddCommonClientServices
-                .AddSingleton<ICommonClient>(new FolderCommonClient(Dir))
+                .AddSingleton<ICommonClient>(new FolderClient(Dir))
                 .AddSingleton<IVerifyTrust>(Trust)
-                .AddSingleton<ISystemSettings, DictionarySystemSettings>()
+                .AddSingleton<ISystemSettings, DictionarySettings>()
                 .AddAntiTrackStorage()
                 .AddAntiTrackLicensing(configuration)
                 .AddAntiTrackTelemetry()
@@ -206,7 +116,7 @@ namespace Tests.Tray
             // ATNotifications watches a \\?\ path and the global store's key is kept with DPAPI:
             // both exist only on Windows.
             if (!OperatingSystem.IsWindows())
-                services.Replace(ServiceDescriptor.Singleton<IATNotifications, DirectNotifications>())
+                services.Replace(ServiceDescriptor.Singleton<IATNotifications, NotificationsDouble>())
                     .Replace(ServiceDescriptor.Singleton<IGlobalStorage, StaticKeyGlobalStorage>());
             extra?.Invoke(services);
             Services = services;

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using ATCore.Components.Licensing;
@@ -12,6 +10,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using Tests.Common;
 using Xunit;
 
 namespace Tests.Tray
@@ -65,43 +64,18 @@ namespace Tests.Tray
         }
 
         // A loopback feed: {pvl}.json with version, url and sha256sum, and the installer file.
-        sealed class Feed : IDisposable
-        {
-            readonly HttpListener _listener = new();
-            public readonly string Url;
-            public int Requests;
-            public Feed(byte[] installer, string sha256sum)
-            {
-                var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
-                var port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-                Url = $"http://127.0.0.1:{port}";
-                _listener.Prefixes.Add(Url + "/");
-                _listener.Start();
-                Task.Run(async () =>
-                {
-                    while (_listener.IsListening)
-                    {
-                        HttpListenerContext ctx;
-                        try { ctx = await _listener.GetContextAsync(); } catch (Exception) { return; }
-                        Interlocked.Increment(ref Requests);
-                        var body = ctx.Request.Url.AbsolutePath.EndsWith(".json")
-                            ? Encoding.UTF8.GetBytes($"{{\"version\":\"99.0.0.0\",\"url\":\"setup.exe\",\"sha256sum\":\"{sha256sum}\"}}")
-                            : installer;
-                        ctx.Response.OutputStream.Write(body);
-                        ctx.Response.Close();
-                    }
-                });
-            }
-            public void Dispose() => _listener.Close();
-        }
+        static LoopbackServer Feed(byte[] installer, string sha256sum) => new((request, response) =>
+            request.Path.EndsWith(".json")
+                ? Encoding.UTF8.GetBytes($"{{\"version\":\"99.0.0.0\",\"url\":\"setup.exe\",\"sha256sum\":\"{sha256sum}\"}}")
+                : installer);
 
-        static (TrayServices, IProductUpdateService, Feed) StartUpdate(string sha256sum, SignatureType signature, Action<string> before = null)
+        static (TrayServices, IProductUpdateService, LoopbackServer) StartUpdate(string sha256sum, SignatureType signature, Action<string> before = null)
         {
             var installer = Encoding.ASCII.GetBytes("MZ installer");
-            var feed = new Feed(installer, sha256sum ?? Convert.ToHexString(SHA256.HashData(installer)));
+            var feed = Feed(installer, sha256sum ?? Convert.ToHexString(SHA256.HashData(installer)));
             var tray = new TrayServices(new Dictionary<string, string>
             {
-                ["ProductUpdate:URL"] = feed.Url,
+                ["ProductUpdate:URL"] = feed.Http.TrimEnd('/'),
                 ["ProductUpdate:LoudUpdateDelayAfterLaunchMS"] = "0",
                 ["ProductUpdate:IntervalInMinutes"] = "10",
             });
@@ -150,7 +124,7 @@ namespace Tests.Tray
             using (tray) using (feed)
             {
                 Assert.True(tray.Log.WaitFor("skipping the loud update"));
-                Assert.Equal(0, feed.Requests);
+                Assert.Empty(feed.Requests);
             }
         }
 

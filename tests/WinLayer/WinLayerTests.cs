@@ -7,6 +7,7 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging.Abstractions;
 using System.IO.Abstractions;
+using Tests.Common;
 using Xunit;
 
 namespace Tests.WinLayer
@@ -39,7 +40,7 @@ namespace Tests.WinLayer
         }
 
         private StorageConnection Storage(string path, string key) =>
-            new(path, key, StorageConnection.Encryption.Static, Client(), new NoRegistrySettings());
+            new(path, key, StorageConnection.Encryption.Static, Client(), new DictionarySettings());
 
         private static object Scalar(IStorageConnection c, string sql)
         {
