@@ -84,8 +84,8 @@ public sealed class LoopbackServer : IDisposable
         }
     }
 
-    /// <summary>The requests in the order they came, one per call, each once it has been answered.</summary>
-    public Task<LoopbackRequest> Next() => _next.Reader.ReadAsync().AsTask();
+    /// <summary>The requests in the order they came, one per call, each once it has been answered (at most 30 s).</summary>
+    public Task<LoopbackRequest> Next() => _next.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(30));
 
     public LoopbackRequest[] To(string pathStart) => Requests.Where(r => r.Url.StartsWith(pathStart)).ToArray();
 
