@@ -47,11 +47,11 @@ namespace Chromely.Browser
 
         internal void OnFrameLoad(CefFrame frame)
         {
-            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(true));
-            FrameLoadStart?.Invoke(this, new FrameLoadStartEventArgs(frame));
-            AddressChanged?.Invoke(this, new AddressChangedEventArgs(frame, frame.Url));
+            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs());
+            FrameLoadStart?.Invoke(this, new FrameLoadStartEventArgs());
+            AddressChanged?.Invoke(this, new AddressChangedEventArgs());
             FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(frame));
-            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(false));
+            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs());
         }
 
         internal void OnScript(CefFrame frame, string code)
@@ -62,8 +62,6 @@ namespace Chromely.Browser
 
     public class FrameLoadStartEventArgs : EventArgs
     {
-        public FrameLoadStartEventArgs(CefFrame frame) { Frame = frame; }
-        public CefFrame Frame { get; }
     }
 
     public class FrameLoadEndEventArgs : EventArgs
@@ -74,8 +72,6 @@ namespace Chromely.Browser
 
     public class LoadingStateChangedEventArgs : EventArgs
     {
-        public LoadingStateChangedEventArgs(bool isLoading) { IsLoading = isLoading; }
-        public bool IsLoading { get; }
     }
 
     public class ConsoleMessageEventArgs : EventArgs
@@ -84,9 +80,6 @@ namespace Chromely.Browser
 
     public class AddressChangedEventArgs : EventArgs
     {
-        public AddressChangedEventArgs(CefFrame frame, string address) { Frame = frame; Address = address; }
-        public CefFrame Frame { get; }
-        public string Address { get; }
     }
 
     public class LoadErrorEventArgs : EventArgs

@@ -37,24 +37,20 @@ namespace Xilium.CefGlue
             _browser = browser;
         }
 
-        public bool HasFocus { get; private set; }
-
         public bool IsClosed { get; private set; }
 
         /// <summary>No native browser window exists in the stand-in.</summary>
         public IntPtr GetWindowHandle() => IntPtr.Zero;
 
+        /// <summary>No native browser window to focus in the stand-in.</summary>
         public void SetFocus(bool focus)
         {
-            HasFocus = focus;
         }
 
+        /// <summary>No native browser window to resize in the stand-in.</summary>
         public void SetAutoResizeEnabled(bool enabled, CefSize minSize, CefSize maxSize)
         {
-            AutoResize = enabled ? (minSize, maxSize) : null;
         }
-
-        public (CefSize min, CefSize max)? AutoResize { get; private set; }
 
         /// <summary>Asks the life-span handler (DoClose), then closes (OnBeforeClose) unless it took over.</summary>
         public void CloseBrowser(bool forceClose)

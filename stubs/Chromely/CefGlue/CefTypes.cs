@@ -5,9 +5,6 @@ namespace Xilium.CefGlue
 {
     public static class CefRuntime
     {
-        private static readonly List<(string sourceOrigin, string targetProtocol, string targetDomain, bool allowTargetSubdomains)> _crossOriginWhitelist =
-            new List<(string, string, string, bool)>();
-
         [DllImport("shcore.dll", ExactSpelling = true)]
         private static extern int SetProcessDpiAwareness(int value);
 
@@ -20,18 +17,10 @@ namespace Xilium.CefGlue
             }
         }
 
-        /// <summary>Adds an entry to the cross-origin whitelist; false when the source origin is not an absolute URL.</summary>
+        /// <summary>No renderer enforces origins in the stand-in; false when the source origin is not an absolute URL.</summary>
         public static bool AddCrossOriginWhitelistEntry(string sourceOrigin, string targetProtocol, string targetDomain, bool allowTargetSubdomains)
         {
-            if (!Uri.TryCreate(sourceOrigin, UriKind.Absolute, out _))
-            {
-                return false;
-            }
-            lock (_crossOriginWhitelist)
-            {
-                _crossOriginWhitelist.Add((sourceOrigin, targetProtocol, targetDomain, allowTargetSubdomains));
-            }
-            return true;
+            return Uri.TryCreate(sourceOrigin, UriKind.Absolute, out _);
         }
     }
 
@@ -73,15 +62,9 @@ namespace Xilium.CefGlue
 
     public sealed class CefWindowInfo
     {
-        public IntPtr ParentHandle { get; private set; }
-        public CefRectangle Bounds { get; private set; }
-        public bool IsChild { get; private set; }
-
+        /// <summary>No native popup window is made in the stand-in.</summary>
         public void SetAsChild(IntPtr parentHandle, CefRectangle rect)
         {
-            ParentHandle = parentHandle;
-            Bounds = rect;
-            IsChild = true;
         }
     }
 
@@ -95,7 +78,6 @@ namespace Xilium.CefGlue
     {
         MainFrame = 0,
         SubFrame = 1,
-        Stylesheet = 2,
         Script = 3
     }
 

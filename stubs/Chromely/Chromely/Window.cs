@@ -18,8 +18,6 @@ namespace Chromely
 
         public bool IsClosed { get; private set; }
 
-        public bool IsMinimized { get; private set; }
-
         public virtual void Create(IntPtr hostHandle, IntPtr winXID)
         {
             Browser = new CefBrowser(this, isPopup: false, frameName: string.Empty);
@@ -29,7 +27,6 @@ namespace Chromely
 
         public virtual void Minimize()
         {
-            IsMinimized = true;
             if (OperatingSystem.IsWindows() && NativeHost.Handle != IntPtr.Zero)
             {
                 User32.ShowWindow(NativeHost.Handle, User32.SW.SW_MINIMIZE);

@@ -16,11 +16,6 @@ namespace Chromely.Core.Host
     {
         public WindowCustomStyle(uint baseStyle, uint baseExStyle)
         {
-            WindowStyles = baseStyle;
-            WindowExStyles = baseExStyle;
         }
-
-        public uint WindowStyles { get; set; }
-        public uint WindowExStyles { get; set; }
     }
 }

@@ -65,10 +65,6 @@ namespace Chromely.Core.Network
 
     public class ChromelyResponse : IChromelyResponse
     {
-        public ChromelyResponse()
-        {
-        }
-
         public ChromelyResponse(string requestId)
         {
             RequestId = requestId;
@@ -206,12 +202,7 @@ namespace Chromely.Core.Network
     {
         public AssemblyOptions(string assemblyLocation, string manifestResourceInternalRootDir)
         {
-            AssemblyLocation = assemblyLocation;
-            ManifestResourceInternalRootDir = manifestResourceInternalRootDir;
         }
-
-        public string AssemblyLocation { get; }
-        public string ManifestResourceInternalRootDir { get; }
     }
 
     public class UrlScheme
