@@ -14,11 +14,8 @@ namespace Vanara.PInvoke
         /// <summary>TASK_STATE: the state of a registered task.</summary>
         public enum TASK_STATE
         {
-            TASK_STATE_UNKNOWN = 0,
             TASK_STATE_DISABLED = 1,
-            TASK_STATE_QUEUED = 2,
             TASK_STATE_READY = 3,
-            TASK_STATE_RUNNING = 4,
         }
 
         /// <summary>TASK_ENUM_FLAGS: flags of ITaskFolder.GetTasks.</summary>
