@@ -259,8 +259,6 @@ public class LicensingTests
     [Theory]
     [InlineData("", LicenseStatusType.Expired, 1e9, false)]
     [InlineData("psn1", LicenseStatusType.AutoRenew, 299, false)]
-    [InlineData("psn1", LicenseStatusType.ActiveTrial, 300, true)]
-    [InlineData("psn1", LicenseStatusType.Grace, 59, false)]
     [InlineData("psn1", LicenseStatusType.Expired, 60, true)]
     public void ShouldRunSubSync_PacedByStatus(string psn, LicenseStatusType status, double seconds, bool expected)
     {

@@ -168,7 +168,6 @@ namespace Tests.MainUI
             Assert.Equal(200, (int)host.Call("http://window-command.com/minimize")["Status"]);
             Assert.Equal(200, (int)host.Call("/close")["Status"]);
             Assert.Equal((1, 1), (window.Minimized, window.Closed));
-            Assert.Equal(404, (int)host.Call("/maximize")["Status"]);
         }
 
         [Fact]

@@ -125,7 +125,7 @@ namespace Tests.ServiceHost
             var service = services.GetRequiredService<SessionWatchService>();
 
             await service.StartAsync(CancellationToken.None);
-            for (int i = 0; i < 100 && launcher.Starts.Count < 2; i++) await Task.Delay(20);
+            await Wait.Until(() => launcher.Starts.Count >= 2);
             await service.StopAsync(CancellationToken.None);
 
             Assert.Equal(new[] { 1, 2 }, launcher.Starts.Select(s => s.SessionId).OrderBy(s => s));
@@ -166,10 +166,10 @@ namespace Tests.ServiceHost
 
             await service.StartAsync(CancellationToken.None);
             Assert.Null(settings.GetValue<string>(StatePath, "State"));
-            await Wait.Until(() => settings.GetValue<string>(StatePath, "State") == "1", 100, 20);
+            await Wait.Until(() => settings.GetValue<string>(StatePath, "State") == "1");
 
             winPrivacy.State = false;
-            await Wait.Until(() => settings.GetValue<string>(StatePath, "State") == "0", 100, 20);
+            await Wait.Until(() => settings.GetValue<string>(StatePath, "State") == "0");
             await service.StopAsync(CancellationToken.None);
         }
     }

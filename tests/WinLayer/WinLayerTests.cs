@@ -81,30 +81,18 @@ namespace Tests.WinLayer
             }
         }
 
-        private async Task<ValidationResult> Validate(SignatureType signature, Func<string, string> expectedHash)
+        [Theory]
+        [InlineData(SignatureType.eCalbeVik, "lower", ValidationResult.SUCCESS)]
+        [InlineData(SignatureType.eAlvovio, "wrong", ValidationResult.INVALID_HASH)]
+        [InlineData(SignatureType.eMicrosoft, "upper", ValidationResult.SIGNATURE_NOT_LANVELIO)]
+        public async Task SecureLauncher_ValidatesOwnSignerAndHash(SignatureType signature, string hash, ValidationResult expected)
         {
             var file = Path.Combine(_dir, "setup.exe");
             File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
+            var sha = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(file)));
             var launcher = new SecureLauncher(new FileSystem(), new FixedVerifyTrust(signature), null, NullLogger<SecureLauncher>.Instance);
-            return await launcher.ValidateFileAsync(file, expectedHash(Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(file)))), CancellationToken.None);
-        }
-
-        [Fact]
-        public async Task SecureLauncher_OwnSignerAndRightHash_Validates()
-        {
-            Assert.Equal(ValidationResult.SUCCESS, await Validate(SignatureType.eCalbeVik, h => h.ToLowerInvariant()));
-        }
-
-        [Fact]
-        public async Task SecureLauncher_WrongHash_IsRefused()
-        {
-            Assert.Equal(ValidationResult.INVALID_HASH, await Validate(SignatureType.eAlvovio, h => new string('0', 64)));
-        }
-
-        [Fact]
-        public async Task SecureLauncher_UntrustedSigner_IsRefused()
-        {
-            Assert.Equal(ValidationResult.SIGNATURE_NOT_LANVELIO, await Validate(SignatureType.eMicrosoft, h => h));
+            var expectedHash = hash == "wrong" ? new string('0', 64) : hash == "lower" ? sha.ToLowerInvariant() : sha;
+            Assert.Equal(expected, await launcher.ValidateFileAsync(file, expectedHash, CancellationToken.None));
         }
 
         private static ITPSFileWriter Writer(Stream main, Stream bak) =>
