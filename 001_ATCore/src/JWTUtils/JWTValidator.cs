@@ -80,7 +80,6 @@ namespace JWTUtils
                 ValidateIssuerSigningKey = true,
                 RequireSignedTokens = true,
                 ValidateLifetime = true,
-                RequireExpirationTime = false,
                 ValidateIssuer = false,
                 ValidateAudience = false,
             };
