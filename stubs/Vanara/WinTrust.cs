@@ -47,7 +47,6 @@ namespace Vanara.PInvoke
 
             public WINTRUST_FILE_INFO? pFile
             {
-                get => dwUnionChoice == WTD_CHOICE_FILE && pUnion != IntPtr.Zero ? Marshal.PtrToStructure<WINTRUST_FILE_INFO>(pUnion) : null;
                 set
                 {
                     FreeUnion();
