@@ -83,13 +83,11 @@ namespace Xilium.CefGlue
 
     public enum CefWindowOpenDisposition
     {
-        Unknown = 0
     }
 
     [Flags]
     public enum CefDragOperationsMask : uint
     {
-        None = 0
     }
 
     public class CefClient

@@ -191,7 +191,6 @@ namespace Chromely.Core.Network
 
     public enum UrlSchemeType
     {
-        None,
         ManifestResource,
         RemoteUrl,
         RemoteUrlWithoutPost,
