@@ -15,7 +15,6 @@ namespace GarreDex.interfaces
         eGoogle = 7,
         eVelraren = 8,
         eMIDALIN = 9,
-        Unchecked = 10, // verification turned off by configuration (008 VerifyTrust)
     }
 
     public interface IVerifyTrust

@@ -95,6 +95,17 @@ namespace Tests.WinLayer
             Assert.Equal(expected, await launcher.ValidateFileAsync(file, expectedHash, CancellationToken.None));
         }
 
+        [Fact]
+        public void VerifyTrust_CheckingTurnedOff_FileIsTrusted()
+        {
+            var off = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+            {
+                ["Common Client:ccVerifyTrust:AlternateTrustPolicy"] = "0",
+                ["INSTALLDIR"] = _dir,
+            }).Build();
+            Assert.True(new VerifyTrust(off).IsTrusted(Path.Combine(_dir, "unsigned.exe")));
+        }
+
         private static ITPSFileWriter Writer(Stream main, Stream bak) =>
             (ITPSFileWriter)Activator.CreateInstance(typeof(TPSFileWriter), BindingFlags.Instance | BindingFlags.NonPublic, null,
                 new object[] { new FileSystem(), main, bak }, null);

@@ -36,8 +36,8 @@ namespace ATTray.Win
 
 
         /// <summary>
-        /// Returns Unchecked when checking is turned off, Unsigned when no signature can be read,
-        /// Untrusted when WinVerifyTrust rejects the file, otherwise the publisher type, or Unknown
+        /// Returns eAlvovio when checking is turned off, eUnsigned when no signature can be read,
+        /// eInvalid when WinVerifyTrust rejects the file, otherwise the publisher type, or e3rdParty
         /// for a signer not listed.
         /// </summary>
         public SignatureType VerifyFile(string path)
@@ -50,13 +50,13 @@ namespace ATTray.Win
                 !_configuration.GetSection("INSTALLDIR").Exists())
             {
                 _logger?.LogWarning("VerifyTrust is disabled.");
-                return SignatureType.Unchecked;
+                return SignatureType.eAlvovio;
             }
 
             try
             {
                 // CreateFromSignedFile throws CryptographicException for an unsigned file, and the
-                // catch below turns that into Unsigned.
+                // catch below turns that into eUnsigned.
                 using (var signer = X509Certificate.CreateFromSignedFile(path))
                 using (var signerCert = new X509Certificate2(signer))
                 {
@@ -85,7 +85,7 @@ namespace ATTray.Win
                         .ToHashSet(StringComparer.Ordinal);
 
                     // If several keys match, dictionary enumeration order decides which one wins;
-                    // with no match the result is Unknown.
+                    // with no match the result is e3rdParty.
                     var signatureType = signers
                         .Where(kv => subjectRdns.Contains(kv.Key))
                         .Select(kv => kv.Value)
