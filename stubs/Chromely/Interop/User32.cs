@@ -1,4 +1,5 @@
-// Stand-in for Chromely.Interop.User32 and BOOL: the Win32 window functions, called through P/Invoke.
+// Stand-in for Chromely.Interop.User32 and BOOL: the Win32 window functions, called through P/Invoke;
+// beside them kernel32's GetConsoleWindow, the stand-in native host's window.
 using System.Runtime.InteropServices;
 
 namespace Chromely.Interop
@@ -34,5 +35,11 @@ namespace Chromely.Interop
 
         [DllImport("user32.dll", ExactSpelling = true, SetLastError = true)]
         public static extern BOOL DestroyWindow(IntPtr hWnd);
+    }
+
+    public static class Kernel32
+    {
+        [DllImport("kernel32.dll", ExactSpelling = true)]
+        public static extern IntPtr GetConsoleWindow();
     }
 }
