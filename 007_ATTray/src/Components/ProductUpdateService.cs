@@ -78,8 +78,9 @@ namespace ATTray.Components
                         _logger?.LogWarning($"The last silent update activity was {lastUtcTime} - should run the loud update.");
                         return true;
                     }
-                    // A missing state maps to 0; an Unknown or WaitingInstallCommandFromWndCom
-                    // state still present means the silent run never recorded a final result.
+                    // A missing state maps to 0; a not_started or
+                    // waiting_for_installer_launch_condition_failed state still present means the
+                    // silent run never recorded a final result.
                     var state = (ProductUpdateResultState)(status.state == null ? 0 : status.state);
                     if (state == ProductUpdateResultState.waiting_for_installer_launch_condition_failed ||
                         state == ProductUpdateResultState.not_started)

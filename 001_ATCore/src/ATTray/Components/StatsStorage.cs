@@ -43,8 +43,8 @@ namespace ATTray.Components
             _source = System.IO.Path.Combine(commonClient.UserAppDataFolder, StatsStorageConst.DbName);
             try
             {
-                // The stats database is always opened decrypted. The key and encryption arguments
-                // of OpenConnection are not used here.
+                // The stats database is always opened with the static key (Encryption.Static). The
+                // key and encryption arguments of OpenConnection are not used here.
                 _connection = ConnectionFactory.Create(_source, StatsStorageConst.LegacyPassword, ATStorage.StorageConnection.Encryption.Static, commonClient, settings, logger);
                 _connection.Open(false);
             }
