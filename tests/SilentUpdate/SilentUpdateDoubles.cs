@@ -1,13 +1,14 @@
 // Test doubles for the service host's silent update (tests/SilentUpdate only): a loopback update
-// feed, the status-file lock without Windows ACLs, the main-UI check, telemetry, product info.
+// feed, the status-file lock without Windows ACLs, the main-UI check, product info; telemetry goes
+// to a loopback listener.
 using System.Collections.Concurrent;
 using ATServiceHost.SilentUpdate;
 using ATTray.Win;
 using GarreDex.interfaces;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
 using Telemetry;
-using Telemetry.Events;
 using Tests.Common;
 
 namespace Tests.SilentUpdate
@@ -81,19 +82,6 @@ namespace Tests.SilentUpdate
         public ILaunchConditions CreateLaunchConditions() => Ui;
     }
 
-    public sealed class TelemetryDouble : IProductUpdateTelemetry
-    {
-        public readonly ConcurrentQueue<IEvent> Sent = new();
-        public string ProductVersionFrom { get; set; }
-        public Task SendTelemetry(DateTimeOffset? initEventTime, IEvent telemetryEvent, bool silentUpdate, CancellationToken ct)
-        {
-            if (telemetryEvent != null) Sent.Enqueue(telemetryEvent);
-            return Task.CompletedTask;
-        }
-        public Task SaveCurrentTelemetryData(string transactionId, DateTimeOffset? initTime, bool silentUpdate, CancellationToken ct) => Task.CompletedTask;
-        public Task<(bool, string, string, bool, bool)> CheckFirstRunAndGetTxId(CancellationToken ct) => Task.FromResult((false, (string)null, (string)null, false, false));
-    }
-
     public sealed class ProductInfoDouble : IProductInfo
     {
         public string ProductName => "AntiTrack";
@@ -110,7 +98,7 @@ namespace Tests.SilentUpdate
         public readonly string Dir = Directory.CreateTempSubdirectory("silentupdate").FullName;
         public readonly FixedVerifyTrust Signature = new();
         public readonly RecordingLauncher Launcher = new();
-        public readonly TelemetryDouble Telemetry = new();
+        public readonly LoopbackServer Telemetry = new((request, response) => "");
         public readonly PlainFileLocker Locker = new();
         public ServiceProvider Services { get; }
         public FactoriesDouble Factories => (FactoriesDouble)Services.GetRequiredService<IProductUpdateFactories>();
@@ -122,6 +110,7 @@ namespace Tests.SilentUpdate
                 ["PRODUCTVERSION"] = "1.9.0.999",
                 ["BRANDNAME"] = "Selsarex",
                 ["ProductUpdate:URL"] = feedUrl ?? Feed.Url,
+                ["Telemetry:Url"] = Telemetry.Http,
                 ["ProductUpdate:PVL:AntiTrackIcarus"] = "nat_2.0.0_alllanguages",
                 ["ProductUpdate:PVL:AntiTrack"] = "nat_1.0.0_alllanguages",
                 ["ProductUpdate:MaxAttemptsManifestDownload"] = "2",
@@ -140,7 +129,8 @@ namespace Tests.SilentUpdate
                 .AddSingleton<ICommonClient>(new FolderClient(Dir))
                 .AddSingleton<IProductInfo, ProductInfoDouble>()
                 .AddSingleton<System.IO.Abstractions.IFileSystem, System.IO.Abstractions.FileSystem>()
-                .AddSingleton<IProductUpdateTelemetry>(Telemetry)
+                .AddSingleton<IProductUpdateTelemetry, ProductUpdateTelemetry>()
+                .AddTransient<IHerpHttpClient, HerpHttpClient>()
                 .AddSingleton<IVerifyTrust>(Signature)
                 .AddSingleton<ILauncher>(Launcher)
                 .AddTransient<ISecureLauncher, SecureLauncher>()
@@ -171,6 +161,10 @@ namespace Tests.SilentUpdate
             return await flow.ProductUpdateTask(Dir, true, default);
         }
 
+        /// <summary>The fields of the one product-update event of that name the telemetry listener received.</summary>
+        public JToken Posted(string name) =>
+            Telemetry.Requests.Select(r => JObject.Parse(r.Body)).Single(e => (string)e["name"] == name)["fields"];
+
         /// <summary>The status file as the tray reads it: (state, success).</summary>
         public (int, int) Status()
         {
@@ -184,6 +178,7 @@ namespace Tests.SilentUpdate
         {
             Services.Dispose();
             Feed.Dispose();
+            Telemetry.Dispose();
             Directory.Delete(Dir, true);
         }
     }

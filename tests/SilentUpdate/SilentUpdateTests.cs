@@ -57,6 +57,8 @@ namespace Tests.SilentUpdate
             Assert.Equal(Installer, File.ReadAllBytes(host.InstallerPath));
             Assert.Equal((int)ProductUpdateResultState.installer_launched, host.Status().Item1);
             Assert.False(await TrayShouldRunLoudUpdate(host));
+            Assert.True((bool)host.Posted("check_update")["found_new_version"]);
+            Assert.Equal(1, (int)host.Posted("download_update")["attempts"]);
         }
 
         [Fact]
@@ -104,7 +106,11 @@ namespace Tests.SilentUpdate
             Assert.False(result.Succeeded);
             Assert.Equal(((int)state, 0), host.Status());
             Assert.Empty(host.Launcher.Launched);
-            if (refusal == "wrong-hash") Assert.False(File.Exists(host.InstallerPath));
+            if (refusal == "wrong-hash")
+            {
+                Assert.False(File.Exists(host.InstallerPath));
+                Assert.Equal("installer_hash", (string)host.Posted("download_update")["error"]["product_error_code"]);
+            }
         }
 
         [Fact]
