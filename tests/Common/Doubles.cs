@@ -1,7 +1,9 @@
 // Test doubles shared by the test folders: the common client on a folder, the registry over a
 // dictionary, the machine store on the static key, in-process notifications, recording telemetry,
-// toasts and launcher, an extension state reader and the Authenticode check.
+// toasts and launcher, an extension state reader, the Authenticode check and the process layer.
 using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Diagnostics.Abstractions;
 using System.Security.Cryptography;
 using System.Text;
 using ATCore.Components.BrowserProtection;
@@ -136,6 +138,19 @@ public sealed class RecordingLauncher : ILauncher
 {
     public readonly ConcurrentQueue<(string, string)> Launched = new();
     public bool Launch(string path, string commandLineArgs) { Launched.Enqueue((path, commandLineArgs)); return true; }
+}
+
+/// <summary>The process layer of the Windows host: each start is kept, none runs.</summary>
+public sealed class ProcessDouble : IProcessAbstractions
+{
+    public ConcurrentQueue<ProcessStartInfo> Started { get; } = new();
+    public string ExePath { get; set; }
+    public int CurrentProcessId => Environment.ProcessId;
+    public string ExeFolder => Path.GetDirectoryName(ExePath);
+    public IProcess Start(ProcessStartInfo startInfo) { Started.Enqueue(startInfo); return null; }
+    public void StartUnElevated(string process, string args = "", string currentDirectory = "") => throw new NotSupportedException();
+    public IProcess GetProcessById(int processId) => throw new NotSupportedException();
+    public IProcess[] GetProcessByName(string processName) => Array.Empty<IProcess>();
 }
 
 public static class Wait

@@ -9,6 +9,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using SelnoVel;
 using SelnoVel.Helper;
+using System.Diagnostics.Abstractions;
 using Tests.Common;
 using Xunit;
 
@@ -102,6 +103,29 @@ namespace Tests.ServiceHost
             notifications.Post(on, true);
             Assert.Equal("0", settings.GetValue<string>(StatePath, "State"));
             Assert.Equal(2, winPrivacy.Updates.Count);
+        }
+
+        [Fact]
+        public async Task NotificationsHandler_ReRegisterNMH_StartsOnlyATrustedHost()
+        {
+            var notifications = new NotificationsDouble();
+            var processes = new ProcessDouble { ExePath = "/opt/product/ATServiceHost.exe" };
+            var trust = new FixedVerifyTrust(SignatureType.eAlvovio);
+            IConfiguration config = Config();
+            ServiceProvider services = new ServiceCollection()
+                .AddSingleton<IWinPrivacy>(new FakeWinPrivacy()).AddSingleton<IProcessAbstractions>(processes).AddSingleton<IVerifyTrust>(trust)
+                .AddSingleton(typeof(ILogger<>), typeof(NullLogger<>)).AddSingleton<INMHRegistrarService, NMHRegistrarService>()
+                .BuildServiceProvider();
+            var handler = new ATServiceHostNotificationsHandler(notifications, services, new DictionarySettings(), config, NullLogger<ATServiceHostNotificationsHandler>.Instance);
+            await handler.StartAsync(CancellationToken.None);
+
+            notifications.Post(config["Notifications:App:ReRegisterNMH"], true);
+            var started = Assert.Single(processes.Started);
+            Assert.Equal(("/opt/product/ATNMHost.exe", "--register"), (started.FileName, started.Arguments));
+
+            trust.Signature = SignatureType.eInvalid;
+            notifications.Post(config["Notifications:App:ReRegisterNMH"], true);
+            Assert.Single(processes.Started);
         }
 
         private static (SessionWatch, ATTrayWatchUtils) NewSessionWatch(RecordingSessionLauncher launcher, DictionarySettings settings)
