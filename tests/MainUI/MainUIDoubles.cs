@@ -71,7 +71,7 @@ namespace Tests.MainUI
                 .AddAntiTrackTelemetry()
                 .AddHostedService<ATMainNotificationsHandler>()
                 .AddSingleton<IMainUIManager, MainUIManager>()
-                .AddSingleton<IProcessAbstractions, ProcessAbstractions>()
+                .AddSingleton<IProcessAbstractions>(_host.Processes)
                 .AddSingleton<IUriLauncher, UriLauncher>()
                 .AddSingleton<IPrivateEmailStatesAccessor, PrivateEmailStatesAccessor>()
                 .AddSingleton<IPrivateEmailOnboardHelper, PrivateEmailOnboardHelper>();
@@ -90,6 +90,7 @@ namespace Tests.MainUI
         public NotificationsDouble Notifications { get; } = new();
         public SingleInstanceDouble SingleInstance { get; } = new();
         public ExtensionReaderDouble Extensions { get; } = new();
+        public ProcessDouble Processes { get; } = new();
         public IConfiguration Configuration { get; }
         public string TelemetryUrl { get; } = $"http://127.0.0.1:{Loopback.FreePort()}/herp/";
         public IServiceProvider Services { get; }

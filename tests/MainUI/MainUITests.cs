@@ -52,6 +52,29 @@ namespace Tests.MainUI
         }
 
         [Fact]
+        public void StartOnboardWithoutSignIn_OpensTheDashboardOrKeepsTheProtectedDefaultBrowserForTheLicencePage()
+        {
+            using var host = new MainUIHost();
+            // No protected browser: the dashboard opens in the default browser.
+            Assert.Equal(200, (int)host.Call("/privateEmailController/startOnboard")["Status"]);
+            Assert.EndsWith("start https://private-email.example/dashboard", Assert.Single(host.Processes.Started).Arguments);
+
+            // Firefox, the default browser, is protected; the scan of the other browsers would not find it.
+            host.Registry.SetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Windows\Shell\Associations\UrlAssociations\http\UserChoice", "Progid", "FirefoxURL");
+            host.Extensions.Protected.Add(BrowserID.firefox);
+            Assert.Equal(200, (int)host.Call("/privateEmailController/startOnboard")["Status"]);
+
+            // No sign-in: the licence page is stored and announced, and MainUIManager starts the main UI's
+            // executable through Process itself (here the test host's, which exits at once).
+            Assert.Single(host.Processes.Started);
+            var local = host.Get<ILocalStorage>();
+            Assert.Equal("license", local.tryGetValue("mainui.launchpage", ""));
+            Assert.Contains(host.Configuration["Notifications:MainUI:LaunchPage"], host.Notifications.Posted);
+            var pending = local.tryGetValue("PrivateEmail_LaunchDashboardAfterLogin", "");
+            Assert.Equal(BrowserID.firefox, Newtonsoft.Json.JsonConvert.DeserializeObject<ATCore.Components.PrivateEmail.LaunchDashboardAfterLoginBlob>(pending).Browser);
+        }
+
+        [Fact]
         public void ProductSummaryWithoutLicenceAndSignOut()
         {
             using var host = new MainUIHost();
