@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using ATCore.Components.BrowserProtection;
 using ATCore.Components.Licensing;
 using ATCore.Components.PrivateEmail;
 using ATTray;
@@ -10,6 +11,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using Newtonsoft.Json.Linq;
 using Tests.Common;
 using Xunit;
 
@@ -41,9 +43,9 @@ namespace Tests.Tray
             Assert.Contains(hosted, h => h is PrivateEmailNotification);
             Assert.Contains(hosted, h => h is IProductUpdateService);
             // The Windows-only parts (tray icon, toast clicks, /install helpers) find their services too.
-            Assert.NotNull(ActivatorUtilities.CreateInstance<ATTray.Win.TrayIconService>(tray.Provider));
-            Assert.NotNull(ActivatorUtilities.CreateInstance<ATTray.Win.Notifications.NotificationActivatorCallback>(tray.Provider));
-            Assert.NotNull(ActivatorUtilities.CreateInstance<ATTray.Win.CustomInstallActions>(tray.Provider));
+            ActivatorUtilities.CreateInstance<ATTray.Win.TrayIconService>(tray.Provider);
+            ActivatorUtilities.CreateInstance<ATTray.Win.Notifications.NotificationActivatorCallback>(tray.Provider);
+            ActivatorUtilities.CreateInstance<ATTray.Win.CustomInstallActions>(tray.Provider);
         }
 
         [Fact]
@@ -126,6 +128,33 @@ namespace Tests.Tray
                 Assert.True(tray.Log.WaitFor("skipping the loud update"));
                 Assert.Empty(feed.Requests);
             }
+        }
+
+        [Fact]
+        public async Task HeartbeatOfAnInstalledBrowserSendsItsExtensionState()
+        {
+            using var herp = new LoopbackServer((request, response) => "");
+            using var tray = new TrayServices(new Dictionary<string, string> { ["Telemetry:Url"] = herp.Http });
+            var sp = tray.Provider;
+            var heartbeats = Path.Combine(tray.Dir, sp.GetRequiredService<IConfiguration>()["Heartbeat:Folder"], "chrome");
+            Directory.CreateDirectory(heartbeats);
+            var reporter = sp.GetServices<IHostedService>().OfType<ExtensionStateReporter>().Single();
+            await reporter.StartAsync(CancellationToken.None);
+            // The baseline (no browser installed) is taken; the heartbeat watcher starts right after.
+            Assert.True(tray.Log.WaitFor("Entity watcher added."));
+            await Task.Delay(200);
+
+            sp.GetRequiredService<ISystemSettings>().SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Clients\StartMenuInternet\Google Chrome\shell\open\command", "", "chrome.exe");
+            // On Windows the live heartbeat's open handle keeps the monitor from deleting it; a Linux
+            // file has no such lock, so the extension's last reported state stands for it.
+            sp.GetRequiredService<ILocalStorage>().setValue("extension_state_chrome", (int)ProtectionState.enabled);
+            File.Create(Path.Combine(heartbeats, "4242")).Dispose();
+
+            var posted = JObject.Parse((await herp.Next()).Body);
+            await reporter.StopAsync(CancellationToken.None);
+            Assert.Equal("ext_state", (string)posted["name"]);
+            Assert.Equal("chrome", (string)posted["fields"]["browser_name"]);
+            Assert.Equal("install_uuid_received", (string)posted["fields"]["extension_state"]);
         }
 
         [Fact]
