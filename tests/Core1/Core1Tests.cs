@@ -100,8 +100,10 @@ namespace Tests.Core1
         public async Task SavedUpdateIsAFirstRunOnlyOnceTheVersionChanged()
         {
             using var commonClient = new FolderClient();
-            var config = Config("http://127.0.0.1:1/");
-            using var provider = Unlicensed(commonClient, config).BuildServiceProvider();
+            using var server = new LoopbackServer((request, response) => "");
+            var config = Config(server.Http);
+            using var provider = Unlicensed(commonClient, config)
+                .AddTransient<Telemetry.IHerpHttpClient, Telemetry.HerpHttpClient>().AddHttpClient().BuildServiceProvider();
             var telemetry = new Telemetry.ProductUpdateTelemetry(provider);
 
             await telemetry.SaveCurrentTelemetryData("tx-1", null, true, default);
@@ -110,6 +112,7 @@ namespace Tests.Core1
             Assert.Equal((true, "tx-1", "1.0.0.1", true, true), await telemetry.CheckFirstRunAndGetTxId(default));
             // The flow hands a null event after a successful launch: nothing to send.
             await telemetry.SendTelemetry(null, null, true, default);
+            Assert.Empty(server.Requests);
             await telemetry.SaveCurrentTelemetryData(null, null, true, default);
             Assert.False((await telemetry.CheckFirstRunAndGetTxId(default)).Item1);
         }
