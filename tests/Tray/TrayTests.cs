@@ -150,7 +150,10 @@ namespace Tests.Tray
             sp.GetRequiredService<ILocalStorage>().setValue("extension_state_chrome", (int)ProtectionState.enabled);
             File.Create(Path.Combine(heartbeats, "4242")).Dispose();
 
-            var posted = JObject.Parse((await herp.Next()).Body);
+            // Well before the reporter's 30 s poll: the heartbeat's own check sent it.
+            var posted = JObject.Parse((await herp.Next().WaitAsync(TimeSpan.FromSeconds(15))).Body);
+            // The check ends by telling the (unbound) account service the app is now protected.
+            Assert.True(tray.Log.WaitFor("Failed setting oxygen data Application installed"));
             await reporter.StopAsync(CancellationToken.None);
             Assert.Equal("ext_state", (string)posted["name"]);
             Assert.Equal("chrome", (string)posted["fields"]["browser_name"]);
