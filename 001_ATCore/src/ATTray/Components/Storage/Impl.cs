@@ -342,7 +342,8 @@ namespace ATTray.Components.Storage
     };
 
     /// <summary>
-    /// Per-user store in the user data folder, opened with the static key. The directory is created if missing.
+    /// Per-user store in the user data folder, opened with the static key. The directory is created
+    /// if missing.
     /// </summary>
     public class ImplLocal : Impl, ILocalStorage
     {
