@@ -134,10 +134,10 @@ namespace Tests.SilentUpdate
 
             await service.StartAsync(default);
             // Two attempts a pass: the third and fourth mean a second pass ran after ~0.12 s, not after 480 min.
-            await WaitUntil(() => host.Feed.Requests.Count(r => r == "/feed/nat_1.0.0_alllanguages.json") >= 4);
+            // The status is read before the stop: a pass cancelled while writing leaves the file empty.
+            await WaitUntil(() => host.Feed.Requests.Count(r => r == "/feed/nat_1.0.0_alllanguages.json") >= 4
+                && host.Status() == ((int)ProductUpdateResultState.manifest_download_failed, 0));
             await service.StopAsync(default);
-
-            Assert.Equal(((int)ProductUpdateResultState.manifest_download_failed, 0), host.Status());
         }
     }
 }
