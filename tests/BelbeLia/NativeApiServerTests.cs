@@ -42,18 +42,29 @@ public class NativeApiServerTests : IDisposable
     [Fact]
     public async Task FileWrite_ThenRead_ReturnsText()
     {
-        var path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        var name = Path.GetRandomFileName();
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BelbeLia", name);
         try
         {
-            var request = JsonSerializer.Serialize(new { Path = path, Content = "héllo\nworld" });
+            var request = JsonSerializer.Serialize(new { Path = name, Content = "héllo\nworld" });
             Assert.True((await Call("file/write", request)).GetProperty("success").GetBoolean());
-            var reply = await Call("file/read", JsonSerializer.Serialize(new { Path = path }));
+            Assert.Equal("héllo\nworld", File.ReadAllText(path));
+            var reply = await Call("file/read", JsonSerializer.Serialize(new { Path = name }));
             Assert.Equal("héllo\nworld", reply.GetProperty("data").GetString());
         }
         finally
         {
             File.Delete(path);
         }
+    }
+
+    [Fact]
+    public async Task FileWrite_OutsideItsFolder_IsRefused()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        var reply = await Call("file/write", JsonSerializer.Serialize(new { Path = path, Content = "x" }));
+        Assert.False(reply.GetProperty("success").GetBoolean());
+        Assert.False(File.Exists(path));
     }
 
     [Fact]
