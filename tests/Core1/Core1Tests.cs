@@ -128,6 +128,11 @@ namespace Tests.Core1
             Assert.True(localStorage.deleteValue("name"));
             Assert.Equal((false, null), localStorage.tryGetValue<string>("name"));
             Assert.Throws<ValueNotFoundException>(() => localStorage.getValue<string>("name"));
+
+            object blob = null;
+            Assert.True(localStorage.setValue("blob", new byte[] { 1, 2 }));
+            Assert.True(localStorage.getValue("blob", ref blob, null));
+            Assert.Equal(new byte[] { 1, 2 }, blob);
         }
 
         [Fact]

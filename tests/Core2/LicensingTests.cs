@@ -73,10 +73,12 @@ public class LicensingTests
         Assert.False(host.Global.Values.ContainsKey("Identity"));
     }
 
-    [Fact]
-    public async Task SilentActivation_CctRefuses_NoLicenceAndLicensePage()
+    [Theory]
+    [InlineData(403, "")]
+    [InlineData(200, """{"data":{"Job":"PROCESSLICENSE"}}""")]
+    public async Task SilentActivation_CctRefuses_NoLicenceAndLicensePage(int status, string reply)
     {
-        using var host = new Core2Host((req, resp) => { resp.StatusCode = 403; return ""; },
+        using var host = new Core2Host((req, resp) => { resp.StatusCode = status; return reply; },
             new() { ["Licensing:CCT:CCTOKEN"] = "cct1" });
         host.Global.setValue("Fingerprint", "fp1");
 

@@ -238,7 +238,7 @@ namespace ATTray.Components
                 dbCommand.AddParam("@dateOffset", dateOffset);
                 dbCommand.AddParam("@host", host);
 
-                IDataReader reader = dbCommand.ExecuteReader();
+                using IDataReader reader = dbCommand.ExecuteReader();
                 while (reader.Read())
                 {
                     report.Trackers._trackerType[(long)reader["type"]]._trackerLevel[(long)reader["level"]] = (long)reader["level_count"];

@@ -56,6 +56,8 @@ namespace ATTray.Components
             await _timerSem.WaitAsync();
             try
             {
+                // Another call under the same key may have stored its timer since the cancel above.
+                if (_timers.TryGetValue(key, out var timer)) await timer.DisposeAsync();
                 _timers[key] = new Timer(_ =>
                 {
                     task();

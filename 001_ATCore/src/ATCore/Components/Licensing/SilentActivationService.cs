@@ -51,11 +51,18 @@ namespace ATCore.Components.Licensing
             if (!string.IsNullOrEmpty(nsl.OTTOKEN))
             {
                 SendTelemetry("start", "Login");
-                string result = await nslApi.AutoLoginAsync(nsl.OTTOKEN, ct);
-                if (!string.IsNullOrEmpty(result))
+                try
                 {
-                    var sso = _serviceProvider.GetRequiredService<ISSOService>();
-                    loginSuccessful = sso.SaveIdentity(result);
+                    string result = await nslApi.AutoLoginAsync(nsl.OTTOKEN, ct);
+                    if (!string.IsNullOrEmpty(result))
+                    {
+                        var sso = _serviceProvider.GetRequiredService<ISSOService>();
+                        loginSuccessful = sso.SaveIdentity(result);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "Silent login failed!");
                 }
 
                 // Any failure, an empty response or a failed save alike, is reported as "close".
@@ -96,11 +103,18 @@ namespace ATCore.Components.Licensing
                 LicensePSN = licenseDataStore.GetLicenseObject<string>(LicenseDataKeyID.LegacyPSN),
             };
 
-            string result = await cctApi.SilentActivationAsync(cctMiningData, ct);
-            // An empty response means failure, and ProcessSilentJobs is not called.
-            if (!string.IsNullOrEmpty(result))
+            try
             {
-                activationSuccessful = ProcessSilentJobs(result);
+                string result = await cctApi.SilentActivationAsync(cctMiningData, ct);
+                // An empty response means failure, and ProcessSilentJobs is not called.
+                if (!string.IsNullOrEmpty(result))
+                {
+                    activationSuccessful = ProcessSilentJobs(result);
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Silent activation failed!");
             }
 
             SendTelemetry(activationSuccessful ? "success" : "close", "SilentActivation");
@@ -123,7 +137,8 @@ namespace ATCore.Components.Licensing
         protected bool ProcessSilentJobs(string dataJson)
         {
             var activationHelper = _serviceProvider.GetRequiredService<IActivationHelper>();
-            // The response must be a JSON array of jobs; anything else throws from JArray.Parse.
+            // The response must be a JSON array of jobs; anything else throws from JArray.Parse,
+            // which the caller counts as a failed activation.
             List<CloudConnectJobContainer> serverJobs = JArray.Parse(dataJson).ToObject<List<CloudConnectJobContainer>>();
 
             bool isActivationOk = false;

@@ -87,7 +87,7 @@ namespace ATCore.Components.PrivateEmail
                 var jwt = await ssoService.GetAccessToken(ct);
                 if (!string.IsNullOrEmpty(jwt))
                 {
-                    _logger.LogInformation("launching Private Email dashboard in {browser} ...", nameof(browser));
+                    _logger.LogInformation("launching Private Email dashboard in {browser} ...", browser);
                     uriLauncher.Launch(_magicUriOfDashboard, browser);
                 }
                 else
@@ -124,7 +124,7 @@ namespace ATCore.Components.PrivateEmail
                     _logger.LogError(ex, "Failed in parseing LaunchDashboardAfterLoginBlob!");
                     return;
                 }
-                _logger.LogInformation("launching Private Email dashboard in {browser} ...", nameof(browser));
+                _logger.LogInformation("launching Private Email dashboard in {browser} ...", browser);
                 uriLauncher.Launch(_magicUriOfDashboard, browser);
             }
         }

@@ -49,8 +49,7 @@ namespace ATTray.Components.Storage
         {
             lock (con)
             {
-                // These commands are not disposed here.
-                IDbCommand dbCommand = con.CreateCommand();
+                using IDbCommand dbCommand = con.CreateCommand();
                 dbCommand.CommandText = Commands.CreateTable;
                 dbCommand.ExecuteNonQuery();
             }
@@ -62,7 +61,7 @@ namespace ATTray.Components.Storage
             {
                 try
                 {
-                    IDbCommand dbCommand = con.CreateCommand();
+                    using IDbCommand dbCommand = con.CreateCommand();
                     dbCommand.CommandText = Commands.Delete;
                     dbCommand.AddParam("@name", key);
                     dbCommand.ExecuteNonQuery();
@@ -82,7 +81,7 @@ namespace ATTray.Components.Storage
             {
                 try
                 {
-                    IDbCommand dbCommand = con.CreateCommand();
+                    using IDbCommand dbCommand = con.CreateCommand();
                     // All numeric types, including float and decimal, are stored in the integer
                     // column. value must not be null, since GetType on null throws.
                     switch (Type.GetTypeCode(value.GetType()))
@@ -105,7 +104,7 @@ namespace ATTray.Components.Storage
                             dbCommand.CommandText = Commands.SetString;
                             break;
                         // A TypeCode not listed here, such as DateTime or Char, leaves CommandText
-                        // empty.
+                        // empty, and executing it throws InvalidOperationException, caught below.
                         case TypeCode.Object:
                             dbCommand.CommandText = Commands.SetBinary;
                             break;
@@ -115,7 +114,7 @@ namespace ATTray.Components.Storage
                     dbCommand.ExecuteNonQuery();
                     return true;
                 }
-                catch (SqliteException ex)
+                catch (Exception ex) when (ex is SqliteException || ex is InvalidOperationException)
                 {
                     logger?.LogError(ex, "Failed in setValue()!");
                     return false;
@@ -128,7 +127,7 @@ namespace ATTray.Components.Storage
             {
                 try
                 {
-                    IDbCommand dbCommand = con.CreateCommand();
+                    using IDbCommand dbCommand = con.CreateCommand();
                     // For a null value, the declared type picks the column. Otherwise the runtime
                     // type does.
                     Type type = (value == null) ? typeof(t) : value.GetType();
@@ -158,10 +157,9 @@ namespace ATTray.Components.Storage
                     dbCommand.AddParam("@name", key);
 
                     var o = dbCommand.ExecuteScalar();
-                    // A missing row gives null, and the default is returned. A row whose column is
-                    // SQL NULL comes back as DBNull, so the conversion below throws, and only
-                    // SQLite errors are caught.
-                    if (o == null)
+                    // A missing row gives null and a row whose column is SQL NULL gives DBNull;
+                    // either way the default is returned.
+                    if (o == null || o is DBNull)
                     {
                         value = defv;
                         return false;
@@ -174,7 +172,7 @@ namespace ATTray.Components.Storage
                     }
                     else
                     {
-                        value = (t)Convert.ChangeType(o, type);
+                        value = (t)(type.IsInstanceOfType(o) ? o : Convert.ChangeType(o, type));
                     }
                     return true;
                 }
@@ -210,6 +208,7 @@ namespace ATTray.Components.Storage
             catch (SqliteException ex)
             {
                 _logger?.LogError(ex, "Open DB Connection at {source} failed", source);
+                _dbConnection?.Dispose();
                 throw;
             }
         }
