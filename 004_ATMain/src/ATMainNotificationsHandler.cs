@@ -105,7 +105,7 @@ namespace ATMain
 
                                 //License Status Changed. To make sure license page gets displayed, Reload the StartPage.
                                 var chromelyConfiguration = _serviceProvider.GetRequiredService<IChromelyConfiguration>();
-                                var browser = chromelyConfiguration.JavaScriptExecutor.GetBrowser() as CefBrowser;
+                                var browser = chromelyConfiguration.JavaScriptExecutor?.GetBrowser() as CefBrowser;
 
                                 var currentUrl = browser?.GetMainFrame()?.Url;
                                 if (string.IsNullOrEmpty(currentUrl))
@@ -128,9 +128,9 @@ namespace ATMain
                                 var startUrl = chromelyConfiguration.StartUrl;
                                 _logger.LogInformation("reloading StartUrl: {startUrl}", startUrl);
 
-                                // If the browser is null, this throws after the empty-URL report
-                                // above.
-                                browser.GetMainFrame().LoadUrl(startUrl);
+                                // Without a browser yet there is nothing to reload; the empty URL
+                                // was reported above.
+                                browser?.GetMainFrame()?.LoadUrl(startUrl);
                             }
                             break;
                     }

@@ -64,7 +64,7 @@ namespace ATMain
                 throw new Exception($"Invalid Request Type. Expected {typeof(SendTelemetryRequest)} with valid Component and EventName");
             }
 
-            (bool result, string uniqueId) apiResult  =_telemetry.SendEvent(sendTelemetryRequest.eventPayload.eventName, JsonConvert.DeserializeObject<Dictionary<string, string>>(sendTelemetryRequest.eventPayload.eventProps));
+            (bool result, string uniqueId) apiResult  =_telemetry.SendEvent(sendTelemetryRequest.eventPayload.eventName, TryJsonDeserialize<Dictionary<string, string>>(sendTelemetryRequest.eventPayload.eventProps));
 
             var chromelyResponse = new ChromelyResponse(request.Id)
             {

@@ -42,6 +42,7 @@ namespace Vanara.PInvoke
         [Flags]
         public enum FLASHW : uint
         {
+            FLASHW_ALL = 0x00000003,
             FLASHW_TIMERNOFG = 0x0000000C,
         }
 

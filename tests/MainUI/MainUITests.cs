@@ -194,6 +194,19 @@ namespace Tests.MainUI
         }
 
         [Fact]
+        public void LicenceStatusChangeBeforeTheWindowExistsReloadsNothing()
+        {
+            using var host = new MainUIHost();
+            host.Get<IEnumerable<IHostedService>>().OfType<ATMainNotificationsHandler>().Single().StartAsync(CancellationToken.None).Wait();
+            var now = DateTime.UtcNow;
+            var licence = JObject.FromObject(new { issuedTime = now.AddDays(-40), subscription = new { psn = "psn1", enabledState = "DISABLED", endTime = now.AddDays(10), endTimeWithGrace = now.AddDays(20) } });
+            Assert.True(host.Get<ATTray.Components.ILicenseDataStore>().SetLEAPLicense(licence, System.Net.HttpStatusCode.OK));
+
+            host.Notifications.Post(host.Configuration["Notifications:Licensing:StatusChanged"], true);
+            Assert.Equal(0, host.SingleInstance.Relaunches);
+        }
+
+        [Fact]
         public void LaunchPageNotificationNavigatesToTheStoredPageOnce()
         {
             using var host = new MainUIHost();

@@ -140,12 +140,12 @@ namespace ATMain.Utils
              * Just flash the window in the task bar if it can't be forced to the foreground.
              */
             _logger.LogInformation("Flashing atMain window.");
-            // FLASHW_TIMERNOFG keeps the taskbar entry flashing until the window comes to the
-            // foreground; ushort.MaxValue sets the largest count this field is given here.
+            // FLASHW_ALL flashes caption and taskbar entry, FLASHW_TIMERNOFG until the window comes
+            // to the foreground; ushort.MaxValue sets the largest count this field is given here.
             User32.FLASHWINFO flashInfo = new User32.FLASHWINFO
             {
                 cbSize = (uint)Marshal.SizeOf(typeof(User32.FLASHWINFO)),
-                dwFlags = User32.FLASHW.FLASHW_TIMERNOFG,
+                dwFlags = User32.FLASHW.FLASHW_ALL | User32.FLASHW.FLASHW_TIMERNOFG,
                 uCount = ushort.MaxValue,	// Something huge
                 hwnd = serviceHwnd,
             };
