@@ -19,8 +19,8 @@ internal sealed class ATServiceHostNotificationsHandler : IHostedService {
 	private readonly ISystemSettings   _systemSettings;
 	private readonly ILogger<ATServiceHostNotificationsHandler> _logger;
 	/// <summary>
-	/// Captured once in StartAsync and never refreshed, so the "On" handler acts only if blocking
-	/// was off when the service started.
+	/// Captured in StartAsync and kept by the "On" and "Off" handlers, so the "On" handler acts only
+	/// if blocking is off.
 	/// </summary>
 	private          bool              _oldWinOSBlockingState;
 
@@ -49,10 +49,11 @@ internal sealed class ATServiceHostNotificationsHandler : IHostedService {
 		_notifications.Register(_configuration["Notifications:Settings:AllowOSTrackBlockingOn"], path => {
 			_logger.LogInformation("received notification: {path} ...", path);
 			IWinPrivacy winPrvcy = _serviceProvider.GetRequiredService<IWinPrivacy>();
-			// When the state was already on at startup, the notification is only logged and
-			// neither the OS setting nor the stored "State" value is written.
+			// When the state is already on, the notification is only logged and neither the OS
+			// setting nor the stored "State" value is written.
 			if (!_oldWinOSBlockingState) {
 				winPrvcy.UpdateSystemPrivacyState(_systemHelper!, _systemSettings, true);
+				_oldWinOSBlockingState = true;
 				// Records the applied state as "1" under the configured path after the OS change,
 				// so a failure in UpdateSystemPrivacyState skips this write.
 				_systemSettings.SetValue(_configuration["WINPRIVACY:Path"]!, "State", "1");
@@ -64,6 +65,7 @@ internal sealed class ATServiceHostNotificationsHandler : IHostedService {
 			// The "Off" handler has no startup-state guard and always applies the change and
 			// writes "0".
 			winPrvcy.UpdateSystemPrivacyState(_systemHelper!, _systemSettings, false);
+			_oldWinOSBlockingState = false;
 			_systemSettings.SetValue(_configuration["WINPRIVACY:Path"]!, "State", "0");
 		}, true);
 		_notifications.Register(_configuration["Notifications:App:ReRegisterNMH"], path => {

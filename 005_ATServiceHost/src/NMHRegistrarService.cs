@@ -24,10 +24,10 @@ public class NMHRegistrarService : BackgroundService, INMHRegistrarService {
 	public void Register() {
 		_logger.LogInformation("Registering NMH from ATServiceHost ...");
 		// The helper path is derived from this executable's path, for example
-		// "...\ATServiceHost.exe" becomes "...\ATNMHost.exe"; every occurrence of the text is
-		// replaced, including any in directory names.
-		string NMHExe = _processAbstractions.ExePath
-			.Replace("ATServiceHost", "ATNMHost");
+		// "...\ATServiceHost.exe" becomes "...\ATNMHost.exe"; only the file name is changed, not
+		// the directory names.
+		string NMHExe = Path.Combine(Path.GetDirectoryName(_processAbstractions.ExePath)!,
+			Path.GetFileName(_processAbstractions.ExePath).Replace("ATServiceHost", "ATNMHost"));
 
 		// The helper is started only after its signature check passes; otherwise it is logged and
 		// skipped.

@@ -92,16 +92,20 @@ namespace Tests.ServiceHost
             var handler = new ATServiceHostNotificationsHandler(notifications, services, settings, config, NullLogger<ATServiceHostNotificationsHandler>.Instance);
             string on = config["Notifications:Settings:AllowOSTrackBlockingOn"], off = config["Notifications:Settings:AllowOSTrackBlockingOff"];
 
+            // Blocking is on when the service starts: "On" changes nothing until an "Off" came.
+            winPrivacy.State = true;
             await handler.StartAsync(CancellationToken.None);
             notifications.Post(on, true);
-            Assert.Equal("1", settings.GetValue<string>(StatePath, "State"));
+            Assert.Empty(winPrivacy.Updates);
             notifications.Post(off, true);
             Assert.Equal("0", settings.GetValue<string>(StatePath, "State"));
-            Assert.Equal(new[] { true, false }, winPrivacy.Updates);
+            notifications.Post(on, true);
+            Assert.Equal("1", settings.GetValue<string>(StatePath, "State"));
+            Assert.Equal(new[] { false, true }, winPrivacy.Updates);
 
             await handler.StopAsync(CancellationToken.None);
-            notifications.Post(on, true);
-            Assert.Equal("0", settings.GetValue<string>(StatePath, "State"));
+            notifications.Post(off, true);
+            Assert.Equal("1", settings.GetValue<string>(StatePath, "State"));
             Assert.Equal(2, winPrivacy.Updates.Count);
         }
 

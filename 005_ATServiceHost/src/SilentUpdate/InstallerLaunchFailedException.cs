@@ -14,7 +14,7 @@ internal class InstallerLaunchFailedException : ProductUpdateException
 	}
 
 	public InstallerLaunchFailedException(string message)
-		: this((string?)null, message)
+		: base((string?)null, message)
 	{
 	}
 

@@ -176,7 +176,7 @@ namespace ATServiceHost.SilentUpdate
                     InstallerValidateFailedException.Validation validationFailType = (result == ValidationResult.INVALID_SIGNATURE) ?
                                                                                       InstallerValidateFailedException.Validation.signature :
                                                                                       InstallerValidateFailedException.Validation.hash;
-                    _logger.LogError($"ProductUpdateRoutines.ValidateInstaller: file {installerFile} is invalid: {result}");
+                    _logger?.LogError($"ProductUpdateRoutines.ValidateInstaller: file {installerFile} is invalid: {result}");
                     throw new InstallerValidateFailedException(installerFile, validationFailType, null);
                 }
             }
@@ -200,7 +200,7 @@ namespace ATServiceHost.SilentUpdate
                 }
                 catch (Exception ex)
                 {
-                    _logger.LogError("ProductUpdateRoutines.LaunchInstaller: file " + installerFile + " launch failed: " + ex.Message);
+                    _logger?.LogError("ProductUpdateRoutines.LaunchInstaller: file " + installerFile + " launch failed: " + ex.Message);
                     throw new InstallerLaunchFailedException(ex.HResult.ToString("X"), installerFile);
                 }
                 if (result != ValidationResult.SUCCESS)
@@ -208,7 +208,7 @@ namespace ATServiceHost.SilentUpdate
                     InstallerValidateFailedException.Validation validationFailType = (result == ValidationResult.INVALID_SIGNATURE) ?
                                                                                       InstallerValidateFailedException.Validation.signature :
                                                                                       InstallerValidateFailedException.Validation.hash;
-                    _logger.LogError($"ProductUpdateRoutines.LaunchInstaller: file {installerFile} is invalid: {result}");
+                    _logger?.LogError($"ProductUpdateRoutines.LaunchInstaller: file {installerFile} is invalid: {result}");
                     throw new InstallerValidateFailedException(installerFile, validationFailType, null);
                 }
             }
