@@ -118,6 +118,20 @@ namespace Tests.Tray
         }
 
         [Fact]
+        public void UnreadablePackageLeavesTheUpdateCheckRunning()
+        {
+            // A quote in the checksum leaves the package unreadable JSON.
+            var (tray, update, feed) = StartUpdate("\"", SignatureType.eCalbeVik);
+            using (tray) using (feed)
+            {
+                Assert.True(tray.Log.WaitFor("No available update."));
+                update.Check();
+                Assert.True(SpinWait.SpinUntil(() => tray.Log.Messages.Count(m => m.Contains("No available update.")) >= 2, 10000));
+                ((IHostedService)update).StopAsync(CancellationToken.None).Wait();
+            }
+        }
+
+        [Fact]
         public void FreshSuccessfulSilentUpdateSkipsLoudUpdate()
         {
             // The status file as the service host writes it (005 ProductUpdateRoutines).

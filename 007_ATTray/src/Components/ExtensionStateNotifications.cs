@@ -47,13 +47,12 @@ namespace ATTray.Components
 
         protected override Task ExecuteAsync(CancellationToken stoppingToken)
         {
-            // If a setting is missing or unparsable, TryParse sets the value to 0 and overwrites
-            // the defaults, so the timer then starts immediately and fires with a zero period. For
-            // example, an interval of 5 gives a period of 300000 ms.
+            // A missing or unparsable setting keeps its default. For example, an interval of 5
+            // gives a period of 300000 ms.
             int fireEvery = 5;
             int startAfter = 1;
-            int.TryParse(_configuration["Toaster:ExtensionStateInterval"], out fireEvery);
-            int.TryParse(_configuration["Toaster:ExtensionStateStartAfter"], out startAfter);
+            if (int.TryParse(_configuration["Toaster:ExtensionStateInterval"], out var interval)) fireEvery = interval;
+            if (int.TryParse(_configuration["Toaster:ExtensionStateStartAfter"], out var after)) startAfter = after;
             long timespanEvery = (long)TimeSpan.FromMinutes(fireEvery).TotalMilliseconds;
             long timespanStartAfter = (long)TimeSpan.FromMinutes(startAfter).TotalMilliseconds;
 

@@ -269,7 +269,10 @@ namespace ATTray.Components
                     return new(null, null);
                 }
             }
-            catch (HttpRequestException ex)
+            // A dropped or timed-out download and an unreadable package end this check only; the
+            // next one runs as usual.
+            catch (Exception ex) when (ex is HttpRequestException || ex is IOException || ex is JsonException
+                || (ex is OperationCanceledException && !cancellationToken.IsCancellationRequested))
             {
                 _logger?.LogWarning($"HTTP request error: {ex.Message}!");
             }

@@ -143,6 +143,12 @@ namespace ATTray.Components.PrivateEmail
             {
                 nextShowDate += TimeSpan.FromDays(28);
             }
+            // After a pause longer than one gap the date is still due; the next one then counts
+            // from now.
+            if (nextShowDate <= utcNow)
+            {
+                nextShowDate = utcNow.AddDays((utcNow - ct).TotalDays <= 28 ? 14 : 28);
+            }
 
             _logger.LogInformation("Setting nextShowDate to {nextShowDate} ...", nextShowDate);
             // Invariant culture keeps the stored text parseable by the TryParse above whatever the
