@@ -106,6 +106,14 @@ namespace Tests.WinLayer
             Assert.True(new VerifyTrust(off).IsTrusted(Path.Combine(_dir, "unsigned.exe")));
         }
 
+        [Fact]
+        public void Notification_WithoutTitleOrArguments_EmptyTextAndNoLaunch()
+        {
+            var toast = System.Xml.Linq.XDocument.Parse(new ATTray.Win.Notifications.Notification().AddContent("body").NativeContent);
+            Assert.Equal(new[] { "", "body" }, toast.Descendants("text").Select(t => t.Value));
+            Assert.Null(toast.Root.Attribute("launch"));
+        }
+
         private static ITPSFileWriter Writer(Stream main, Stream bak) =>
             (ITPSFileWriter)Activator.CreateInstance(typeof(TPSFileWriter), BindingFlags.Instance | BindingFlags.NonPublic, null,
                 new object[] { new FileSystem(), main, bak }, null);

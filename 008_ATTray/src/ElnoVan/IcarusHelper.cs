@@ -24,8 +24,8 @@ public static class IcarusDLL
     public static int Process(string inData, ResponseDelegate response)
     {
         var commandDataPtr = Marshal.StringToHGlobalAuto(inData);
-        // The response delegate is only kept alive by this call frame; if the native side invokes
-        // it after Process returns it may already have been collected.
+        // The response delegate is only kept alive by this call frame; a caller whose callback may
+        // fire after Process returns keeps it alive until then.
         int successCode = API_Process(commandDataPtr, inData.Length, response);
         Marshal.FreeHGlobal(commandDataPtr);
         return successCode;
@@ -67,11 +67,12 @@ public class IcarusHelper : IIcarusHelper
         string result = "";
         using (var sem = new SemaphoreSlim(0))
         {
-            var success = IcarusDLL.Process(commandData, (IntPtr str, int len) =>
+            IcarusDLL.ResponseDelegate response = (IntPtr str, int len) =>
             {
                 result = Marshal.PtrToStringUni(str, len);
                 sem.Release();
-            });
+            };
+            var success = IcarusDLL.Process(commandData, response);
 
             // A non-zero code throws without waiting, since no callback is then expected.
             if (success != 0)
@@ -82,6 +83,8 @@ public class IcarusHelper : IIcarusHelper
             // Waits with no timeout or cancellation, so a callback that never fires hangs the
             // caller.
             await sem.WaitAsync();
+            // The native side may call back after Process returned: the delegate lives until then.
+            GC.KeepAlive(response);
             _logger?.LogInformation("Icarus command: {commandData} => {result}.", commandData, result);
             // Deserializes to ExpandoObject so callers read fields such as result or midex by
             // name; a missing field throws at runtime when accessed.

@@ -33,7 +33,7 @@ namespace ATTray.Win
             }
             foreach (var k in regKey.GetSubKeyNames())
             {
-                var subKey = regKey.OpenSubKey(k);
+                using var subKey = regKey.OpenSubKey(k);
                 ReadRegistry(dict, subKey, prefix + k + ":");
             }
         }

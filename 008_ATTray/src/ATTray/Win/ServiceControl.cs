@@ -138,7 +138,7 @@ namespace ATTray.Win
                 logger.LogInformation($"Launching {_serviceControlManager} with: {arguments}\" ...");
 
             // Start process
-            Process process = Process.Start(new ProcessStartInfo() { FileName = _serviceControlManager, Arguments = arguments, RedirectStandardOutput = true, RedirectStandardError = true });
+            using Process process = Process.Start(new ProcessStartInfo() { FileName = _serviceControlManager, Arguments = arguments, RedirectStandardOutput = true, RedirectStandardError = true });
 
             // Read STDOUT
             while (!process.StandardOutput.EndOfStream)

@@ -44,7 +44,7 @@ namespace ATTray.Win
         #endregion
 
         /// <summary>
-        /// Removes the explicit rules and adds a fixed set: full control for creator owner and
+        /// Removes the explicit rules and adds a fixed set: full control for the current account and
         /// local system, and read for users and authenticated users. Administrators get listing,
         /// attribute and permission reads plus delete, but no write.
         /// </summary>
@@ -62,9 +62,8 @@ namespace ATTray.Win
                 }
             }
 
-            // Add full control to owner and system, read access to users, limited access to administrators
-            SecurityIdentifier self = new SecurityIdentifier(
-                WellKnownSidType.CreatorOwnerSid, null);
+            // Add full control to the current account and system, read access to users, limited access to administrators
+            SecurityIdentifier self = WindowsIdentity.GetCurrent().User;
             SecurityIdentifier users = new SecurityIdentifier(
                 WellKnownSidType.BuiltinUsersSid, null);
             SecurityIdentifier domainUsers = new SecurityIdentifier(
@@ -157,7 +156,16 @@ namespace ATTray.Win
                 }
 
                 // Other processes may read the main file while it is locked, but not write to it.
-                WriteStream = _fileSystem.File.Open(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
+                try
+                {
+                    WriteStream = _fileSystem.File.Open(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
+                }
+                catch
+                {
+                    // Unlock skips a locker without a main stream, so the backup is released here.
+                    TrustedWriteStream.Dispose();
+                    throw;
+                }
 
                 Writer = new TPSFileWriter(_fileSystem, WriteStream, TrustedWriteStream);
 

@@ -47,6 +47,7 @@ namespace ATTray.Win
         private HWND _hMessageWindow;
         private Thread _thread;
         private bool _exiting;
+        private volatile bool _stopping;
 
         /// <summary>
         /// Command ids start at 1000 and rise by one; the WM_COMMAND handler switches on the offset
@@ -81,6 +82,9 @@ namespace ATTray.Win
             _thread = new Thread(() =>
             {
                 using var window = new MessageWindow("MessageWindow_{1B564011-DC71-492E-B0BF-DA6A617AE6F1}");
+                // Stored at once, so a stop at any later point posts its Exit command to this
+                // window's queue, where the message loop below finds it.
+                _hMessageWindow = window.Handle;
                 using var icon = new Icon(Path.Combine(AppContext.BaseDirectory, "AppIcon.ico"));
 
                 // Localized product name is looked up by three-letter language code, e.g.
@@ -93,9 +97,9 @@ namespace ATTray.Win
 
                 NotifyIcon notifyIcon = null;
                 // Icon creation is retried every 5 seconds while it throws Win32Exception; if
-                // cancellation stops the loop first, notifyIcon stays null and the finally block
-                // skips it.
-                while (!cancellationToken.IsCancellationRequested)
+                // cancellation or a stop ends the loop first, notifyIcon stays null and the finally
+                // block skips it.
+                while (!cancellationToken.IsCancellationRequested && !_stopping)
                 {
                     try
                     {
@@ -124,8 +128,10 @@ namespace ATTray.Win
                         switch (uMsg)
                         {
                             // On session end the watch utility is disabled before stopping the
-                            // host, so nothing restarts the app while Windows logs off.
+                            // host, so nothing restarts the app while Windows logs off; wParam is
+                            // zero when the logoff or shutdown was cancelled, and the app goes on.
                             case (uint)User32.WindowMessage.WM_ENDSESSION:
+                                if (wParam == IntPtr.Zero) break;
                                 _attrayWatchUtils.Disable();
                                 _hostApplicationLifetime.StopApplication();
                                 break;
@@ -218,9 +224,6 @@ namespace ATTray.Win
                     // exception.
                     var guidFromString = new Guid(_configuration["WNS:NotificationActivatorGUID"]);
                     serviceUtil.RegisterClass<NotificationActivatorCallback>(guidFromString);
-                    // Stored only after setup so StopAsync targets a live window; a stop before
-                    // this point posts to a default handle.
-                    _hMessageWindow = window.Handle;
                     // GetMessage returns false on WM_QUIT, which PostQuitMessage from the Exit
                     // command produces.
                     while (User32.GetMessage(out MSG msg, default, 0, 0))
@@ -261,6 +264,7 @@ namespace ATTray.Win
         {
             // Outside a menu-initiated exit, shutdown sends the same Exit command so the loop
             // quits on its own thread; Join then waits for cleanup.
+            _stopping = true;
             if (!_exiting)
             {
                 User32.PostMessage(_hMessageWindow, (uint)User32.WindowMessage.WM_COMMAND, (IntPtr)(uint)MenuItemId.eExit, default);

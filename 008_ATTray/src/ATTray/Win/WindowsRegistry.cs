@@ -131,10 +131,10 @@ namespace ATTray.Win
             (RegistryHive? hive, string? subKey) = GetHiveAndSubKey(keyPath);
             if (hive == null || subKey == null) return;
 
-            RegistryKey? parentDir = GetParent(keyPath, true);
+            using RegistryKey? parentDir = GetParent(keyPath, true);
             if (parentDir == null) return;
             // Deletes only the last path segment under its parent, which means the whole key named
-            // by keyPath. The parent handle is not disposed.
+            // by keyPath.
             parentDir?.DeleteSubKeyTree(subKey.Substring(subKey.LastIndexOf('\\') + 1));
         }
         public void DeleteValue(string keyPath, string value)

@@ -56,7 +56,7 @@ namespace ATTray.Win.Notifications
             get
             {
                 var binding = new XElement("binding", new XAttribute("template", "ToastGeneric"),
-                    new XElement("text", new XText(_title)));
+                    new XElement("text", new XText(_title ?? "")));
 
                 if (_content != null)
                 {
@@ -80,7 +80,7 @@ namespace ATTray.Win.Notifications
                             new XAttribute("content", action.Item1),
                             new XAttribute("arguments", action.Item2)));
                 }
-                return new XDocument(new XElement("toast", new XAttribute("launch", this._arguments),
+                return new XDocument(new XElement("toast", this._arguments != null ? new XAttribute("launch", this._arguments) : null,
                     new XElement("visual", binding), actions)).ToString(SaveOptions.DisableFormatting);
             }
         }
