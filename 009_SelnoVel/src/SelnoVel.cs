@@ -102,8 +102,8 @@ namespace SelnoVel
                 // Registries and registryDetails are built in the same order, so SequenceEqual
                 // compares each entry's OnValue with the value just read at the same position.
                 // Protection counts as on only when every value matches as text, for example a
-                // DWORD OnValue of 0 against a read value of 0.
-                machineState1 = setting.Registries.Select(r => r.OnValue.ToString()).SequenceEqual(registryDetails.Select(r => r.Default.ToString()));
+                // DWORD OnValue of 0 against a read value of 0; a value left unread does not match.
+                machineState1 = setting.Registries.Select(r => r.OnValue?.ToString()).SequenceEqual(registryDetails.Select(r => r.Default?.ToString()));
             }
 
             if (setting.Tasks != null)
@@ -333,7 +333,7 @@ namespace SelnoVel
                 throw new ArgumentNullException(serviceName, "service parameter is null");
             }
 
-            ServiceController service = new ServiceController(serviceName);
+            using ServiceController service = new ServiceController(serviceName);
             // ServiceExists matches by display name. Display names depend on the system language,
             // so the stop can be skipped on other locales.
             if (ServiceExists(serviceName) && service.Status == ServiceControllerStatus.Running)
@@ -393,8 +393,14 @@ namespace SelnoVel
                                     break;
 
                                 case KeyTypes.REG_DWORD:
-                                    // Unlike the machine path, a null value becomes 0 here, and 7
-                                    // is written literally instead of deleting the value.
+                                    // As on the machine path, a null value leaves the value as it
+                                    // is; unlike it, 7 is written literally instead of deleting the
+                                    // value.
+                                    if (value == null)
+                                    {
+                                        continue;
+                                    }
+
                                     int intValue = Convert.ToInt32(value);
                                     systemSettings.SetValue(Path, registry.Key, intValue);
                                     break;

@@ -63,6 +63,11 @@ namespace Tests.ServiceHost
             settings.DeleteValue(first.Path, first.Key);
             NewWinPrivacy(settings).GetSettingsActiveState(settings, setting);
             Assert.False(setting.MachineState);
+
+            // Stored as text, the value cannot be read as a DWORD: protection counts as off.
+            settings.SetValue(first.Path, first.Key, "1");
+            NewWinPrivacy(settings).GetSettingsActiveState(settings, setting);
+            Assert.False(setting.MachineState);
         }
 
         [Fact]

@@ -77,9 +77,9 @@ namespace SelnoVel.Helper
 
                     if (reTask.Name.Equals(task.Name))
                     {
-                        // Turning protection on disables the task and turning it off enables it,
-                        // so the flag is inverted.
-                        bool state = !_taskState;
+                        // The task's own OnState or OffState (by default disabled when protection
+                        // is on, ready when off) decides whether it is enabled.
+                        bool state = (_taskState ? task.OnState : task.OffState) != TASK_STATE.TASK_STATE_DISABLED;
                         isTaskSet = _systemHelper.SetTaskState(reTask, state);
                     }
                 }
