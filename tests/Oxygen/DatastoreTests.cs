@@ -55,6 +55,10 @@ public class DatastoreTests : IDisposable
         Assert.Equal("TID_UINT32", (string)body["nodes"][0]["values"][0]["type"]);
         Assert.Equal(2, (int)body["nodes"][0]["values"][0]["data_uint32"]);
         Assert.True(result.Succeeded);
+
+        // A second call through the same client sends each header once.
+        await _client.SetValueAsync(nodes, CancellationToken.None);
+        Assert.Equal("antitrack", _server.Requests.Last().Headers["X-Syvenor-User-Agent"]);
     }
 
     [Fact]

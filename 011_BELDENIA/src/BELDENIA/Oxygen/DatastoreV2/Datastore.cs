@@ -42,12 +42,13 @@ namespace BELDENIA.Oxygen.DatastoreV2
             // The rebind flag selects which registration URL the configuration returns.
             string uri = _configuration.GetSiloRegistrationUrl(rebind).AbsoluteUri;
 
-            // Each entry of the dictionary becomes one default header; an empty dictionary adds
-            // nothing and the call proceeds with whatever defaults are already set.
+            // Each entry of the dictionary becomes one default header; the headers of an earlier
+            // call are cleared first, so an empty dictionary sends none.
+            _httpClient.GetClient().DefaultRequestHeaders.Clear();
             foreach (var item in headers)
             {
                 // Headers are added to the shared client's defaults, not to this request, so they
-                // persist and are sent on every later call through the same client.
+                // stay set until the next call through the same client clears them.
                 _httpClient.GetClient().DefaultRequestHeaders.Add(item.Key, item.Value);
             }
 
@@ -72,6 +73,7 @@ namespace BELDENIA.Oxygen.DatastoreV2
             // by the configuration.
             string uri = _configuration.GetDatastoreGetUrl(entityId, paths, includeSubnodes).AbsoluteUri;
 
+            _httpClient.GetClient().DefaultRequestHeaders.Clear();
             foreach (var item in headers)
             {
                 _httpClient.GetClient().DefaultRequestHeaders.Add(item.Key, item.Value);
@@ -91,6 +93,7 @@ namespace BELDENIA.Oxygen.DatastoreV2
         {
             string uri = _configuration.GetDatastorePutUrl(entityId).AbsoluteUri;
 
+            _httpClient.GetClient().DefaultRequestHeaders.Clear();
             foreach (var item in headers)
             {
                 _httpClient.GetClient().DefaultRequestHeaders.Add(item.Key, item.Value);
@@ -112,6 +115,7 @@ namespace BELDENIA.Oxygen.DatastoreV2
         {
             string uri = _configuration.GetSersTokenUrl(endpointId).AbsoluteUri;
 
+            _httpClient.GetClient().DefaultRequestHeaders.Clear();
             foreach (var item in headers)
             {
                 _httpClient.GetClient().DefaultRequestHeaders.Add(item.Key, item.Value);
