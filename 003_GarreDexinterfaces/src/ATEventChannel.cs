@@ -18,9 +18,8 @@ namespace GarreDex.interfaces
                 return true;
 
             var rhs = obj as ATEventChannel;
-            // A null or non-channel obj yields false; a null Name on the argument throws
-            // NullReferenceException.
-            return rhs?.Name.Equals(this.Name) == true ? rhs.Global.Equals(this.Global) : false;
+            // A null or non-channel obj yields false; two null Names are equal.
+            return rhs != null && string.Equals(rhs.Name, this.Name) ? rhs.Global.Equals(this.Global) : false;
         }
 
         public override int GetHashCode()
