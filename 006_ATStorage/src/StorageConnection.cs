@@ -196,6 +196,7 @@ namespace ATStorage {
 
 		public void Dispose() {
 			_connection?.Dispose();
+			_openMutex?.Dispose();
 			GC.SuppressFinalize( this );
 		}
 
